@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Reflection;
 using FensaZo.Classes;
 using FensaZo.Estruturas_de_Dados;
-using Operacoes;
 using Operacoes.Classes;
 using Hiro.Classes;
 using Hiro.Enumeracoes;

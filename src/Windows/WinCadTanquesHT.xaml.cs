@@ -13,7 +13,6 @@ using System.Threading;
 using FensaZo.Classes;
 using FensaZo.Controls;
 using Operacoes.Classes;
-using Operacoes;
 using System.Windows.Threading;
 using System.Xml;
 using System.Data;

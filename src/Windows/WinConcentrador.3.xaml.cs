@@ -17,7 +17,6 @@ namespace FensaZo.Windows
     using Quadatix.Enumeracoes;
     using FensaZo.Classes;
     using Microsoft.Win32;
-    using Operacoes;
     using Operacoes.Classes;
     using VIBlend.WPF.Editors;
     #endregion

@@ -3,8 +3,6 @@ using FensaZo.HiroData;
 using FensaZo.Hydra_Service;
 using FensaZo.HiroNuvem;
 using FensaZo.Utils;
-using Operacoes;
-using Operacoes.Exceptions;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;

@@ -18,7 +18,6 @@ using FensaZo.Enumeracoes;
 using FensaZo.Classes;
 using FensaZo.Controls;
 using Operacoes.Classes;
-using Operacoes.Classes.ORM;
 using Operacoes.Extensions;
 
 namespace FensaZo.Windows
