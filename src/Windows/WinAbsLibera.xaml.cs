@@ -74,7 +74,7 @@ namespace FensaZo.Windows
             {
                 // When the controller is not connected, nothing is read and no message is shown.
                 // The table stays empty.
-                if (this.principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Conectado)
+                if (this.principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     this.LerAbastecimento();
                 }
@@ -132,7 +132,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (this.principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Conectado)
+                if (this.principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     if (this.ApagarAbs())
                     {

@@ -203,7 +203,7 @@ namespace FensaZo.Windows
                 // StartComm, SetConfiguracaoLan and StopComm run in this order on the worker
                 // thread; only CMD_OK counts as success, and any other status shows the error box.
                 principal.Comunicacao.StartComm();
-                resultado = principal.Comunicacao.SetConfiguracaoLan(newTcpConfig) == EStatusComando.CMD_OK;
+                resultado = principal.Comunicacao.SetConfiguracaoLan(newTcpConfig) == EStatusComando.Sucesso;
                 principal.Comunicacao.StopComm();
              }
 
@@ -411,9 +411,9 @@ namespace FensaZo.Windows
                             parames[1] = port.ToString();
                             principal.Comunicacao.SetTestParams(tipo, parames);
                             principal.Comunicacao.StartComm();
-                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.SUCEDIDO;
+                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.Comunicado;
                             resultado = principal.Comunicacao.TestarComunicacao();
-                            if (resultado == EStatusDaComunicacaoConcentrador.SUCEDIDO)
+                            if (resultado == EStatusDaComunicacaoConcentrador.Comunicado)
                             {
                                 SetarValorDaPropriedadeDoControle(lblStat2b, "Content", "Verificação bem sucedida. Conexão DHCP encontrada.");
                                 bFoundTCPPort = true;
@@ -550,9 +550,9 @@ namespace FensaZo.Windows
                             parames[1] = port.ToString();
                             principal.Comunicacao.SetTestParams(tipo, parames);
                             principal.Comunicacao.StartComm();
-                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.SUCEDIDO;
+                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.Comunicado;
                             resultado = principal.Comunicacao.TestarComunicacao();
-                            if (resultado == EStatusDaComunicacaoConcentrador.SUCEDIDO)
+                            if (resultado == EStatusDaComunicacaoConcentrador.Comunicado)
                             {
                                 SetarValorDaPropriedadeDoControle(lblStat3b, "Content", "Verificação bem sucedida. Conexão IP encontrada.");
                                 bFoundTCPPort = true;
@@ -618,9 +618,9 @@ namespace FensaZo.Windows
                 parames = new string[] { "5893", "49745" };
                 principal.Comunicacao.SetTestParams(tipo, parames);
                 principal.Comunicacao.StartComm();
-                EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.SUCEDIDO;
+                EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.Comunicado;
                 resultado = principal.Comunicacao.TestarComunicacao();
-                if (resultado == EStatusDaComunicacaoConcentrador.SUCEDIDO)
+                if (resultado == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     Thread.Sleep(600);
                     SetarValorDaPropriedadeDoControle(lblStat4b, "Content", "Conexão USB bem sucedida.");
@@ -691,9 +691,9 @@ namespace FensaZo.Windows
                             parames = new string[] { porta, "115200", "None", "8", "1" };
                             principal.Comunicacao.SetTestParams(tipo, parames);
                             principal.Comunicacao.StartComm();
-                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.SUCEDIDO;
+                            EStatusDaComunicacaoConcentrador resultado = EStatusDaComunicacaoConcentrador.Comunicado;
                             resultado = principal.Comunicacao.TestarComunicacao();
-                            if (resultado == EStatusDaComunicacaoConcentrador.SUCEDIDO)
+                            if (resultado == EStatusDaComunicacaoConcentrador.Comunicado)
                             {
                                 Thread.Sleep(600);
                                 SetarValorDaPropriedadeDoControle(lblStat5b, "Content", string.Format("Conexão Serial {0} bem sucedida.", porta));

@@ -118,7 +118,7 @@ namespace FensaZo.Windows
                             {
                                 try
                                 {
-                                    if (this.principal.TanquesHT[cnt].TankType != ETankTypes.NaoPossui)
+                                    if (this.principal.TanquesHT[cnt].TankType != ETankTypes.None)
                                         this.cmbCombustivel.Items.Add(String.Format("Tanque {0}- {1}", this.principal.TanquesHT[cnt].Addr, this.principal.TanquesHT[cnt].Name));
                                 }
                                 catch (Exception exLocal)
@@ -516,7 +516,7 @@ namespace FensaZo.Windows
                             // When the tank is missing from TanquesHT, or has no tank type, the
                             // combo shows the "no tank" item instead of failing.
                             int idxTanque = this.principal.IndexTanqueHT(bico.Tanque);
-                            if ((idxTanque < 0) || (this.principal.TanquesHT[idxTanque].TankType == ETankTypes.NaoPossui))
+                            if ((idxTanque < 0) || (this.principal.TanquesHT[idxTanque].TankType == ETankTypes.None))
                                 this.cmbCombustivel.Text = TEXTO_NENHUM_TANQUE;
                             else
                                 this.cmbCombustivel.Text = String.Format("Tanque {0}- {1}", this.principal.TanquesHT[idxTanque].Addr, this.principal.TanquesHT[idxTanque].Name);

@@ -714,7 +714,7 @@ namespace FensaZo.Windows
                 concentrador = Principal.Comunicacao.GetVersaoConcentrador();
                 if (concentrador != null)
                 {
-                    if(Principal.Comunicacao.SetTankConfig(transTank) == EStatusComando.Comando_executado_com_sucesso)
+                    if(Principal.Comunicacao.SetTankConfig(transTank) == EStatusComando.Sucesso)
                     {
                         this.regTank = transTank;
                         return "Tabela de Tanques configurada com sucesso.";
@@ -1202,7 +1202,7 @@ namespace FensaZo.Windows
                     // with part of the file applied.
                     foreach (Tank t in Principal.TanquesHT)
                     {
-                        if (Principal.Comunicacao.SetTankConfig(t) != EStatusComando.Comando_executado_com_sucesso)
+                        if (Principal.Comunicacao.SetTankConfig(t) != EStatusComando.Sucesso)
                         {
                             bLoad = false;
                         }

@@ -528,7 +528,7 @@ namespace FensaZo.Windows
             try
             {
                 tipoCartao = (ETipoCartao)Convert.ToInt16(cmbTipo.SelectedItem);
-                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Sucesso)
+                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     // A card already known to the controller for this type is rejected before
                     // anything is written.
@@ -652,7 +652,7 @@ namespace FensaZo.Windows
             try
             {
                 tipoCartao = (ETipoCartao)Convert.ToInt16(cmbTipo.SelectedItem);
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso)
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     MessageBox.Show("Erro ao efetuar a operação", "Gerenciamento de cartões.", MessageBoxButton.OK,
                                     MessageBoxImage.Error);
@@ -730,7 +730,7 @@ namespace FensaZo.Windows
             try
             {
                 tipoCartao = (ETipoCartao)Convert.ToInt16(cmbTipo.SelectedItem);
-                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Sucesso)
+                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     if (Principal.Comunicacao.DeletaRegistroDeCartao(tipoCartao) == EStatusComando.Sucesso)
                     {
@@ -952,7 +952,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Sucesso)
+                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     // Fills dsCartoes on the worker thread while the grid is detached. The grid is
                     // bound in the completed handler on the UI thread.
@@ -1001,7 +1001,7 @@ namespace FensaZo.Windows
             {
                 // When the communication test fails, the worker returns with no message and
                 // loadingLeitor keeps its value.
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso) return;
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado) return;
                 switch (Principal.Comunicacao.StartConfiguracaoDeLeitorDeCartoes(bomba.Bomba.Slot,
                                                                                  bomba.Bomba.Canal))
                 {
@@ -1043,7 +1043,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso) return;
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado) return;
                 switch (Principal.Comunicacao.EndConfiguracaoDeLeitorDeCartoes())
                 {
                     case EStatusComando.Sucesso:
@@ -1117,7 +1117,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Sucesso)
+                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     SetDataGridFrentistas();
                 }
@@ -1172,7 +1172,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso) return;
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado) return;
                 switch (Principal.Comunicacao.StartCadastroWiTag())
                 {
                     case EStatusComando.Sucesso:
@@ -1208,7 +1208,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso) return;
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado) return;
                 switch (Principal.Comunicacao.StopCadastroWiTag())
                 {
                     case EStatusComando.Sucesso:
@@ -1244,7 +1244,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Sucesso) return;
+                if (Principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado) return;
                 switch (Principal.Comunicacao.CleanCadastroWiTag())
                 {
                     case EStatusComando.Sucesso:

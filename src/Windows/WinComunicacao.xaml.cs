@@ -98,7 +98,7 @@ namespace FensaZo.Windows
                     txtMascara.IsEnabled = IpCustomizado && !IpExterno;
                     // While the stored type is not TCP/IP, this sets the index to 2 again, which
                     // is already the index in this branch.
-                    if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.ETComTCPIP) { cbxComunicacao.SelectedIndex = 2; }
+                    if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.TCPIP) { cbxComunicacao.SelectedIndex = 2; }
                     // The link type is locked while a network search runs.
                     cbxComunicacao.IsEnabled = !blnBuscaTCP;
                     break;
@@ -128,7 +128,7 @@ namespace FensaZo.Windows
 
                 switch (principal.Comunicacao.TipoComunicacao)
                 {
-                    case ETipoComunicacao.ETComTCPIP:
+                    case ETipoComunicacao.TCPIP:
                         txtIP.Text = vParamentros[0];
                         // A missing or bad port entry falls back to 3001 instead of aborting the
                         // load.
@@ -148,12 +148,12 @@ namespace FensaZo.Windows
                         rdIpDinFixo_Click(rdIpDinamico, new RoutedEventArgs());
                         cbxComunicacao.SelectedIndex = 2;
                         break;
-                    case ETipoComunicacao.ETComCDC:
+                    case ETipoComunicacao.USB:
                         txtPID.Text = vParamentros[0];
                         txtVID.Text = vParamentros[1];
                         cbxComunicacao.SelectedIndex = 1;
                         break;
-                    case ETipoComunicacao.ETComFTDIDLL:
+                    case ETipoComunicacao.USBPlus:
                         txtPID.Text = "5893";
                         txtVID.Text = "49745";
                         cbxComunicacao.SelectedIndex = 1;
@@ -290,7 +290,7 @@ namespace FensaZo.Windows
             if (cnfLanHiro.DHCP || int.TryParse(cnfLanHiro.EnderecoIP.Substring(0, cnfLanHiro.EnderecoIP.IndexOf(".")), out i))
             {
                 principal.Comunicacao.StartComm();
-                comOk = principal.Comunicacao.SetConfiguracaoLan(cnfLanHiro) == EStatusComando.ECOk;
+                comOk = principal.Comunicacao.SetConfiguracaoLan(cnfLanHiro) == EStatusComando.Sucesso;
                 principal.Comunicacao.StopComm();
                 // Set after any write attempt, whether or not it succeeded.
                 ConfigChanged = true;
@@ -383,7 +383,7 @@ namespace FensaZo.Windows
                 chkAvancado.IsChecked = false;
                 rdIpDinamico.IsChecked = true;
                 SetarParametros();
-                if (principal.Comunicacao.TipoComunicacao == ETipoComunicacao.ETComTCPIP) GetCnfExterno();
+                if (principal.Comunicacao.TipoComunicacao == ETipoComunicacao.TCPIP) GetCnfExterno();
                 ConfigurarWindow();
                 cbxComunicacao.Focus();
             }
@@ -474,13 +474,13 @@ namespace FensaZo.Windows
                 switch (cbxComunicacao.SelectedIndex)
                 {
                     case 0:
-                        if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.ETComSerial) config = true;
+                        if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.SERIAL) config = true;
 
                         // The registry array has nine slots. Each type fills only its own
                         // positions: serial uses 0, USB uses 1-2, and TCP uses 3-8 (IP, port,
                         // mask, DNS, gateway, DHCP).
                         cmd2 = principal.Comunicacao.SetConfiguracoesNoRegistro(
-                            ETipoComunicacao.ETComSerial,
+                            ETipoComunicacao.SERIAL,
                             new string[] {
                                 string.Format("Com{0}", cmbPortaComm.SelectedIndex),
                                 string.Empty,
@@ -494,10 +494,10 @@ namespace FensaZo.Windows
                             });
                         break;
                     case 1:
-                        if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.ETComCDC) config = true;
+                        if (principal.Comunicacao.TipoComunicacao != ETipoComunicacao.USB) config = true;
 
                         cmd2 = principal.Comunicacao.SetConfiguracoesNoRegistro(
-                            ETipoComunicacao.ETComCDC,
+                            ETipoComunicacao.USB,
                             new string[] {
                                 string.Empty,
                                 txtPID.Text,
@@ -515,7 +515,7 @@ namespace FensaZo.Windows
                         // differs.
                         config = true;
                         cmd2 = principal.Comunicacao.SetConfiguracoesNoRegistro(
-                            ETipoComunicacao.ETComTCPIP,
+                            ETipoComunicacao.TCPIP,
                             new[] {
                                 string.Empty,
                                 string.Empty,
@@ -788,11 +788,11 @@ namespace FensaZo.Windows
 
                         principal.Comunicacao.SetTestParams(tipo, parames);
                         principal.Comunicacao.StartComm();
-                        comOk = EStatusDaComunicacaoConcentrador.Comunicando;
+                        comOk = EStatusDaComunicacaoConcentrador.Comunicado;
                         comOk = principal.Comunicacao.TestarComunicacao();
                         // On success the loop breaks before StopComm; the link is only released by
                         // FecharComunicacaoPorta after the loop.
-                        if (comOk == EStatusDaComunicacaoConcentrador.Comunicando)
+                        if (comOk == EStatusDaComunicacaoConcentrador.Comunicado)
                         {
                             intPortaBusca = aPortas[np];
                             blnBuscaOk = true;
@@ -822,9 +822,9 @@ namespace FensaZo.Windows
                 {
                     principal.Comunicacao.SetTestParams(tipo, parames);
                     principal.Comunicacao.StartComm();
-                    EStatusDaComunicacaoConcentrador comOk = EStatusDaComunicacaoConcentrador.Comunicando;
+                    EStatusDaComunicacaoConcentrador comOk = EStatusDaComunicacaoConcentrador.Comunicado;
                     comOk = principal.Comunicacao.TestarComunicacao();
-                    if (comOk == EStatusDaComunicacaoConcentrador.Comunicando)
+                    if (comOk == EStatusDaComunicacaoConcentrador.Comunicado)
                         MessageBox.Show("Comunicação efetuada com sucesso.", "Comunicação com o concentrador", MessageBoxButton.OK);
                     else
                         MessageBox.Show("Falha na comunicação.", "Comunicação com o concentrador", MessageBoxButton.OK);
@@ -927,7 +927,7 @@ namespace FensaZo.Windows
 
                     comOk = EStatusDaComunicacaoConcentrador.SemEncontrarModulos;
                     comOk = principal.Comunicacao.TestarComunicacao();
-                    if (comOk == EStatusDaComunicacaoConcentrador.Comunicando)
+                    if (comOk == EStatusDaComunicacaoConcentrador.Comunicado)
                     {
                         CnfLanBusca = principal.Comunicacao.GetConfiguracaoLan();
                         // A device that answers but reports an empty IP counts as not found, and

@@ -1,7 +1,7 @@
 using FensaZo.Classes;
 using FensaZo.Janelas;
-using Quadatix.Estruturas_de_Dados;
-using Quadatix.Enumeracoes;
+using Hiro.Estruturas_de_Dados;
+using Hiro.Enumeracoes;
 using Operacoes.Classes;
 using System;
 using System.Collections.Generic;
@@ -9,7 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Web.Script.Serialization;
-using Quadatix.Classes;
+using Hiro.Classes;
 using System.ComponentModel;
 
 namespace FensaZo.Windows
@@ -469,7 +469,7 @@ namespace FensaZo.Windows
                 BloquearJanelaConcentrador();
                 // The local nozzle-printer associations are cleared only after the controller
                 // reports success, so both sides stay consistent.
-                if (principal.Comunicacao.DeleteBicosImpressoras() != EStatusComando.sucesso)
+                if (principal.Comunicacao.DeleteBicosImpressoras() != EStatusComando.Sucesso)
                 {
                     MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador.", "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -503,9 +503,9 @@ namespace FensaZo.Windows
                 BloquearJanelaConcentrador();
                 // Activation is sent first. The channel is sent only if activation succeeded and
                 // the radio is being turned on.
-                bool ok = (principal.Comunicacao.SetAtivacaoRadio(habRadio) == EStatusComando.sucesso);
+                bool ok = (principal.Comunicacao.SetAtivacaoRadio(habRadio) == EStatusComando.Sucesso);
                 if(ok && habRadio)
-                    ok = (principal.Comunicacao.SetRadioCanal(iCanalRadio) == EStatusComando.sucesso);
+                    ok = (principal.Comunicacao.SetRadioCanal(iCanalRadio) == EStatusComando.Sucesso);
                 // A failure at either step shows the connection warning and skips the ticket
                 // layout.
                 if (!ok )
@@ -516,7 +516,7 @@ namespace FensaZo.Windows
                 {
                     // The ticket layout is written last. principal is updated only after all
                     // writes succeed, so it never holds values the controller refused.
-                    ok = principal.Comunicacao.SetLayoutTicket(TicketTipo, TicketComLitros, TicketFrase) == EStatusComando.sucesso;
+                    ok = principal.Comunicacao.SetLayoutTicket(TicketTipo, TicketComLitros, TicketFrase) == EStatusComando.Sucesso;
                     if (ok)
                     {
                         
@@ -739,7 +739,7 @@ namespace FensaZo.Windows
                 EStatusComando status = principal.Comunicacao.SetIDConcentrador(Int32.Parse(strID));
                 // Any status other than success returns false. Only exceptions produce an error
                 // message.
-                if (status == EStatusComando.sucesso)
+                if (status == EStatusComando.Sucesso)
                 {
                     return true;
                 }
@@ -776,7 +776,7 @@ namespace FensaZo.Windows
                 BloquearJanelaConcentrador();
                 // strNumeroSerie is sent as typed, with no check made here.
                 EStatusComando status = principal.Comunicacao.SetNumeroSerieConcentrador(strNumeroSerie);
-                if (status == EStatusComando.sucesso)
+                if (status == EStatusComando.Sucesso)
                 {
                     return true;
                 }
@@ -805,7 +805,7 @@ namespace FensaZo.Windows
                 // The blocking server address is sent through UpdateServidorDNS. Any non-success
                 // status returns false.
                 EStatusComando status = principal.Comunicacao.UpdateServidorDNS(strServBloqueio);
-                if (status == EStatusComando.sucesso)
+                if (status == EStatusComando.Sucesso)
                 {
                     return true;
                 }

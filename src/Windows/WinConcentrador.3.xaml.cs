@@ -13,8 +13,8 @@ namespace FensaZo.Windows
     using System.Windows.Media.Animation;
     using System.Xml;
     using FluentFTP;
-    using Quadatix;
-    using Quadatix.Enumeracoes;
+    using Hiro;
+    using Hiro.Enumeracoes;
     using FensaZo.Classes;
     using Microsoft.Win32;
     using Operacoes;
@@ -64,7 +64,7 @@ namespace FensaZo.Windows
                 if (concentrador != null)
                 {
                     // Recuperar todos dados do Quadatix Frota.
-                    dadosQuadatixFrota = principal.Comunicacao.GetQuadatixFrota();
+                    dadosQuadatixFrota = principal.Comunicacao.GetHiroFrota();
                     if (!dadosQuadatixFrota.ErroLeitura)
                     {
                         SetarValorDaPropriedadeDoControle(txtNomeEstabelecimento, "Text", dadosQuadatixFrota.NomeEstabelecimento);
@@ -84,7 +84,7 @@ namespace FensaZo.Windows
                         SetarValorDaPropriedadeDoControle(chbImprimirValorePU, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.ImprimirValorePU == 1);
                         SetarValorDaPropriedadeDoControle(chbEntradaProdto, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.EntradaDeProduto == 1);
 
-                        dadosQuadatixFrota2 = principal.Comunicacao.GetQuadatixFrota2();
+                        dadosQuadatixFrota2 = principal.Comunicacao.GetHiroFrota2();
                         if (!dadosQuadatixFrota2.ErroLeitura)
                         {
                             // The device stores the file version starting at 1, so subtracting 1
@@ -102,7 +102,7 @@ namespace FensaZo.Windows
                             SetarValorDaPropriedadeDoControle(chbSalvaXls, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.SalvaXLS == 1);
                             SetarValorDaPropriedadeDoControle(chbSalvaHIR, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.SalvaHIR == 1);
 
-                            dadosQuadatixFrota3 = principal.Comunicacao.GetQuadatixFrota3();
+                            dadosQuadatixFrota3 = principal.Comunicacao.GetHiroFrota3();
                             if (!dadosQuadatixFrota3.ErroLeitura)
                             {
                                 // When TipoServico is 0 the TCP port box shows "0" whatever
@@ -138,7 +138,7 @@ namespace FensaZo.Windows
                     string aux = string.Empty;
 
                     // Retorna IP do Servidor FTP
-                    aux = principal.Comunicacao.GetQuadatixFrotaServFTP();
+                    aux = principal.Comunicacao.GetHiroFrotaServFTP();
                     // The device signals a failed read with the literal string "-1". An empty
                     // string is a successful read that means no FTP server is configured, and it
                     // clears the FTP checkbox.
@@ -162,7 +162,7 @@ namespace FensaZo.Windows
                         // The FTP port is read only when Produto_Id is 1 and the protocol format
                         // is at least "1.0.1". CompareTo is an ordinal string comparison, so
                         // "1.0.10" counts as lower than "1.0.2".
-                        aux = principal.Comunicacao.GetQuadatixFrotaPortFTP();
+                        aux = principal.Comunicacao.GetHiroFrotaPortFTP();
                         if (!aux.Equals("-1"))
                         {
                             // Convert.ToInt32 throws on any reply that is neither "-1" nor a
@@ -249,7 +249,7 @@ namespace FensaZo.Windows
                 {
                     // Tentativa de comunicação.
                     if (principal.Comunicacao.GetIntegracaoVeeder(ref bIntegraVeeder, ref iInterface,
-                        ref iLanIP1, ref iLanIP2, ref iLanIP3, ref iLanIP4) == EStatusComando.EXECUTADO)
+                        ref iLanIP1, ref iLanIP2, ref iLanIP3, ref iLanIP4) == EStatusComando.Sucesso)
                     {
                         SetarValorDaPropriedadeDoControle(chbIntegraVeederRoot, ToggleButton.IsCheckedProperty.Name, bIntegraVeeder);
 
@@ -341,7 +341,7 @@ namespace FensaZo.Windows
                     srvQuadatixTank = null; // Garantir que o objeto esteja null na primeira leitura.
                     // A null result or a negative PORTA both count as a failed read. A port of 0
                     // is accepted and shown.
-                    srvQuadatixTank = principal.Comunicacao.GetServQuadatixTank();
+                    srvQuadatixTank = principal.Comunicacao.GetServHiroTank();
                     if (srvQuadatixTank != null && !(srvQuadatixTank.PORTA < 0))
                     {
                         SetarValorDaPropriedadeDoControle(txtServQuadatixTank, "Text", srvQuadatixTank.SERVIDOR);
@@ -409,7 +409,7 @@ namespace FensaZo.Windows
                 {
                     // Setar o estado da integração com o controlador Veeder Root no concentrador.
                     if (!(principal.Comunicacao.SetIntegracaoVeeder(bIntegraVeeder, iInterface
-                        , iLanIP1, iLanIP2, iLanIP3, iLanIP4)).Equals(EStatusComando.EXECUTADO))
+                        , iLanIP1, iLanIP2, iLanIP3, iLanIP4)).Equals(EStatusComando.Sucesso))
                         MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador."
                             , "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -470,7 +470,7 @@ namespace FensaZo.Windows
                 if (concentrador != null)
                 {
                     // Envia os dados do Quadatix Tank.
-                    if (!(principal.Comunicacao.SetServQuadatixTank(srvQuadatixTank)).Equals(EStatusComando.EXECUTADO))
+                    if (!(principal.Comunicacao.SetServHiroTank(srvQuadatixTank)).Equals(EStatusComando.Sucesso))
                         MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador."
                             , "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -536,7 +536,7 @@ namespace FensaZo.Windows
                     Thread.Sleep(100);
 
                     eSituacao = principal.Comunicacao.SetHorarioEnvioTotais(lstHorarioEnvioTotais[iIndiceHorario]);
-                    if (eSituacao == EStatusComando.EXECUTADO)
+                    if (eSituacao == EStatusComando.Sucesso)
                     {
                     }
                     else

@@ -383,7 +383,7 @@ namespace FensaZo.Windows
                     return "Erro ao ler o registro de Hiro Frota.";
 
                 // Only ACK_OK counts as success. Any other device status is reported as a failure.
-                if (principal.Comunicacao.SetHiroFrota(principal.dadosHiroFrota) != Hiro.Enumeracoes.EStatusComando.ACK_OK)
+                if (principal.Comunicacao.SetHiroFrota(principal.dadosHiroFrota) != Hiro.Enumeracoes.EStatusComando.Sucesso)
                     return "Erro ao atualizar Hiro Frota no equipamento.";
 
                 return "Hiro Frota salvo com sucesso.";
@@ -419,10 +419,10 @@ namespace FensaZo.Windows
                 // The integration settings (interface and the four LAN IP octets) are sent before
                 // the tank table. If they fail, the tank table is never sent.
                 if (principal.Comunicacao.SetIntegracaoVeeder(principal.bIntegraVeeder, principal.iInterface, 
-                    principal.iLanIP1, principal.iLanIP2, principal.iLanIP3, principal.iLanIP4) != Hiro.Enumeracoes.EStatusComando.ACK_OK)
+                    principal.iLanIP1, principal.iLanIP2, principal.iLanIP3, principal.iLanIP4) != Hiro.Enumeracoes.EStatusComando.Sucesso)
                     return "Erro ao enviar Medidores para o equipamento.";
 
-                if (principal.Comunicacao.SetTabelaTanques(principal.Tanques) != Hiro.Enumeracoes.EStatusComando.ACK_OK)
+                if (principal.Comunicacao.SetTabelaTanques(principal.Tanques) != Hiro.Enumeracoes.EStatusComando.Sucesso)
                     return "Erro ao enviar Tab.Tanques para o equipamento.";
 
 

@@ -133,7 +133,7 @@ namespace FensaZo.Windows
             // A serial link to a controller below protocol 31 leaves only the controller tab and
             // firmware writing usable. Every configuration group is switched off.
             if (concentrador != null && concentrador.Protocolo != null &&
-                !concentrador.IsMinProtocolo(31) && principal.Comunicacao.TipoComunicacao == ETipoComunicacao.Serial)
+                !concentrador.IsMinProtocolo(31) && principal.Comunicacao.TipoComunicacao == ETipoComunicacao.SERIAL)
             {
                 tbiConcentrador.IsEnabled = true;
                 tbiCombustiveis.IsEnabled = false;
@@ -271,7 +271,7 @@ namespace FensaZo.Windows
                 */
                 EStatusComando? resultado = principal.SalveOLogDoConcentrador();
 
-                EStatusComando confirmado = EStatusComando.StatusConfirmado;
+                EStatusComando confirmado = EStatusComando.Sucesso;
                 if (resultado == confirmado)
                 {
                     MessageBox.Show("O arquivo do log foi gravado com sucesso.", "Leitura do Log", MessageBoxButton.OK);
@@ -442,7 +442,7 @@ namespace FensaZo.Windows
 
                 // The port is closed only after the reset is confirmed, so a failed reset keeps
                 // the link open.
-                if (principal.Comunicacao.ResetHiro() == EStatusComando.StatusConfirmado)
+                if (principal.Comunicacao.ResetHiro() == EStatusComando.Sucesso)
                 {
                     Thread.Sleep(500);
                     if (isFechando) return;

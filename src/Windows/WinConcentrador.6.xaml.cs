@@ -646,7 +646,7 @@ namespace FensaZo.Windows
                 // there are more than five tanks.
                 if (concentrador.Produto_Id != 5 && principal.IntegrarMedidorTanque && principal.Tanques.Count > 5)
                 {
-                    sbRetorno.AppendLine(principal.Comunicacao.SetTabelaTanques(principal.Tanques) == EStatusComando.SetTabelaTanques_s_OK ?
+                    sbRetorno.AppendLine(principal.Comunicacao.SetTabelaTanques(principal.Tanques) == EStatusComando.Sucesso ?
                         "Tabela de Tanques enviada com sucesso." : "Falha ao enviar Tabela de Tanques");
                 }
 

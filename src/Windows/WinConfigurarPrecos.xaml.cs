@@ -332,7 +332,7 @@ namespace FensaZo.Windows
 
                     bico.SetStatus(principal.Comunicacao);
 
-                    if (bico.Status == EStatusBico.STATUS_BICO_BLOQUEADO || bico.Status == EStatusBico.STATUS_BICO_OFFLINE)
+                    if (bico.Status == EStatusBico.BicoTravado || bico.Status == EStatusBico.Desconectado)
                         continue;
 
                     int iVirgulaPU = bico.VirgulaPU;
@@ -534,7 +534,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.CONEXAO_SUCESSO)
+                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     // Same protocol and product test that setModoPrecos uses to show the options.
                     // The mode is only sent where those options would be visible.
@@ -543,7 +543,7 @@ namespace FensaZo.Windows
                         // The global flags are updated only after the controller confirms the
                         // mode. If the command fails, the timer still sends prices using the
                         // previous TrocaPrecoCartao.
-                        if (principal.Comunicacao.SetModoPrecoPorCartao(bAtivaPreco, (short)iModoPreco) == EStatusComando.COMANDO_OK)
+                        if (principal.Comunicacao.SetModoPrecoPorCartao(bAtivaPreco, (short)iModoPreco) == EStatusComando.Sucesso)
                         {
                             principal.ModoTrocaPrecoCartao = iModoPreco;
                             principal.TrocaPrecoCartao = bAtivaPreco;
@@ -598,7 +598,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.CONEXAO_SUCESSO)
+                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     SetDataGrid();
                 }
@@ -744,12 +744,12 @@ namespace FensaZo.Windows
 
                         // Only a nozzle in STATUS_BICO_LIVRE or STATUS_BICO_MANG is written. Any
                         // other status gets the failure icon and sends nothing.
-                        if (bicoNivel.Status == EStatusBico.STATUS_BICO_LIVRE || bicoNivel.Status == EStatusBico.STATUS_BICO_MANG)
+                        if (bicoNivel.Status == EStatusBico.Liberado || bicoNivel.Status == EStatusBico.Reg)
                         {
                             // Starts as COMANDO_OK so that levels left at 0 are skipped without
                             // counting as errors. The row fails only if a command that was
                             // actually sent fails.
-                            resultadoComando = EStatusComando.COMANDO_OK;
+                            resultadoComando = EStatusComando.Sucesso;
                             if (principal.TrocaPrecoCartao)
                             {
                                 if (iPrecoAN0 > 0)
@@ -757,9 +757,9 @@ namespace FensaZo.Windows
                                 // Levels are sent in order 0, 1, 2, and the chain stops at the
                                 // first failed command. An earlier level may already hold its new
                                 // price even though the row shows failure.
-                                if (resultadoComando == EStatusComando.COMANDO_OK && iPrecoAN1 > 0)
+                                if (resultadoComando == EStatusComando.Sucesso && iPrecoAN1 > 0)
                                     resultadoComando = principal.Comunicacao.SetPrecoBicoNivel(intBico, 1, iPrecoAN1.ToString("0000"));
-                                if (resultadoComando == EStatusComando.COMANDO_OK && iPrecoAN2 > 0)
+                                if (resultadoComando == EStatusComando.Sucesso && iPrecoAN2 > 0)
                                     resultadoComando = principal.Comunicacao.SetPrecoBicoNivel(intBico, 2, iPrecoAN2.ToString("0000"));
                             }
                             else
@@ -768,7 +768,7 @@ namespace FensaZo.Windows
                                     resultadoComando = principal.Comunicacao.SetPrecoBico(intBico, iPrecoAN0.ToString("0000"));
                             }
 
-                            if (resultadoComando == EStatusComando.COMANDO_OK)
+                            if (resultadoComando == EStatusComando.Sucesso)
                             {
                                 imEndereco = GetImagemStatusBico(1);
 

@@ -425,7 +425,7 @@ namespace FensaZo.Windows
             try
             {
 
-                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Conexao)
+                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     // The check box is hidden when there is no concentrator or its protocol string
                     // sorts before "1.40.0". This is a string comparison, not a numeric one.
@@ -479,7 +479,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Conexao)
+                if (principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     if (principal.Concentrador == null || principal.Concentrador.FmtProtocolo.CompareTo("1.40.0") < 0)
                         SetarValorDaPropriedadeDoControle(chbAjusteMilhar, "Visibility", Visibility.Hidden);
@@ -490,7 +490,7 @@ namespace FensaZo.Windows
                         {
                             // Per-nozzle digits are sent only after the controller accepts the
                             // on/off switch. If it refuses, no nozzle is touched.
-                            if (principal.Comunicacao.SetAjusteMilhao(AtivarMilhao) == EStatusComando.ComandoExecutado)
+                            if (principal.Comunicacao.SetAjusteMilhao(AtivarMilhao) == EStatusComando.Sucesso)
                             {
                                 int retImg = 0;
                                 DataRowView drv;
@@ -511,7 +511,7 @@ namespace FensaZo.Windows
                                     short intDigMilhar = Convert.ToInt16(strDigmilhar);
                                     Debug.WriteLine("Bico:{0}, DigitoStr:{1}, DigitoInt:{2}", intNumBico, strDigmilhar, intDigMilhar);
 
-                                    if (principal.Comunicacao.SetMilhaoEncerrante(intNumBico, intDigMilhar) == EStatusComando.ComandoExecutado)
+                                    if (principal.Comunicacao.SetMilhaoEncerrante(intNumBico, intDigMilhar) == EStatusComando.Sucesso)
                                         retImg = 1;
                                     else
                                     {

@@ -8,10 +8,10 @@ using System.Windows.Media.Imaging;
 using System.Collections.Generic;
 using System.Windows.Threading;
 using System.Data;
-using Quadatix;
+using Hiro;
 using FensaZo.Classes;
-using Quadatix.Classes;
-using Quadatix.Enumeracoes;
+using Hiro.Classes;
+using Hiro.Enumeracoes;
 
 namespace FensaZo.Windows
 {
@@ -315,7 +315,7 @@ namespace FensaZo.Windows
                 else if (this._tipoCartao == ETipoCartao.CartaoDesconto)
                 {
                     blnRetorno =
-                        this._principal.Comunicacao.SetCadastroDeCartaoDesconto(this._tipoCartao, elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'), (short)(Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) + 1)) == EStatusComando.ExecutadoComSucesso;
+                        this._principal.Comunicacao.SetCadastroDeCartaoDesconto(this._tipoCartao, elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'), (short)(Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) + 1)) == EStatusComando.Sucesso;
                     if (!blnRetorno)
                         info = "Falha no cadastro.";
                 }
@@ -323,13 +323,13 @@ namespace FensaZo.Windows
                 {
                     blnRetorno = this._principal.Comunicacao.SetCadastroDeCartaoComNomeNivel(this._tipoCartao,
                         elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'),
-                        elemento.Row.ItemArray[2].ToString(), TemNivel ? Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) : (short)0) == EStatusComando.ExecutadoComSucesso;
+                        elemento.Row.ItemArray[2].ToString(), TemNivel ? Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) : (short)0) == EStatusComando.Sucesso;
                     if (!blnRetorno)
                         info = "Falha no cadastro.";
                 }
                 else if (!FirmwareAceitaNome) {
                     blnRetorno =
-                        this._principal.Comunicacao.SetCadastroDeCartao(this._tipoCartao, elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0')) == EStatusComando.ExecutadoComSucesso;
+                        this._principal.Comunicacao.SetCadastroDeCartao(this._tipoCartao, elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0')) == EStatusComando.Sucesso;
                     if (!blnRetorno)
                         info = "Falha no cadastro.";
                 }
@@ -339,14 +339,14 @@ namespace FensaZo.Windows
                     {
                         blnRetorno = this._principal.Comunicacao.SetCadastroDeCartaoComNome(this._tipoCartao,
                         elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'), 
-                        elemento.Row.ItemArray[2].ToString()) == EStatusComando.ExecutadoComSucesso;
+                        elemento.Row.ItemArray[2].ToString()) == EStatusComando.Sucesso;
                         if (!blnRetorno)
                             info = "Falha no cadastro.";
                     }
                     else
                     {
                         blnRetorno = this._principal.Comunicacao.SetCadastroDeCartao(this._tipoCartao,
-                            elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0')) == EStatusComando.ExecutadoComSucesso;
+                            elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0')) == EStatusComando.Sucesso;
                         if (!blnRetorno)
                             info = "Falha no cadastro.";
                     }
@@ -441,7 +441,7 @@ namespace FensaZo.Windows
             try
             {
                 // Saving starts only when the controller answers as normal.
-                if (this.Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Normal)
+                if (this.Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     this.SetBarraStatus("Salvando");
                     this.intRowIndex = 0;

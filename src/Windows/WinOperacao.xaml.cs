@@ -152,7 +152,7 @@ namespace FensaZo.Windows
                     for (Int32 i = 0; i < 8; i++)
                     {
                         bicoBasico = new Bico();
-                        bicoBasico.Status = EStatusBico.Desabilitado;
+                        bicoBasico.Status = EStatusBico.Indefinido;
                         principal.BombasControl[intBomba].Bomba.Bicos.Add(bicoBasico);
                     }
                 }
@@ -220,7 +220,7 @@ namespace FensaZo.Windows
                 if (principal.Concentrador.Produto_Id == 5 || (principal.IntegrarMedidorTanque && principal.BicosTanques.Count > 0))
                 {
                     //Thread setar Tanques
-                    if (principal.Comunicacao.SetBicosTanques(principal.BicosTanques) != EStatusComando.Finalizado)
+                    if (principal.Comunicacao.SetBicosTanques(principal.BicosTanques) != EStatusComando.Sucesso)
                     {
                         MessageBox.Show("Não foi possível configurar os tanques relacionados aos bicos!", "Falha de configuração", MessageBoxButton.OK, MessageBoxImage.Hand);
                         return false;
@@ -288,7 +288,7 @@ namespace FensaZo.Windows
                                     ibico.MAC = b.Bomba.MAC;
 
                                 //Caso ocorra erro na comunicação, tenta 5 vezes antes de retornar erro.
-                                res = EStatusComando.Finalizado;
+                                res = EStatusComando.Sucesso;
                                 for (int tentativa = 1; tentativa <= 5; tentativa++)
                                 {
                                     if (principal.Concentrador.FmtProtocolo.CompareTo("1.39.0") < 0)
@@ -297,14 +297,14 @@ namespace FensaZo.Windows
                                         res = principal.Comunicacao.SetConfiguracaoBicoComRadio(ibico);
 
                                     //Se o concentrador confirmar, sai do for
-                                    if (res == EStatusComando.Finalizado)
+                                    if (res == EStatusComando.Sucesso)
                                         break;
 
                                     //Se houver erro de comunicação, espera por algumas tentativas
                                     if (tentativa > 2) System.Threading.Thread.Sleep(100);
                                 }
 
-                                if (res != EStatusComando.Finalizado)
+                                if (res != EStatusComando.Sucesso)
                                 {
                                     erro = true;
                                     break;
@@ -1754,7 +1754,7 @@ namespace FensaZo.Windows
                 System.Threading.Thread.Sleep(2100);
             }
 
-            if (principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Conectado)
+            if (principal.Comunicacao.TestarComunicacao() != EStatusDaComunicacaoConcentrador.Comunicado)
             {
                 System.Threading.Thread.Sleep(1200);
                 principal.Comunicacao.TestarComunicacao();

@@ -202,7 +202,7 @@ namespace FensaZo.Windows
                 EnvironmentSensor sensores = new EnvironmentSensor();
                 sensores.Addr = int.Parse(elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(2 ,'0'));
                 sensores.Name = elemento.Row.ItemArray[1].ToString();
-                bool resultado = (Principal.Comunicacao.SetEnvironmentSensorConfig(sensores) == EStatusComando.OK);
+                bool resultado = (Principal.Comunicacao.SetEnvironmentSensorConfig(sensores) == EStatusComando.Sucesso);
                 if (resultado) Principal.Sensores.Add(sensores);
                 return resultado;
             }
@@ -265,7 +265,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Pronto)
+                if (Principal.Comunicacao.TestarComunicacao() == EStatusDaComunicacaoConcentrador.Comunicado)
                 {
                     SetBarraStatus("Salvando");
                     intRowIndex = 0;
@@ -298,7 +298,7 @@ namespace FensaZo.Windows
             {
                 if (intRowIndex == 0)
                 {
-                    if (Principal.Comunicacao.SetResetSensorConfig() == EStatusComando.OK)
+                    if (Principal.Comunicacao.SetResetSensorConfig() == EStatusComando.Sucesso)
                     {
                         principal.Sensores.Clear();
                     }
