@@ -58,8 +58,8 @@ namespace Hiro.Classes
         private static SConfiguracaoTCPIP lan = new SConfiguracaoTCPIP
         { EnderecoIP = "127.0.0.1", Porta = "3001", Mascara = "255.0.0.0", DNS = "127.0.0.1", Gateway = "127.0.0.1", DHCP = false };
         private static SHiroFrota frota;
-        private static SHiroFrota2 frota2;
-        private static SHiroFrota3 frota3;
+        private static readonly SHiroFrota2 frota2 = new SHiroFrota2 { VersaoArquivoCad = 1, VersaoArquivoAbs = 1 };
+        private static readonly SHiroFrota3 frota3 = new SHiroFrota3();
         private static HiroTank servHiroTank = new HiroTank { SERVIDOR = "", PORTA = 0 };
         private static bool veederIntegra;
         private static short veederInterface;
