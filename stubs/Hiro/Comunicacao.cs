@@ -72,7 +72,7 @@ namespace Hiro.Classes
         private static Dictionary<string, string> LerIdentidade()
         {
             var d = new Dictionary<string, string>
-            { ["FirmwareAplicativo"] = "236", ["FirmwareBIOS"] = "1", ["Protocolo"] = "1.61.0", ["ProdutoId"] = "1", ["VersaoHardware"] = "1.0" };
+            { ["FirmwareAplicativo"] = "236", ["FirmwareBIOS"] = "1", ["Protocolo"] = "1.61.0", ["ProdutoId"] = "1", ["VersaoHardware"] = "1.0", ["VersaoLeitor"] = "1.00", ["Produto"] = "Hiro" };
             string arquivo = Path.Combine(Path.GetDirectoryName(typeof(Comunicacao).Assembly.Location) ?? "", "Hiro.ini");
             if (File.Exists(arquivo))
                 foreach (string linha in File.ReadAllLines(arquivo))
@@ -251,6 +251,7 @@ namespace Hiro.Classes
                     Protocolo = protocolo,
                     FmtProtocolo = protocolo,
                     Produto_Id = int.Parse(identidade["ProdutoId"]),
+                    NomeProduto = identidade["Produto"],
                     Combustiveis = Enumerable.Range(1, 15).Select(c => LerCombustivel(c)).ToList(),
                     HorarioEnvioTotais = horarios.Values.OrderBy(h => h.Codigo).ToList()
                 };
@@ -350,12 +351,17 @@ namespace Hiro.Classes
 
         public EStatusComando SetConfiguracaoBicoComRadio(Bico bico) { return GravarConfiguracaoBico(bico); }
 
-        /// <summary>Com a quantidade de bicos abre o envio do mapa; com 0 o fecha, conferindo a quantidade.</summary>
+        /// <summary>Com a quantidade de bicos começa um mapa novo (apaga o anterior); com 0 o fecha, conferindo a quantidade.</summary>
         public bool SetMapaBomboas(int qtdBicos)
         {
             return Ler(() =>
             {
-                if (qtdBicos > 0) { qtdMapa = qtdBicos; return true; }
+                if (qtdBicos > 0)
+                {
+                    foreach (EstadoBico e in bicos.Values) e.Config = null;
+                    qtdMapa = qtdBicos;
+                    return true;
+                }
                 bool ok = qtdMapa == 0 || bicos.Values.Count(b => b.Config != null) == qtdMapa;
                 qtdMapa = 0;
                 return ok;
@@ -679,7 +685,7 @@ namespace Hiro.Classes
             return Comando(() =>
             {
                 if (leitorEmConfiguracao == null) return EStatusComando.ErroProcessamento;
-                string versao = identidade.TryGetValue("VersaoLeitor", out string v) ? v : identidade["FirmwareAplicativo"];
+                string versao = identidade["VersaoLeitor"];
                 leitores[leitorEmConfiguracao.Value] = new List<string> { versao, versao };
                 leitorEmConfiguracao = null;
                 return EStatusComando.Sucesso;

@@ -150,16 +150,10 @@ namespace Hiro.Classes
             return partes.Length > 1 && int.TryParse(partes[1], out int menor) && menor >= p;
         }
 
-        public string StrProduto()
-        {
-            switch (Produto_Id)
-            {
-                case 1: return "Hiro";
-                case 2: return "Hiro XE";
-                case 5: return "Hiro XE HT";
-                default: return "Hiro (" + Produto_Id + ")";
-            }
-        }
+        internal string NomeProduto { get; set; }
+
+        /// <summary>Nome do produto, para o título da janela.</summary>
+        public string StrProduto() { return NomeProduto ?? ""; }
     }
 
     public class LeitorDeCartao
