@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -654,11 +655,22 @@ namespace FensaZo.Classes
             bomba.VirgulaPU = int.Parse(node["VirgulaPU"].InnerText);
             bomba.MAC = GetBytesDoMAC(node["StringMAC"].InnerText);
 
+            // Os bicos voltam na ordem em que Bomba.ToXML os gravou, com os campos de Bico.ToXML.
             bomba.InicializarBicos();
-            XmlNodeList bicos = node["Bicos"].ChildNodes;
+            XmlNodeList bicos = node["Bicos"].SelectNodes("Bico");
             for (int i = 0; i < bicos.Count && i < bomba.Bicos.Count; i++)
             {
-                bomba.Bicos[i] = Bico.FromXML(bicos[i].OuterXml);
+                Bico bico = bomba.Bicos[i];
+                XmlNode noBico = bicos[i];
+                int codigoCombustivel = int.Parse(noBico["Combustivel"].InnerText);
+
+                bico.Numero = int.Parse(noBico.Attributes["Numero"].Value);
+                bico.Combustivel = Combustiveis.Find(c => c.Codigo == codigoCombustivel) ?? new SCombustivel() { Codigo = codigoCombustivel };
+                bico.Tanque = int.Parse(noBico["Tanque"].InnerText);
+                bico.PosicaoFisica = int.Parse(noBico["PosicaoFisica"].InnerText);
+                bico.EnderecoLogico = int.Parse(noBico["EnderecoLogico"].InnerText);
+                bico.PosicaoLogica = int.Parse(noBico["PosicaoLogica"].InnerText);
+                bico.ValorPorLitro = double.Parse(noBico["ValorPorLitro"].InnerText, CultureInfo.InvariantCulture);
             }
 
             return bomba;

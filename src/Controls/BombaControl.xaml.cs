@@ -296,7 +296,11 @@ namespace FensaZo.Controls
                 if (blnTodosBicos)
                 {
                     if (principal.StatusTodosBicos.Length >= bico.Numero)
-                        bico.Status = Bico.StatusDoCaractere(principal.StatusTodosBicos[bico.Numero - 1]);
+                    {
+                        // Um dígito por bico, o valor de EStatusBico; outro caractere ('p', sem resposta) fica indefinido.
+                        int valor = principal.StatusTodosBicos[bico.Numero - 1] - '0';
+                        bico.Status = Enum.IsDefined(typeof(EStatusBico), valor) ? (EStatusBico)valor : EStatusBico.Indefinido;
+                    }
                 }
                 else
                 {
@@ -317,10 +321,21 @@ namespace FensaZo.Controls
 
             switch (bico.Status)
             {
-                case EStatusBico.Liberado:
+                case EStatusBico.Liberado:                  // Livre
                     return Brushes.LightGreen;
-                default:
+                case EStatusBico.Reg:                       // Livre bloqueado
+                    return Brushes.Khaki;
+                case EStatusBico.EmAbastecimento:           // Ocupado
+                    return Brushes.LightSkyBlue;
+                case EStatusBico.Desconectado:              // Sem comunicação
+                case EStatusBico.SemWiFi:
                     return Brushes.LightGray;
+                case EStatusBico.AguardandoAutorizacao:     // Solicitando liberação
+                    return Brushes.Orange;
+                case EStatusBico.BicoTravado:               // Bloqueado
+                    return Brushes.Salmon;
+                default:                                    // Sem configuração
+                    return Brushes.White;
             }
         }
 

@@ -294,6 +294,9 @@ namespace Hiro.Classes
 
         public EStatusComando UpdateServidorDNS(string servidor) { return Comando(() => { servidorDNS = servidor ?? ""; }); }
 
+        /// <summary>O concentrador está bloqueado pelo servidor de bloqueio (Bloqueado=1 em Hiro.ini).</summary>
+        public bool GetEstadoBloqueio() { return Ler(() => identidade.TryGetValue("Bloqueado", out string b) && b == "1", false); }
+
         /// <summary>[0] relógio, [1] sinais de rádio, [2] abastecimentos na memória, [3] situação dos bicos, [4] leitores.</summary>
         public List<string> GetStatusFast()
         {
