@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -457,7 +456,7 @@ namespace FensaZo.Classes
                     {
                         BombaControl template = new BombaControl();
                         template.Configuracao = false;
-                        template.Bomba = GetBombaDoXML(node);
+                        template.Bomba = GetBombaDoXML(node, ModelosDeBombas, Combustiveis);
                         templates.Add(template);
                     }
                 }
@@ -567,7 +566,7 @@ namespace FensaZo.Classes
                 foreach (XmlNode node in root.SelectNodes("Bombas/Bomba"))
                 {
                     BombaControl bombaControl = new BombaControl();
-                    bombaControl.Bomba = GetBombaDoXML(node);
+                    bombaControl.Bomba = GetBombaDoXML(node, ModelosDeBombas, Combustiveis);
                     bombasControl.Add(bombaControl);
                 }
 
@@ -636,52 +635,6 @@ namespace FensaZo.Classes
             sbSaida.Append("</MapaDeBombas>");
 
             return sbSaida.ToString();
-        }
-
-        /// <summary>
-        /// Monta a bomba de um elemento Bomba gravado por Bomba.ToXML.
-        /// </summary>
-        private Bomba GetBombaDoXML(XmlNode node)
-        {
-            Bomba bomba = new Bomba();
-
-            bomba.Codigo = int.Parse(node.Attributes["Codigo"].Value);
-            bomba.Slot = int.Parse(node["Slot"].InnerText);
-            bomba.Canal = int.Parse(node["Canal"].InnerText);
-            bomba.Modelo = bomba.ModeloByModelo(ModelosDeBombas, node["Modelo"].InnerText);
-            bomba.ModoOperacao = new ModoDeOperacao(node["Modo"].InnerText[0]);
-            bomba.Tipo = (EtipoBomba)Enum.Parse(typeof(EtipoBomba), node["Tipo"].InnerText);
-            bomba.Template = node["Template"].InnerText;
-            bomba.VirgulaPU = int.Parse(node["VirgulaPU"].InnerText);
-            bomba.MAC = GetBytesDoMAC(node["StringMAC"].InnerText);
-
-            // Os bicos voltam na ordem em que Bomba.ToXML os gravou, com os campos de Bico.ToXML.
-            bomba.InicializarBicos();
-            XmlNodeList bicos = node["Bicos"].SelectNodes("Bico");
-            for (int i = 0; i < bicos.Count && i < bomba.Bicos.Count; i++)
-            {
-                Bico bico = bomba.Bicos[i];
-                XmlNode noBico = bicos[i];
-                int codigoCombustivel = int.Parse(noBico["Combustivel"].InnerText);
-
-                bico.Numero = int.Parse(noBico.Attributes["Numero"].Value);
-                bico.Combustivel = Combustiveis.Find(c => c.Codigo == codigoCombustivel) ?? new SCombustivel() { Codigo = codigoCombustivel };
-                bico.Tanque = int.Parse(noBico["Tanque"].InnerText);
-                bico.PosicaoFisica = int.Parse(noBico["PosicaoFisica"].InnerText);
-                bico.EnderecoLogico = int.Parse(noBico["EnderecoLogico"].InnerText);
-                bico.PosicaoLogica = int.Parse(noBico["PosicaoLogica"].InnerText);
-                bico.ValorPorLitro = double.Parse(noBico["ValorPorLitro"].InnerText, CultureInfo.InvariantCulture);
-            }
-
-            return bomba;
-        }
-
-        /// <summary>
-        /// Converte o MAC no formato de StringMAC ("00:1A:...") em bytes.
-        /// </summary>
-        private byte[] GetBytesDoMAC(string strMAC)
-        {
-            return strMAC.Split(':').Select(b => Convert.ToByte(b, 16)).ToArray();
         }
 
         /// <summary>

@@ -24,8 +24,8 @@ namespace FensaZo.Controls
         private Bomba bomba;
         private Button[] btnBicos;
         private Label[] lblBicos;
-        // Bico aberto no WinBico por este controle; SubstituirNumeroBico não o zera.
-        private Bico bicoEmConfiguracao;
+        // Bico aberto no WinBico (um por vez); SubstituirNumeroBico não o zera.
+        private static Bico bicoEmConfiguracao;
         #endregion
 
         #region Propriedades
@@ -80,8 +80,9 @@ namespace FensaZo.Controls
 
             principal = Principal.Current;
             operacoes = new Operacao();
-            // A bomba nova já tem um modo de operação, que o WinBomba mostra e o ToXML exige.
-            bomba = new Bomba() { ModoOperacao = new ModoDeOperacao('A') };
+            // A bomba nova já tem um modo de operação, que o WinBomba mostra e o ToXML exige. Ainda não tem
+            // bicos: quem a cria os inicia (InicializarBicos) ou, na leitura do mapa, os recebe do concentrador.
+            bomba = new Bomba() { ModoOperacao = new ModoDeOperacao('A'), Bicos = null };
             Configuracao = true;
             PrintBicos = new List<int>();
             LockBicos = new List<int>();
@@ -156,14 +157,11 @@ namespace FensaZo.Controls
                 if (lerStatus)
                     LerStatusDosBicos();
 
-                if (!PrintSelect)
-                {
-                    MostraBicos(bomba.Tipo);
-                    return;
-                }
+                MostraBicos(bomba.Tipo);
+
+                if (!PrintSelect) return;
 
                 // Seleção de bicos da impressora: verde os escolhidos, desabilitados os de outra impressora.
-                MostraBicos(bomba.Tipo);
                 for (int i = 0; i < 8 && i < bomba.Bicos.Count; i++)
                 {
                     int numero = bomba.Bicos[i].Numero;
@@ -252,11 +250,11 @@ namespace FensaZo.Controls
         }
 
         /// <summary>
-        /// Tira a bomba do mapa de bombas.
+        /// Tira a bomba do mapa de bombas (o controle do mapa que tem esta Bomba).
         /// </summary>
         public bool RemoverBomba()
         {
-            bool blnRemovida = principal.BombasControl.Remove(this);
+            bool blnRemovida = principal.BombasControl.RemoveAll(b => b.Bomba == bomba) > 0;
 
             if (blnRemovida)
                 principal.VerificarBicosDisponiveis();
@@ -340,41 +338,24 @@ namespace FensaZo.Controls
         }
 
         /// <summary>
-        /// Abre o WinBomba para editar ou remover esta bomba do mapa. O controle sai do painel que o mostra
-        /// enquanto o WinBomba o mostra, e volta a ele se continuar no mapa.
+        /// Abre o WinBomba para editar ou remover esta bomba do mapa. O WinBomba mostra a mesma Bomba num controle
+        /// próprio, e este continua no painel da janela principal.
         /// </summary>
         private void EditarBomba()
         {
-            Panel pnlBombas = this.Parent as Panel;
-            Window janela = Window.GetWindow(this);
-            int indice = pnlBombas != null ? pnlBombas.Children.IndexOf(this) : -1;
+            BombaControl bombaEdicao = new BombaControl() { Bomba = bomba, Configuracao = false };
 
-            try
-            {
-                if (pnlBombas != null) pnlBombas.Children.Remove(this);
-                Configuracao = false;
+            WinBomba winBomba = new WinBomba();
+            winBomba.Bomba = bombaEdicao;
+            winBomba.Modo = 0;
+            winBomba.Operacao = 1;
+            winBomba.StayRadio = false;
+            winBomba.Owner = Window.GetWindow(this);
+            winBomba.InicializarJanela(0);
+            winBomba.ShowDialog();
 
-                WinBomba winBomba = new WinBomba();
-                winBomba.Bomba = this;
-                winBomba.Modo = 0;
-                winBomba.Operacao = 1;
-                winBomba.StayRadio = false;
-                winBomba.Owner = janela;
-                winBomba.InicializarJanela(0);
-                winBomba.ShowDialog();
-            }
-            finally
-            {
-                Configuracao = true;
-                Panel pnlWinBomba = this.Parent as Panel;
-                if (pnlWinBomba != null) pnlWinBomba.Children.Remove(this);
-
-                if (pnlBombas != null && principal.BombasControl.Contains(this))
-                    pnlBombas.Children.Insert(Math.Min(indice, pnlBombas.Children.Count), this);
-
-                principal.VerificarBicosDisponiveis();
-                SetBicos(false);
-            }
+            principal.VerificarBicosDisponiveis();
+            SetBicos(false);
         }
 
         private string GetMensagem(Exception ex, string mensagem, string metodo)
