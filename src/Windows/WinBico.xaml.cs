@@ -1022,12 +1022,11 @@ namespace FensaZo.Windows
                 if (bcStatus.Status == EStatusBico.Liberado ||
                     bcStatus.Status == EStatusBico.Reg)
                 {
-                    // The price is sent as digits only: the decimal comma becomes a point and then
-                    // every point is removed. With ValorPorLitro 5.49 the text "5,49" or "5.49"
-                    // becomes "549". The decimal places that reach the controller are those
-                    // produced by Double.ToString, so 5.5 is sent as "55", not "550".
+                    // The price is sent as digits only, with the nozzle's VirgulaPU decimal places:
+                    // the decimal comma becomes a point and then every point is removed. With
+                    // VirgulaPU 2, 5.49 is sent as "549" and 5.5 as "550".
                     EStatusComando stcRetorno = principal.Comunicacao.SetPrecoBico(bico.Numero,
-                                  bico.ValorPorLitro.ToString().Replace(",", ".").Replace(".", ""));
+                                  bico.StrFmtValorPorLitro(false).Replace(",", ".").Replace(".", ""));
 
                     if (stcRetorno == EStatusComando.Sucesso)
                     {
