@@ -217,7 +217,8 @@ namespace FensaZo.Controls
             if (!bomba.NovaBomba && principal.SinaisRadio.Length >= canal)
                 bomba.SinalRadio = Convert.ToInt32(principal.SinaisRadio.Substring(canal - 1, 1));
 
-            if (bomba.SinalRadio < 0 || bomba.SinalRadio > 4)
+            // Um valor negativo (sem leitura) aparece como sinal cheio (4).
+            if (bomba.SinalRadio < 0)
                 bomba.SinalRadio = 4;
 
             string[] sinais = { "Sem sinal", "Ruim", "Bom", "Ótimo", "Excelente" };
