@@ -10,6 +10,7 @@ using System.IO.Ports;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.ComponentModel;
+using System.Configuration;
 using FensaZo.Classes;
 using Hiro.Classes;
 using Hiro.Enumeracoes;
@@ -33,6 +34,8 @@ namespace FensaZo.Windows
         #endregion
 
         #region VARIÁVEIS
+        // Nome do concentrador na rede (busca por DHCP), lido da configuração do programa (FensaZo.exe.config)
+        private static readonly string strNomeHiro = ConfigurationManager.AppSettings["NomeHiroNaRede"] ?? "hiro";
         private readonly Principal principal = null;
         bool qFechar = false;
         bool bOcupado = false;
@@ -185,10 +188,10 @@ namespace FensaZo.Windows
                     case ETipoComunicacao.TCPIP:
                         tipo = "2";
                         // A device found by the network-name search is addressed again by the name
-                        // "hiro" rather than by the IP it reported, so the write follows the name
+                        // strNomeHiro rather than by the IP it reported, so the write follows the name
                         // lookup; otherwise the address from the last search or typed by the user
                         // is used.
-                        parames = new string[] { bDHCP?"hiro":strIP, portaTCP.ToString(), "", "", "", "1" };
+                        parames = new string[] { bDHCP?strNomeHiro:strIP, portaTCP.ToString(), "", "", "", "1" };
                         // The port is the one that answered during the search, stored in portaTCP;
                         // it stays 0 if no TCP search has succeeded yet.
                         parames[1] = portaTCP.ToString();
@@ -346,7 +349,7 @@ namespace FensaZo.Windows
                 // The ping only changes the status text; whether or not it succeeds, and even if
                 // it throws, the TCP attempts below still run unless the search was cancelled or
                 // the window is closing.
-                PingReply reply = pingSender.Send("hiro", timeout, buffer, options);
+                PingReply reply = pingSender.Send(strNomeHiro, timeout, buffer, options);
                 if (reply.Status == IPStatus.Success)
                 {
                     Thread.Sleep(600);
@@ -381,7 +384,7 @@ namespace FensaZo.Windows
             {
                 Thread.Sleep(1600);
                 tipo = "2";
-                parames = new string[] { "hiro", "3001", "", "", "", "1" };
+                parames = new string[] { strNomeHiro, "3001", "", "", "", "1" };
                 int port = 0;
                 bool bFoundTCPPort = false;
                 TcpClient client = null;
@@ -398,7 +401,7 @@ namespace FensaZo.Windows
                         // The TcpClient constructor blocks until it connects or throws; a refused
                         // or unreachable port throws into the empty catch below and the loop moves
                         // on to the next port.
-                        client = new TcpClient("hiro", port);
+                        client = new TcpClient(strNomeHiro, port);
                         if (client.Connected)
                         {
                             SetarValorDaPropriedadeDoControle(lblStat2b, "Content", "Conexão Ok. Verificando dados...");

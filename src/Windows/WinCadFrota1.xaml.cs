@@ -69,6 +69,8 @@ namespace FensaZo.Windows
             // Carrega Configurações
             tabAtiva = TabelaAtiva.Funcionario;
             dtSqlFrota = new DataSqlFrota();
+            // Numa máquina nova o banco ainda não existe: cria o arquivo e as tabelas
+            if (!File.Exists(dtSqlFrota.PathBD)) dtSqlFrota.CreateDatabase();
             dadosCnf1 = dtSqlFrota.GetConfig1();
             dadosCnf2 = dtSqlFrota.GetConfig2();
             // The tab control's Tag holds "1" for file version 2 and "0" otherwise.
@@ -1092,7 +1094,7 @@ namespace FensaZo.Windows
             }
             else
             {
-                if (bAtualizado) dtGridVeic.CommitEdit();
+                if (bAtualizado) winDtgrid.CommitEdit();
 
                 btnAdicionar.IsEnabled = true;
                 btnExcluir.IsEnabled = false;

@@ -1487,7 +1487,7 @@ namespace FensaZo.Windows
                             cmbTipo.SelectedIndex = 0;
                         }
                         break;
-                    case 2:
+                    case 3:
                         if (!bLoadingF)
                         {
                             // Tag "1" marks the price level column as shown. Columns[3] is the

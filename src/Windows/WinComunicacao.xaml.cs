@@ -26,6 +26,7 @@ namespace FensaZo.Windows
         private readonly Principal principal;
         private readonly Operacao operacoes;
         private int intPortaBusca = 0;
+        private int intPortaSerial = -1;
         private bool blnBuscaTCP;
         private bool blnBuscaOk;
         private SConfiguracaoTCPIP CnfLanBusca;
@@ -162,7 +163,8 @@ namespace FensaZo.Windows
                         // Drops the first three characters of a name like "Com4" and uses 4 as the
                         // combo index. This matches VerificarPortasCOMDisponiveis, where item i is
                         // "Com{i}".
-                        cmbPortaComm.SelectedIndex = int.Parse(vParamentros[0].Remove(0, 3));
+                        intPortaSerial = int.Parse(vParamentros[0].Remove(0, 3));
+                        cmbPortaComm.SelectedIndex = intPortaSerial;
                         cbxComunicacao.SelectedIndex = 0;
                         break;
                 }
@@ -521,7 +523,7 @@ namespace FensaZo.Windows
                                 string.Empty,
                                 string.Empty,
                                 txtIP.Text,
-                                intPortaBusca.ToString(),
+                                cmbPorta.Text,
                                 txtMascara.Text,
                                 txtDNS.Text,
                                 txtGateWay.Text,
@@ -533,7 +535,7 @@ namespace FensaZo.Windows
                         principal.ConfiguracaoLAN = new SConfiguracaoTCPIP
                         {
                             EnderecoIP = txtIP.Text,
-                            Porta = intPortaBusca.ToString(),
+                            Porta = cmbPorta.Text,
                             Mascara = txtMascara.Text,
                             DNS = txtDNS.Text,
                             Gateway = txtGateWay.Text,
@@ -771,6 +773,7 @@ namespace FensaZo.Windows
                 // ReSharper restore SpecifyACultureInStringConversionExplicitly
 
                 intPortaBusca = 0;
+                blnBuscaOk = false;
 
                 EStatusDaComunicacaoConcentrador comOk;
                 for (var np = 0; np < 3; np++)
@@ -809,8 +812,6 @@ namespace FensaZo.Windows
                     principal.Comunicacao.StopComm();
                 }
 
-                // blnBuscaOk is never reset in this method, so an earlier successful search or
-                // test still reports success here.
                 if (blnBuscaOk)
                     MessageBox.Show("Comunicação efetuada com sucesso.", "Comunicação com o concentrador", MessageBoxButton.OK);
                 else
@@ -1079,6 +1080,9 @@ namespace FensaZo.Windows
             bProcurandoSerial = false;
             bCancelar = false;
             bBuscarSeriais = cmbPortaComm.Items.Count < 21;
+            // A porta serial gravada só pode ser selecionada depois que a lista foi preenchida.
+            if (cmbPortaComm.SelectedIndex == -1 && intPortaSerial >= 0 && intPortaSerial < cmbPortaComm.Items.Count)
+                cmbPortaComm.SelectedIndex = intPortaSerial;
         }
         #endregion
     }

@@ -112,7 +112,7 @@ namespace FensaZo.Windows
                 // The name column and name-based registration need firmware 0.0.175 or newer. Any
                 // failure while reading the version counts as support for names.
                 try {
-                    return this._concentrador.VersionFirmware.CompareTo(new Version("0.0.175")) >= 0;
+                    return this.Concentrador.VersionFirmware.CompareTo(new Version("0.0.175")) >= 0;
                 }
                 catch {
                     return true;
