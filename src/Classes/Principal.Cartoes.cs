@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using FensaZo.Controls;
+using Hiro.Classes;
+using Hiro.Enumeracoes;
+using Microsoft.Win32;
+using Operacoes.Classes;
+
+namespace FensaZo.Classes
+{
+    /// <summary>
+    /// Cartões do concentrador, arquivos de cartões e cadastro local de frentistas.
+    /// </summary>
+    public partial class Principal
+    {
+        /// <summary>
+        /// Arquivo do cadastro local de frentistas (matrícula e cartão), na pasta de configurações.
+        /// </summary>
+        private const string ARQUIVO_FRENTISTAS = "Frentistas.xml";
+
+        #region Cartões
+
+        /// <summary>
+        /// Lê do concentrador os cartões cadastrados de um tipo.
+        /// </summary>
+        public List<Cartao> GetCartoes(ETipoCartao tipo)
+        {
+            try
+            {
+                return this.Comunicacao.GetListaDeCartoes(tipo);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao ler os cartões do concentrador", "GetCartoes"));
+            }
+        }
+
+        /// <summary>
+        /// Carrega um arquivo de cartões (XML ou TXT, escolhido pelo usuário) na lista Cartoes e
+        /// grava esses cartões no concentrador com o tipo informado.
+        /// </summary>
+        public void CarregarArquivoDeCartoes(ETipoCartao tipo)
+        {
+            try
+            {
+                OpenFileDialog objDlg = new OpenFileDialog
+                {
+                    Title = "Carregar arquivo de cartões",
+                    Filter = "Arquivo XML (*.xml)|*.xml|Arquivo texto (*.txt)|*.txt",
+                    InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal)
+                };
+                if (objDlg.ShowDialog() != true) return;
+
+                this.Cartoes = LerArquivoDeCartoes(objDlg.FileName, tipo);
+
+                // Mesma regra de gravação da lista de cartões da janela de operações: firmware
+                // anterior a 175 só aceita o número; protocolo 1.46.0 ou maior aceita nome e nível.
+                Concentrador concentrador = this.Comunicacao.GetVersaoConcentrador();
+                if (concentrador == null)
+                    throw new Exception("Erro: sem comunicação com o concentrador.");
+
+                int intFalhas = 0;
+                foreach (Cartao cartao in this.Cartoes)
+                {
+                    EStatusComando status;
+                    if (int.Parse(concentrador.FirmwareAplicativo) < 175)
+                        status = this.Comunicacao.SetCadastroDeCartao(cartao.Tipo, cartao.Codigo);
+                    else if (concentrador.FmtProtocolo.CompareTo("1.46.0") >= 0)
+                        status = this.Comunicacao.SetCadastroDeCartaoComNomeNivel(cartao.Tipo, cartao.Codigo, cartao.Nome, cartao.Nivel);
+                    else
+                        status = this.Comunicacao.SetCadastroDeCartaoComNome(cartao.Tipo, cartao.Codigo, cartao.Nome);
+
+                    if (status != EStatusComando.Sucesso) intFalhas++;
+                }
+
+                if (intFalhas > 0)
+                    throw new Exception(string.Format("Erro: {0} de {1} cartões do arquivo não foram gravados no concentrador.",
+                                                      intFalhas, this.Cartoes.Count));
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao carregar o arquivo de cartões", "CarregarArquivoDeCartoes"));
+            }
+        }
+
+        /// <summary>
+        /// Salva os cartões do tipo informado, lidos do concentrador, num arquivo escolhido pelo
+        /// usuário: XML, ou TXT quando blnTXT.
+        /// </summary>
+        public void SalvarArquivoDeCartoes(ETipoCartao tipo, bool blnTXT)
+        {
+            try
+            {
+                List<Cartao> cartoes = GetCartoes(tipo);
+                if (cartoes == null)
+                    throw new Exception("Erro: não foi possível ler os cartões do concentrador.");
+
+                SaveFileDialog objDlg = new SaveFileDialog
+                {
+                    Title = "Salvar arquivo de cartões",
+                    Filter = blnTXT ? "Arquivo texto (*.txt)|*.txt" : "Arquivo XML (*.xml)|*.xml",
+                    FileName = string.Format("Cartoes.{0}{1}", tipo, blnTXT ? ".txt" : ".xml"),
+                    InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal)
+                };
+                if (objDlg.ShowDialog() != true) return;
+
+                EscreverArquivoDeCartoes(objDlg.FileName, cartoes, blnTXT);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoes"));
+            }
+        }
+
+        /// <summary>
+        /// Salva, sem perguntar ao usuário, os cartões do tipo informado na pasta de configurações:
+        /// {diretorio_configs}\{NumeroSerie}-{arquivo_cartoes}.{tipo}.xml, no formato XML de
+        /// SalvarArquivoDeCartoes.
+        /// </summary>
+        public void SalvarArquivoDeCartoesH(ETipoCartao tipo)
+        {
+            try
+            {
+                List<Cartao> cartoes = GetCartoes(tipo);
+                Concentrador concentrador = this.Concentrador ?? this.Comunicacao.GetVersaoConcentrador();
+                if (cartoes == null || concentrador == null) return;
+
+                Directory.CreateDirectory(this.diretorio_configs);
+                EscreverArquivoDeCartoes(string.Format(@"{0}\{2}-{1}",
+                                                       this.diretorio_configs,
+                                                       this.arquivo_cartoes + "." + tipo + ".xml",
+                                                       concentrador.NumeroSerie),
+                                         cartoes, false);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoesH"));
+            }
+        }
+
+        /// <summary>
+        /// Lê um arquivo de cartões. XML: &lt;Cartoes&gt;&lt;Cartao&gt;&lt;Codigo/&gt;&lt;Nome/&gt;&lt;Nivel/&gt;&lt;/Cartao&gt;...;
+        /// TXT: uma linha por cartão, "Codigo;Nome;Nivel" (nome e nível opcionais). O código é
+        /// completado com zeros à esquerda até 8 caracteres.
+        /// </summary>
+        private static List<Cartao> LerArquivoDeCartoes(string strArquivo, ETipoCartao tipo)
+        {
+            List<Cartao> cartoes = new List<Cartao>();
+            if (Path.GetExtension(strArquivo).Equals(".txt", StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (string strLinha in File.ReadAllLines(strArquivo, Encoding.GetEncoding("ISO-8859-1")))
+                {
+                    if (string.IsNullOrWhiteSpace(strLinha)) continue;
+                    string[] campos = strLinha.Split(';');
+                    cartoes.Add(new Cartao
+                    {
+                        Codigo = campos[0].Trim().ToUpper().PadLeft(8, '0'),
+                        Tipo = tipo,
+                        Nome = campos.Length > 1 ? campos[1].Trim() : string.Empty,
+                        Nivel = campos.Length > 2 && campos[2].Trim().Length > 0 ? short.Parse(campos[2].Trim()) : (short)0
+                    });
+                }
+            }
+            else
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.Load(strArquivo);
+                foreach (XmlNode no in xmlDoc.SelectNodes("/Cartoes/Cartao"))
+                {
+                    XmlNode noNome = no.SelectSingleNode("Nome");
+                    XmlNode noNivel = no.SelectSingleNode("Nivel");
+                    cartoes.Add(new Cartao
+                    {
+                        Codigo = no.SelectSingleNode("Codigo").InnerText.Trim().ToUpper().PadLeft(8, '0'),
+                        Tipo = tipo,
+                        Nome = noNome == null ? string.Empty : noNome.InnerText,
+                        Nivel = noNivel == null || noNivel.InnerText.Trim().Length == 0 ? (short)0 : short.Parse(noNivel.InnerText)
+                    });
+                }
+            }
+            return cartoes;
+        }
+
+        /// <summary>
+        /// Escreve a lista de cartões no formato que LerArquivoDeCartoes lê.
+        /// </summary>
+        private static void EscreverArquivoDeCartoes(string strArquivo, List<Cartao> cartoes, bool blnTXT)
+        {
+            Encoding encoding = Encoding.GetEncoding("ISO-8859-1");
+            if (blnTXT)
+            {
+                File.WriteAllLines(strArquivo,
+                                   cartoes.Select(c => string.Format("{0};{1};{2}", c.Codigo, c.Nome ?? string.Empty, c.Nivel)),
+                                   encoding);
+            }
+            else
+            {
+                XmlWriterSettings settings = new XmlWriterSettings { Encoding = encoding, Indent = true };
+                using (XmlWriter xml = XmlWriter.Create(strArquivo, settings))
+                {
+                    xml.WriteStartElement("Cartoes");
+                    foreach (Cartao cartao in cartoes)
+                    {
+                        xml.WriteStartElement("Cartao");
+                        xml.WriteElementString("Codigo", cartao.Codigo ?? string.Empty);
+                        xml.WriteElementString("Nome", cartao.Nome ?? string.Empty);
+                        xml.WriteElementString("Nivel", cartao.Nivel.ToString());
+                        xml.WriteEndElement();
+                    }
+                    xml.WriteEndElement();
+                }
+            }
+        }
+
+        #endregion
+
+        #region Frentistas
+
+        /// <summary>
+        /// Carrega o cadastro local de frentistas (matrícula e cartão). Sem arquivo, a lista fica vazia.
+        /// </summary>
+        public void CarregarCadastroDeFrentistas()
+        {
+            try
+            {
+                List<Frentista> frentistas = new List<Frentista>();
+                string strArquivo = Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS);
+                if (File.Exists(strArquivo))
+                {
+                    XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.Load(strArquivo);
+                    foreach (XmlNode no in xmlDoc.SelectNodes("/Frentistas/Frentista"))
+                    {
+                        frentistas.Add(new Frentista
+                        {
+                            Matricula = int.Parse(no.SelectSingleNode("Matricula").InnerText),
+                            Cartao = new Cartao
+                            {
+                                Codigo = no.SelectSingleNode("Cartao").InnerText,
+                                Tipo = ETipoCartao.Frentista
+                            }
+                        });
+                    }
+                }
+                this.Frentistas = frentistas;
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao carregar o cadastro de frentistas", "CarregarCadastroDeFrentistas"));
+            }
+        }
+
+        /// <summary>
+        /// Salva a lista Frentistas no cadastro local, cada frentista pelo seu ToXML.
+        /// </summary>
+        public void SalvarCadastroDeFrentistas()
+        {
+            try
+            {
+                StringBuilder stbXML = new StringBuilder();
+                stbXML.AppendLine("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>");
+                stbXML.AppendLine("<Frentistas>");
+                foreach (Frentista frentista in this.Frentistas)
+                {
+                    stbXML.AppendLine(frentista.ToXML());
+                }
+                stbXML.AppendLine("</Frentistas>");
+
+                Directory.CreateDirectory(this.diretorio_configs);
+                File.WriteAllText(Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS), stbXML.ToString(),
+                                  Encoding.GetEncoding("ISO-8859-1"));
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o cadastro de frentistas", "SalvarCadastroDeFrentistas"));
+            }
+        }
+
+        /// <summary>
+        /// Vincula a matrícula ao cartão: substitui o frentista que tiver o mesmo cartão e salva o cadastro.
+        /// </summary>
+        public void SetFrentista(Frentista frentista)
+        {
+            this.Frentistas.RemoveAll(f => f.Cartao != null && Equals(f.Cartao.Codigo, frentista.Cartao.Codigo));
+            this.Frentistas.Add(frentista);
+            SalvarCadastroDeFrentistas();
+        }
+
+        /// <summary>
+        /// Remove do cadastro o frentista do cartão informado e salva o cadastro.
+        /// </summary>
+        public void RemoveFrentistaByCartao(Frentista frentista)
+        {
+            this.Frentistas.RemoveAll(f => f.Cartao != null && Equals(f.Cartao.Codigo, frentista.Cartao.Codigo));
+            SalvarCadastroDeFrentistas();
+        }
+
+        /// <summary>
+        /// Grava no concentrador o nome (e, no protocolo 1.46.0 ou maior, o nível de preço) dos
+        /// cartões dos frentistas da lista.
+        /// </summary>
+        public void AtualizarCartoesFrentistas()
+        {
+            try
+            {
+                Concentrador concentrador = this.Comunicacao.GetVersaoConcentrador();
+                if (concentrador == null)
+                    throw new Exception("Erro: sem comunicação com o concentrador.");
+
+                foreach (Frentista frentista in this.Frentistas.Where(f => f.Cartao != null))
+                {
+                    if (concentrador.FmtProtocolo.CompareTo("1.46.0") >= 0)
+                        this.Comunicacao.SetCadastroDeCartaoComNomeNivel(ETipoCartao.Frentista, frentista.Cartao.Codigo,
+                                                                         frentista.Cartao.Nome, frentista.Cartao.Nivel);
+                    else
+                        this.Comunicacao.SetCadastroDeCartaoComNome(ETipoCartao.Frentista, frentista.Cartao.Codigo,
+                                                                    frentista.Cartao.Nome);
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao atualizar os cartões dos frentistas", "AtualizarCartoesFrentistas"));
+            }
+        }
+
+        #endregion
+
+        #region Leitores
+
+        /// <summary>
+        /// Bicos com leitor de cartão das bombas do canal informado (1 a 16, como Bomba.GetSlotCanal).
+        /// </summary>
+        public List<Bico> GetBicosComLeitor(int canal)
+        {
+            List<Bico> bicos = new List<Bico>();
+            if (this.BombasControl == null) return bicos;
+
+            foreach (BombaControl bombaControl in this.BombasControl.Where(b => b.Bomba.GetSlotCanal() == canal))
+            {
+                bicos.AddRange(bombaControl.Bomba.Bicos.Where(b => b.LeitorDeCartao != null));
+            }
+            return bicos;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Mensagem de erro no formato do programa; uma mensagem já formatada segue como está.
+        /// </summary>
+        private string MensagemDeErroCartoes(Exception ex, string strMensagem, string strMetodo)
+        {
+            if (ex.Message.Contains("Erro:")) return ex.Message;
+            return new Operacao().GetMensagemDeErroCartoes(ex, strMensagem, GetType().Namespace, GetType().ToString(), strMetodo);
+        }
+    }
+}
