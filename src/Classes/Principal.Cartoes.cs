@@ -130,10 +130,8 @@ namespace FensaZo.Classes
                 if (cartoes == null || concentrador == null) return;
 
                 Directory.CreateDirectory(this.diretorio_configs);
-                EscreverArquivoDeCartoes(string.Format(@"{0}\{2}-{1}",
-                                                       this.diretorio_configs,
-                                                       this.arquivo_cartoes + "." + tipo + ".xml",
-                                                       concentrador.NumeroSerie),
+                EscreverArquivoDeCartoes(Path.Combine(this.diretorio_configs,
+                                                      string.Format("{0}-{1}.{2}.xml", concentrador.NumeroSerie, this.arquivo_cartoes, tipo)),
                                          cartoes, false);
             }
             catch (Exception ex)
