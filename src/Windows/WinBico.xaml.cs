@@ -118,7 +118,7 @@ namespace FensaZo.Windows
                             {
                                 try
                                 {
-                                    if (this.principal.TanquesHT[cnt].TankType != ETankTypes.NaoPossui)
+                                    if (this.principal.TanquesHT[cnt].TankType != ETankTypes.None)
                                         this.cmbCombustivel.Items.Add(String.Format("Tanque {0}- {1}", this.principal.TanquesHT[cnt].Addr, this.principal.TanquesHT[cnt].Name));
                                 }
                                 catch (Exception exLocal)
@@ -516,7 +516,7 @@ namespace FensaZo.Windows
                             // When the tank is missing from TanquesHT, or has no tank type, the
                             // combo shows the "no tank" item instead of failing.
                             int idxTanque = this.principal.IndexTanqueHT(bico.Tanque);
-                            if ((idxTanque < 0) || (this.principal.TanquesHT[idxTanque].TankType == ETankTypes.NaoPossui))
+                            if ((idxTanque < 0) || (this.principal.TanquesHT[idxTanque].TankType == ETankTypes.None))
                                 this.cmbCombustivel.Text = TEXTO_NENHUM_TANQUE;
                             else
                                 this.cmbCombustivel.Text = String.Format("Tanque {0}- {1}", this.principal.TanquesHT[idxTanque].Addr, this.principal.TanquesHT[idxTanque].Name);
@@ -1022,12 +1022,11 @@ namespace FensaZo.Windows
                 if (bcStatus.Status == EStatusBico.Liberado ||
                     bcStatus.Status == EStatusBico.Reg)
                 {
-                    // The price is sent as digits only: the decimal comma becomes a point and then
-                    // every point is removed. With ValorPorLitro 5.49 the text "5,49" or "5.49"
-                    // becomes "549". The decimal places that reach the controller are those
-                    // produced by Double.ToString, so 5.5 is sent as "55", not "550".
+                    // The price is sent as digits only, with the nozzle's VirgulaPU decimal places:
+                    // the decimal comma becomes a point and then every point is removed. With
+                    // VirgulaPU 2, 5.49 is sent as "549" and 5.5 as "550".
                     EStatusComando stcRetorno = principal.Comunicacao.SetPrecoBico(bico.Numero,
-                                  bico.ValorPorLitro.ToString().Replace(",", ".").Replace(".", ""));
+                                  bico.StrFmtValorPorLitro(false).Replace(",", ".").Replace(".", ""));
 
                     if (stcRetorno == EStatusComando.Sucesso)
                     {
