@@ -8,7 +8,6 @@ using FensaZo.Controls;
 using Hiro.Classes;
 using Hiro.Enumeracoes;
 using Microsoft.Win32;
-using Operacoes.Classes;
 
 namespace FensaZo.Classes
 {
@@ -35,7 +34,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao ler os cartões do concentrador", "GetCartoes"));
+                throw new Exception(GetMensagem(ex, "Erro ao ler os cartões do concentrador", "GetCartoes"));
             }
         }
 
@@ -83,7 +82,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao carregar o arquivo de cartões", "CarregarArquivoDeCartoes"));
+                throw new Exception(GetMensagem(ex, "Erro ao carregar o arquivo de cartões", "CarregarArquivoDeCartoes"));
             }
         }
 
@@ -112,7 +111,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoes"));
+                throw new Exception(GetMensagem(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoes"));
             }
         }
 
@@ -136,7 +135,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoesH"));
+                throw new Exception(GetMensagem(ex, "Erro ao salvar o arquivo de cartões", "SalvarArquivoDeCartoesH"));
             }
         }
 
@@ -248,7 +247,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao carregar o cadastro de frentistas", "CarregarCadastroDeFrentistas"));
+                throw new Exception(GetMensagem(ex, "Erro ao carregar o cadastro de frentistas", "CarregarCadastroDeFrentistas"));
             }
         }
 
@@ -274,7 +273,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao salvar o cadastro de frentistas", "SalvarCadastroDeFrentistas"));
+                throw new Exception(GetMensagem(ex, "Erro ao salvar o cadastro de frentistas", "SalvarCadastroDeFrentistas"));
             }
         }
 
@@ -321,7 +320,7 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                throw new Exception(MensagemDeErroCartoes(ex, "Erro ao atualizar os cartões dos frentistas", "AtualizarCartoesFrentistas"));
+                throw new Exception(GetMensagem(ex, "Erro ao atualizar os cartões dos frentistas", "AtualizarCartoesFrentistas"));
             }
         }
 
@@ -330,29 +329,30 @@ namespace FensaZo.Classes
         #region Leitores
 
         /// <summary>
-        /// Bicos com leitor de cartão das bombas do canal informado (1 a 16, como Bomba.GetSlotCanal).
+        /// Bicos servidos pelos leitores de cartão do canal informado (1 a 16, como Bomba.GetSlotCanal).
+        /// As versões dos leitores são lidas de novo do concentrador: [0] é o leitor do lado A (posições
+        /// físicas 1 a 4), [1] o do lado B (posições 5 a 8); "0.0.0" quer dizer sem leitor.
         /// </summary>
         public List<Bico> GetBicosComLeitor(int canal)
         {
             List<Bico> bicos = new List<Bico>();
-            if (this.BombasControl == null) return bicos;
+            Dictionary<int, List<string>> leitores = this.Comunicacao.GetVersaoLeitores();
+            if (leitores != null) this.Leitores = leitores;
+
+            List<string> versoes;
+            if (this.Leitores == null || !this.Leitores.TryGetValue(canal, out versoes) || versoes.Count == 0) return bicos;
+            bool blnLadoA = !versoes[0].Equals("0.0.0");
+            bool blnLadoB = versoes.Count > 1 && !versoes[1].Equals("0.0.0");
 
             foreach (BombaControl bombaControl in this.BombasControl.Where(b => b.Bomba.GetSlotCanal() == canal))
             {
-                bicos.AddRange(bombaControl.Bomba.Bicos.Where(b => b.LeitorDeCartao != null));
+                bicos.AddRange(bombaControl.Bomba.Bicos.Where(b => b.Numero > 0 &&
+                    ((b.PosicaoFisica >= 1 && b.PosicaoFisica <= 4 && blnLadoA) ||
+                     (b.PosicaoFisica >= 5 && b.PosicaoFisica <= 8 && blnLadoB))));
             }
             return bicos;
         }
 
         #endregion
-
-        /// <summary>
-        /// Mensagem de erro no formato do programa; uma mensagem já formatada segue como está.
-        /// </summary>
-        private string MensagemDeErroCartoes(Exception ex, string strMensagem, string strMetodo)
-        {
-            if (ex.Message.Contains("Erro:")) return ex.Message;
-            return new Operacao().GetMensagemDeErroCartoes(ex, strMensagem, GetType().Namespace, GetType().ToString(), strMetodo);
-        }
     }
 }

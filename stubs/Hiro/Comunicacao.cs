@@ -665,6 +665,13 @@ namespace Hiro.Classes
 
         public EStatusComando DeletaRegistroDeCartao(ETipoCartao tipo) { return Comando(() => Cartoes(tipo).Clear()); }
 
+        /// <summary>Os cartões cadastrados de um tipo, em ordem de código (null sem comunicação).</summary>
+        public List<Cartao> GetListaDeCartoes(ETipoCartao tipo)
+        {
+            return Ler(() => Cartoes(tipo).Values.OrderBy(c => c.Codigo, StringComparer.Ordinal)
+                .Select(c => new Cartao { Codigo = c.Codigo, Tipo = c.Tipo, Nome = c.Nome, Nivel = c.Nivel }).ToList(), null);
+        }
+
         /// <summary>Configura o leitor no canal (slot*4 + canal + 1) até EndConfiguracaoDeLeitorDeCartoes.</summary>
         public EStatusComando StartConfiguracaoDeLeitorDeCartoes(int slot, int canal)
         {
