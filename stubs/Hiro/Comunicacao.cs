@@ -111,7 +111,9 @@ namespace Hiro.Classes
 
         public Comunicacao()
         {
+            // Sem meio gravado: serial "COM0", o valor que a janela principal trata como porta não configurada.
             tipoGravado = ETipoComunicacao.SERIAL;
+            parametrosGravados = new List<string> { "COM0" };
             try
             {
                 if (File.Exists(arquivoMeio))
@@ -147,7 +149,8 @@ namespace Hiro.Classes
             switch (TipoComunicacao)
             {
                 case ETipoComunicacao.SERIAL:
-                    return Regex.IsMatch(p0, @"^(COM\d+|/dev/tty\w+)$", RegexOptions.IgnoreCase);
+                    // Não há COM0 no Windows: é a porta não configurada.
+                    return Regex.IsMatch(p0, @"^(COM[1-9]\d*|/dev/tty\w+)$", RegexOptions.IgnoreCase);
                 case ETipoComunicacao.USB:
                     return p.Count > 1 && ushort.TryParse(p0, out _) && ushort.TryParse(p[1], out _);
                 case ETipoComunicacao.USBPlus:
