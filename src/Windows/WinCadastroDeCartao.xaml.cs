@@ -1313,12 +1313,12 @@ namespace FensaZo.Windows
             {
                 // Enum value 100 is listed only when TemCartaoDesconto is set and
                 // ModoTrocaPrecoCartao is 1. All other card types are always listed.
-                if (Convert.ToInt32(value) != 100 || (TemCartaoDesconto && principal.ModoTrocaPrecoCartao == 1)) cmbTipo.Items.Add(value);
+                if (Convert.ToInt32(value) != 100 || (TemCartaoDesconto && Principal.ModoTrocaPrecoCartao == 1)) cmbTipo.Items.Add(value);
             }
             IniciarDataSetCartoes();
             HideLabelsBicos();
             InicializarBotoes();
-            principal.Concentrador = null;
+            Principal.Concentrador = null;
             if (!principal.Uses_WiTag)
             {
                 // The attendants tab shows only when Uses_WiTag is set. The Wi-Tag tab is hidden
@@ -1760,7 +1760,22 @@ namespace FensaZo.Windows
         /// </summary>
         private void dtgCartoes_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // O cartão selecionado é o que RemoverCartao remove.
+            DataRowView linha = dtgCartoes.SelectedItem as DataRowView;
+            if (linha != null)
+            {
+                txtNumero.Text = linha["Numero"].ToString();
+                txtMatricula.Text = linha["Matricula"].ToString();
+            }
             ConfigurarBotoesParaEdicaoCartao();
+        }
+
+        /// <summary>
+        /// Ocorre quando o botão novo cartão é pressionado
+        /// </summary>
+        private void btnNovo_Click(object sender, RoutedEventArgs e)
+        {
+            AtualizarForm(true);
         }
 
         /// <summary>
