@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Xml;
 using FensaZo.Controls;
 using Hiro.Classes;
 using Hiro.Enumeracoes;
@@ -139,80 +137,6 @@ namespace FensaZo.Classes
             }
         }
 
-        /// <summary>
-        /// Lê um arquivo de cartões. XML: &lt;Cartoes&gt;&lt;Cartao&gt;&lt;Codigo/&gt;&lt;Nome/&gt;&lt;Nivel/&gt;&lt;/Cartao&gt;...;
-        /// TXT: uma linha por cartão, "Codigo;Nome;Nivel" (nome e nível opcionais). O código é
-        /// completado com zeros à esquerda até 8 caracteres.
-        /// </summary>
-        private static List<Cartao> LerArquivoDeCartoes(string strArquivo, ETipoCartao tipo)
-        {
-            List<Cartao> cartoes = new List<Cartao>();
-            if (Path.GetExtension(strArquivo).Equals(".txt", StringComparison.OrdinalIgnoreCase))
-            {
-                foreach (string strLinha in File.ReadAllLines(strArquivo, Encoding.GetEncoding("ISO-8859-1")))
-                {
-                    if (string.IsNullOrWhiteSpace(strLinha)) continue;
-                    string[] campos = strLinha.Split(';');
-                    cartoes.Add(new Cartao
-                    {
-                        Codigo = campos[0].Trim().ToUpper().PadLeft(8, '0'),
-                        Tipo = tipo,
-                        Nome = campos.Length > 1 ? campos[1].Trim() : string.Empty,
-                        Nivel = campos.Length > 2 && campos[2].Trim().Length > 0 ? short.Parse(campos[2].Trim()) : (short)0
-                    });
-                }
-            }
-            else
-            {
-                XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(strArquivo);
-                foreach (XmlNode no in xmlDoc.SelectNodes("/Cartoes/Cartao"))
-                {
-                    XmlNode noNome = no.SelectSingleNode("Nome");
-                    XmlNode noNivel = no.SelectSingleNode("Nivel");
-                    cartoes.Add(new Cartao
-                    {
-                        Codigo = no.SelectSingleNode("Codigo").InnerText.Trim().ToUpper().PadLeft(8, '0'),
-                        Tipo = tipo,
-                        Nome = noNome == null ? string.Empty : noNome.InnerText,
-                        Nivel = noNivel == null || noNivel.InnerText.Trim().Length == 0 ? (short)0 : short.Parse(noNivel.InnerText)
-                    });
-                }
-            }
-            return cartoes;
-        }
-
-        /// <summary>
-        /// Escreve a lista de cartões no formato que LerArquivoDeCartoes lê.
-        /// </summary>
-        private static void EscreverArquivoDeCartoes(string strArquivo, List<Cartao> cartoes, bool blnTXT)
-        {
-            Encoding encoding = Encoding.GetEncoding("ISO-8859-1");
-            if (blnTXT)
-            {
-                File.WriteAllLines(strArquivo,
-                                   cartoes.Select(c => string.Format("{0};{1};{2}", c.Codigo, c.Nome ?? string.Empty, c.Nivel)),
-                                   encoding);
-            }
-            else
-            {
-                XmlWriterSettings settings = new XmlWriterSettings { Encoding = encoding, Indent = true };
-                using (XmlWriter xml = XmlWriter.Create(strArquivo, settings))
-                {
-                    xml.WriteStartElement("Cartoes");
-                    foreach (Cartao cartao in cartoes)
-                    {
-                        xml.WriteStartElement("Cartao");
-                        xml.WriteElementString("Codigo", cartao.Codigo ?? string.Empty);
-                        xml.WriteElementString("Nome", cartao.Nome ?? string.Empty);
-                        xml.WriteElementString("Nivel", cartao.Nivel.ToString());
-                        xml.WriteEndElement();
-                    }
-                    xml.WriteEndElement();
-                }
-            }
-        }
-
         #endregion
 
         #region Frentistas
@@ -224,26 +148,7 @@ namespace FensaZo.Classes
         {
             try
             {
-                List<Frentista> frentistas = new List<Frentista>();
-                string strArquivo = Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS);
-                if (File.Exists(strArquivo))
-                {
-                    XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.Load(strArquivo);
-                    foreach (XmlNode no in xmlDoc.SelectNodes("/Frentistas/Frentista"))
-                    {
-                        frentistas.Add(new Frentista
-                        {
-                            Matricula = int.Parse(no.SelectSingleNode("Matricula").InnerText),
-                            Cartao = new Cartao
-                            {
-                                Codigo = no.SelectSingleNode("Cartao").InnerText,
-                                Tipo = ETipoCartao.Frentista
-                            }
-                        });
-                    }
-                }
-                this.Frentistas = frentistas;
+                this.Frentistas = LerCadastroDeFrentistas(Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS));
             }
             catch (Exception ex)
             {
@@ -258,18 +163,8 @@ namespace FensaZo.Classes
         {
             try
             {
-                StringBuilder stbXML = new StringBuilder();
-                stbXML.AppendLine("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>");
-                stbXML.AppendLine("<Frentistas>");
-                foreach (Frentista frentista in this.Frentistas)
-                {
-                    stbXML.AppendLine(frentista.ToXML());
-                }
-                stbXML.AppendLine("</Frentistas>");
-
                 Directory.CreateDirectory(this.diretorio_configs);
-                File.WriteAllText(Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS), stbXML.ToString(),
-                                  Encoding.GetEncoding("ISO-8859-1"));
+                GravarCadastroDeFrentistas(Path.Combine(this.diretorio_configs, ARQUIVO_FRENTISTAS), this.Frentistas);
             }
             catch (Exception ex)
             {
