@@ -32,7 +32,8 @@ namespace FensaZo.Enumeracoes
         LerSensoresVazamento,
         LerBicoTanques,
         LerDispositivos,
-        GravarServBloqueio
+        GravarServBloqueio,
+        Nenhuma
     };
 
     /// <summary>

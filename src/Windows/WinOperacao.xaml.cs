@@ -536,7 +536,6 @@ namespace FensaZo.Windows
                         btnConfirmar.Click -= btnValidarSenhaServidor_Click;
                         btnConfirmar.Click += btnSetDados_Click;
                         btnLer.Visibility = Visibility.Visible;
-                        btnLer.Click += btnLer_Click;
                         btnLer_Click(btnLer, new RoutedEventArgs());
 
                     }
@@ -702,7 +701,6 @@ namespace FensaZo.Windows
                     case EOperacao.LerTabelaDeCombustiveis:
                         principal.Combustiveis = new List<SCombustivel>();
                         backgroundWorker1 = null;
-                        principal.BombasControl = new List<BombaControl>();
                         lblOperacao.Content = "Carregando tabela de combustíveis";
                         pgbOperacao.IsIndeterminate = true;
                         numFalhas = 0;
@@ -1222,7 +1220,7 @@ namespace FensaZo.Windows
                         this.Close();
                     }
 
-                    if (numBico < 100) return;
+                    if (numBico <= 100) return;
 
                     //Informamos, aos bocos de bombas, se existe leitor varejo no concentrador.
                     bool temLeitor = principal.Leitores.Count > 0;
@@ -1450,7 +1448,6 @@ namespace FensaZo.Windows
                                                                  this.GetType().Namespace,
                                                                  this.GetType().ToString(),
                                                                  "dispatcherTimerLerTabelaCombustiveis_Tick");
-                principal.BombasControl = new List<BombaControl>();
                 throw new Exception(erroMesage);
             }
         }

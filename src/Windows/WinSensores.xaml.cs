@@ -387,7 +387,7 @@ namespace FensaZo.Windows
         {
             int intLinha = dsSensores.Tables["Sensor"].Rows.Count - 1;
             DataRowView elemento = (DataRowView)dtgSensores.Items[intLinha];
-            if (elemento.Row.ItemArray[2].ToString().Replace("_", "").Length == 25)
+            if (elemento.Row.ItemArray[1].ToString().Replace("_", "").Length == 25)
             {
                 DefinaOFoco();
             }
