@@ -111,7 +111,9 @@ namespace Hiro.Classes
 
         public Comunicacao()
         {
+            // Sem meio gravado: serial "COM0", o valor que a janela principal trata como porta não configurada.
             tipoGravado = ETipoComunicacao.SERIAL;
+            parametrosGravados = new List<string> { "COM0" };
             try
             {
                 if (File.Exists(arquivoMeio))
@@ -147,7 +149,8 @@ namespace Hiro.Classes
             switch (TipoComunicacao)
             {
                 case ETipoComunicacao.SERIAL:
-                    return Regex.IsMatch(p0, @"^(COM\d+|/dev/tty\w+)$", RegexOptions.IgnoreCase);
+                    // Não há COM0 no Windows: é a porta não configurada.
+                    return Regex.IsMatch(p0, @"^(COM[1-9]\d*|/dev/tty\w+)$", RegexOptions.IgnoreCase);
                 case ETipoComunicacao.USB:
                     return p.Count > 1 && ushort.TryParse(p0, out _) && ushort.TryParse(p[1], out _);
                 case ETipoComunicacao.USBPlus:
@@ -670,6 +673,13 @@ namespace Hiro.Classes
         }
 
         public EStatusComando DeletaRegistroDeCartao(ETipoCartao tipo) { return Comando(() => Cartoes(tipo).Clear()); }
+
+        /// <summary>Os cartões cadastrados de um tipo, em ordem de código (null sem comunicação).</summary>
+        public List<Cartao> GetListaDeCartoes(ETipoCartao tipo)
+        {
+            return Ler(() => Cartoes(tipo).Values.OrderBy(c => c.Codigo, StringComparer.Ordinal)
+                .Select(c => new Cartao { Codigo = c.Codigo, Tipo = c.Tipo, Nome = c.Nome, Nivel = c.Nivel }).ToList(), null);
+        }
 
         /// <summary>Configura o leitor no canal (slot*4 + canal + 1) até EndConfiguracaoDeLeitorDeCartoes.</summary>
         public EStatusComando StartConfiguracaoDeLeitorDeCartoes(int slot, int canal)
