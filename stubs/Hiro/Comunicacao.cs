@@ -705,9 +705,12 @@ namespace Hiro.Classes
             });
         }
 
+        /// <summary>Versões dos dois leitores de cada canal de bomba (1 a 16); "0.0.0" onde não há leitor.</summary>
         public Dictionary<int, List<string>> GetVersaoLeitores()
         {
-            return Ler(() => leitores.ToDictionary(l => l.Key, l => new List<string>(l.Value)), new Dictionary<int, List<string>>());
+            return Ler(() => Enumerable.Range(1, 16).ToDictionary(c => c,
+                c => leitores.TryGetValue(c, out List<string> v) ? new List<string>(v) : new List<string> { "0.0.0", "0.0.0" }),
+                new Dictionary<int, List<string>>());
         }
 
         public EStatusComando StartCadastroWiTag()
