@@ -63,8 +63,7 @@ namespace FensaZo.Classes
                 clone.Bomba.InicializarBicos();
 
                 int canal = GetCanalLivre();
-                if (canal < 1)
-                    throw new Exception("Não há canal livre para a bomba clonada.");
+                if (canal < 1) canal = 1; // Default, como na bomba rádio nova
                 clone.Bomba.SetSlotCanal(canal);
 
                 VerificarBicosDisponiveis();
@@ -81,9 +80,6 @@ namespace FensaZo.Classes
 
                     if (bicoOrigem.Numero == 0)
                         continue;
-
-                    if (BicosDisponiveis.Count == 0)
-                        throw new Exception("Não há números de bico livres para a bomba clonada.");
 
                     bico.Numero = BicosDisponiveis[0];
                     BicosDisponiveis.RemoveAt(0);
