@@ -365,9 +365,9 @@ namespace FensaZo.Windows
         }
 
         /// <summary>
-        /// Picks the address for a new or copied tank. Below 16 it returns the highest Addr plus
-        /// one; at 16 or above it looks for the first gap by walking TanquesHT in stored order.
-        /// Example: addresses 1,2,4 give 5; addresses 1..16 give 17; addresses 1,3,...,16 give 2.
+        /// Picks the address for a new or copied tank. Below 36 it returns the highest Addr plus
+        /// one; at 36 it looks for the first gap by walking TanquesHT in stored order.
+        /// Example: addresses 1,2,4 give 5; addresses 1..16 give 17; addresses 1,3,...,36 give 2.
         /// If no gap is found, the result stays at the maximum, which already exists, and
         /// ValidarCmps then rejects it as a duplicate.
         /// </summary>
@@ -375,7 +375,7 @@ namespace FensaZo.Windows
         {
             int nRet = 0;
             if (Principal.TanquesHT.Count > 0) nRet = Principal.TanquesHT.Max(t => t.Addr);
-            if (nRet < 16) nRet++;
+            if (nRet < 36) nRet++;
             else
             {
                 int last = 0;

@@ -13,11 +13,8 @@ using System.Windows.Threading;
 using System.IO;
 using System.Windows.Interop;
 using TAlex.WPF.Controls;
-using AvalonControlsLibrary.Controls;
-using FensaZo.Windows.UserControls;
 using FensaZo.Classes;
 using FensaZo.Enumeracoes;
-using FensaZo.Controles;
 using Operacoes.Classes;
 
 namespace FensaZo.Windows

@@ -1,8 +1,4 @@
 using Hiro.Enumeracoes;
-using FensaZo.HiroData;
-using FensaZo.Hydra_Service;
-using FensaZo.HiroNuvem;
-using FensaZo.Utils;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;

@@ -9,7 +9,6 @@ using System.Net.NetworkInformation;
 using System.Windows.Shell;
 using System.Windows.Interop;
 
-using FensaZo.Extensoes.Controles;
 
 using Operacoes.Classes;
 using FensaZo.Classes;
@@ -20,7 +19,6 @@ using Hiro.Classes;
 using Hiro.Enumeracoes;
 using System.ComponentModel;
 using System.Windows.Controls.Primitives;
-using FensaZo.Excecoes;
 
 namespace FensaZo.Windows
 {
@@ -101,12 +99,13 @@ namespace FensaZo.Windows
         private void tbcOpcoes_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged bubbles up from the ComboBoxes inside the tabs. Changes from these
-            // boxes are ignored, so picking an hour, minute, channel or mode does not re-run the
-            // tab's operation.
+            // boxes are ignored, so picking an hour, minute, channel, mode, fuel group or printer
+            // does not re-run the tab's operation.
             if (!(e.OriginalSource == cmbHora1 || e.OriginalSource == cmbHora2 || e.OriginalSource == cmbHora3 || 
                 e.OriginalSource == cmbHora4 || e.OriginalSource == cmbMinuto1 || e.OriginalSource == cmbMinuto2 ||
                 e.OriginalSource == cmbMinuto3 || e.OriginalSource == cmbMinuto4 ||
-                e.OriginalSource == cmbCanalRadio || e.OriginalSource == cbVersaoAbs || e.OriginalSource == cbModoKm))
+                e.OriginalSource == cmbCanalRadio || e.OriginalSource == cbVersaoAbs || e.OriginalSource == cbModoKm ||
+                e.OriginalSource is ComboBox))
             {
                 // The selected tab index chooses which operation runs.
                 ExecuteOperation(tbcOpcoes.SelectedIndex);

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using FensaZo.Classes;
 using FensaZo.Estruturas;
-using FensaZo.Controles;
 using System.Data;
 using System.IO.Ports;
 using System.Windows.Threading;
