@@ -1,5 +1,4 @@
 using FensaZo.Classes;
-using FensaZo.Janelas;
 using Hiro.Estruturas_de_Dados;
 using Hiro.Enumeracoes;
 using Operacoes.Classes;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Web.Script.Serialization;
 using Hiro.Classes;
 using System.ComponentModel;
 

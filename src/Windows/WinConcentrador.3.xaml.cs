@@ -18,7 +18,6 @@ namespace FensaZo.Windows
     using FensaZo.Classes;
     using Microsoft.Win32;
     using Operacoes.Classes;
-    using VIBlend.WPF.Editors;
     #endregion
 
     public partial class WinConcentrador : Window
@@ -27,20 +26,20 @@ namespace FensaZo.Windows
 
         #region Gerenciamento de Hardware
 
-        #region Quadatix Frota
+        #region Hiro Frota
 
         /// <summary>
-        /// Método responsável por recuperar todos dados sobre o Quadatix Frota do concentrador.
+        /// Método responsável por recuperar todos dados sobre o Hiro Frota do concentrador.
         /// </summary>
-        private void GetDadosQuadatixFrota()
+        private void GetDadosHiroFrota()
         {
             // The controls are disabled before any device traffic, and this method never
             // re-enables them. Some other part of the window has to restore IsEnabled, or the tabs
             // stay locked.
             try
             {
-                // Desabilita o grupo do Quadatix Frota.
-                SetarValorDaPropriedadeDoControle(grbQuadatixFrota, "IsEnabled", false);
+                // Desabilita o grupo do Hiro Frota.
+                SetarValorDaPropriedadeDoControle(grbHiroFrota, "IsEnabled", false);
 
                 // Desabilita todos grupos que apresentem dados do concentrador.
                 SetarValorDaPropriedadeDoControle(tbiConcentrador, "IsEnabled", false);
@@ -62,56 +61,56 @@ namespace FensaZo.Windows
                 // Verifica se existe uma instância com dados para o concentrador.
                 if (concentrador != null)
                 {
-                    // Recuperar todos dados do Quadatix Frota.
-                    dadosQuadatixFrota = principal.Comunicacao.GetHiroFrota();
-                    if (!dadosQuadatixFrota.ErroLeitura)
+                    // Recuperar todos dados do Hiro Frota.
+                    dadosHiroFrota = principal.Comunicacao.GetHiroFrota();
+                    if (!dadosHiroFrota.ErroLeitura)
                     {
-                        SetarValorDaPropriedadeDoControle(txtNomeEstabelecimento, "Text", dadosQuadatixFrota.NomeEstabelecimento);
-                        SetarValorDaPropriedadeDoControle(txtUsuarioFTP, "Text", dadosQuadatixFrota.UsuarioFTP);
-                        SetarValorDaPropriedadeDoControle(txtSenhaFTP, "Text", dadosQuadatixFrota.SenhaFTP);
-                        SetarValorDaPropriedadeDoControle(chbUtilizaImpressora, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.UtilizaImpressora == 1);
-                        SetarValorDaPropriedadeDoControle(txtLinhaCabecalho, "Text", dadosQuadatixFrota.LinhaCabecalho);
-                        SetarValorDaPropriedadeDoControle(txtLinhaRodape, "Text", dadosQuadatixFrota.LinhaRodape);
-                        SetarValorDaPropriedadeDoControle(optTecladoNum, RadioButton.IsCheckedProperty.Name, dadosQuadatixFrota.TipoTeclado == 0);
-                        SetarValorDaPropriedadeDoControle(optTecladoAlfa, RadioButton.IsCheckedProperty.Name, dadosQuadatixFrota.TipoTeclado == 1);
-                        SetarValorDaPropriedadeDoControle(chbEntradaKm, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.EntradaDeKm == 1);
-                        SetarValorDaPropriedadeDoControle(chbValidaV, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.ValidarVeiculo == 1);
-                        SetarValorDaPropriedadeDoControle(chbRequisicao, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.Requisicao == 1);
-                        SetarValorDaPropriedadeDoControle(chbLeituraTAGFunc, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.LeituraTAGFuncionario == 1);
-                        SetarValorDaPropriedadeDoControle(chbLeituraTAGVeic, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.LeituraTAGVeiculo == 1);
-                        SetarValorDaPropriedadeDoControle(chbDigPlacaOuPref, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.DigitaPlacaOuPrefixo == 1);
-                        SetarValorDaPropriedadeDoControle(chbImprimirValorePU, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.ImprimirValorePU == 1);
-                        SetarValorDaPropriedadeDoControle(chbEntradaProdto, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota.EntradaDeProduto == 1);
+                        SetarValorDaPropriedadeDoControle(txtNomeEstabelecimento, "Text", dadosHiroFrota.NomeEstabelecimento);
+                        SetarValorDaPropriedadeDoControle(txtUsuarioFTP, "Text", dadosHiroFrota.UsuarioFTP);
+                        SetarValorDaPropriedadeDoControle(txtSenhaFTP, "Text", dadosHiroFrota.SenhaFTP);
+                        SetarValorDaPropriedadeDoControle(chbUtilizaImpressora, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.UtilizaImpressora == 1);
+                        SetarValorDaPropriedadeDoControle(txtLinhaCabecalho, "Text", dadosHiroFrota.LinhaCabecalho);
+                        SetarValorDaPropriedadeDoControle(txtLinhaRodape, "Text", dadosHiroFrota.LinhaRodape);
+                        SetarValorDaPropriedadeDoControle(optTecladoNum, RadioButton.IsCheckedProperty.Name, dadosHiroFrota.TipoTeclado == 0);
+                        SetarValorDaPropriedadeDoControle(optTecladoAlfa, RadioButton.IsCheckedProperty.Name, dadosHiroFrota.TipoTeclado == 1);
+                        SetarValorDaPropriedadeDoControle(chbEntradaKm, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.EntradaDeKm == 1);
+                        SetarValorDaPropriedadeDoControle(chbValidaV, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.ValidarVeiculo == 1);
+                        SetarValorDaPropriedadeDoControle(chbRequisicao, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.Requisicao == 1);
+                        SetarValorDaPropriedadeDoControle(chbLeituraTAGFunc, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.LeituraTAGFuncionario == 1);
+                        SetarValorDaPropriedadeDoControle(chbLeituraTAGVeic, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.LeituraTAGVeiculo == 1);
+                        SetarValorDaPropriedadeDoControle(chbDigPlacaOuPref, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.DigitaPlacaOuPrefixo == 1);
+                        SetarValorDaPropriedadeDoControle(chbImprimirValorePU, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.ImprimirValorePU == 1);
+                        SetarValorDaPropriedadeDoControle(chbEntradaProdto, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.EntradaDeProduto == 1);
 
-                        dadosQuadatixFrota2 = principal.Comunicacao.GetHiroFrota2();
-                        if (!dadosQuadatixFrota2.ErroLeitura)
+                        dadosHiroFrota2 = principal.Comunicacao.GetHiroFrota2();
+                        if (!dadosHiroFrota2.ErroLeitura)
                         {
                             // The device stores the file version starting at 1, so subtracting 1
                             // maps it to a zero-based combo index: version 1 selects item 0,
                             // version 3 selects item 2. A version of 0 gives -1, which leaves the
                             // combo with no selection.
-                            SetarValorDaPropriedadeDoControle(cbVersaoAbs, ComboBox.SelectedIndexProperty.Name, dadosQuadatixFrota2.VersaoArquivoAbs - 1);
-                            SetarValorDaPropriedadeDoControle(chbLerTagMotorista, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.LeituraTAGMot == 1);
-                            SetarValorDaPropriedadeDoControle(chbEntTecladoMot, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.EntradaTecladoMot == 1);
-                            SetarValorDaPropriedadeDoControle(chbValidaMot, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.ValidaMot == 1);
-                            SetarValorDaPropriedadeDoControle(chbControleKm, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.HabControleKm == 1);
-                            SetarValorDaPropriedadeDoControle(cbModoKm, ComboBox.SelectedIndexProperty.Name, dadosQuadatixFrota2.ModoKm);
-                            SetarValorDaPropriedadeDoControle(chbTravaKmInv, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.TravaKmInvalido == 1);
-                            SetarValorDaPropriedadeDoControle(chbDigitaKm2v, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.Digita2Km == 1);
-                            SetarValorDaPropriedadeDoControle(chbSalvaXls, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.SalvaXLS == 1);
-                            SetarValorDaPropriedadeDoControle(chbSalvaHIR, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota2.SalvaHIR == 1);
+                            SetarValorDaPropriedadeDoControle(cbVersaoAbs, ComboBox.SelectedIndexProperty.Name, dadosHiroFrota2.VersaoArquivoAbs - 1);
+                            SetarValorDaPropriedadeDoControle(chbLerTagMotorista, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.LeituraTAGMot == 1);
+                            SetarValorDaPropriedadeDoControle(chbEntTecladoMot, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.EntradaTecladoMot == 1);
+                            SetarValorDaPropriedadeDoControle(chbValidaMot, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.ValidaMot == 1);
+                            SetarValorDaPropriedadeDoControle(chbControleKm, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.HabControleKm == 1);
+                            SetarValorDaPropriedadeDoControle(cbModoKm, ComboBox.SelectedIndexProperty.Name, dadosHiroFrota2.ModoKm);
+                            SetarValorDaPropriedadeDoControle(chbTravaKmInv, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.TravaKmInvalido == 1);
+                            SetarValorDaPropriedadeDoControle(chbDigitaKm2v, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.Digita2Km == 1);
+                            SetarValorDaPropriedadeDoControle(chbSalvaXls, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.SalvaXLS == 1);
+                            SetarValorDaPropriedadeDoControle(chbSalvaHIR, CheckBox.IsCheckedProperty.Name, dadosHiroFrota2.SalvaHIR == 1);
 
-                            dadosQuadatixFrota3 = principal.Comunicacao.GetHiroFrota3();
-                            if (!dadosQuadatixFrota3.ErroLeitura)
+                            dadosHiroFrota3 = principal.Comunicacao.GetHiroFrota3();
+                            if (!dadosHiroFrota3.ErroLeitura)
                             {
                                 // When TipoServico is 0 the TCP port box shows "0" whatever
                                 // PortaServico holds; any other service type shows the device
                                 // port, for example 5000.
-                                SetarValorDaPropriedadeDoControle(txtPortaTCP, "Text", (dadosQuadatixFrota3.TipoServico == 0 ? "0" : $"{dadosQuadatixFrota3.PortaServico}"));
+                                SetarValorDaPropriedadeDoControle(txtPortaTCP, "Text", (dadosHiroFrota3.TipoServico == 0 ? "0" : $"{dadosHiroFrota3.PortaServico}"));
                                 // The FTP checkbox follows the service type here, but the server
                                 // address read further down sets this same checkbox again, so
                                 // whichever of the two runs last decides its final state.
-                                SetarValorDaPropriedadeDoControle(ckUsaFtp, CheckBox.IsCheckedProperty.Name, dadosQuadatixFrota3.TipoServico == 0);
+                                SetarValorDaPropriedadeDoControle(ckUsaFtp, CheckBox.IsCheckedProperty.Name, dadosHiroFrota3.TipoServico == 0);
                             }
                             else
                             {
@@ -132,7 +131,7 @@ namespace FensaZo.Windows
                     }
 
                     // This block runs even if one of the reads above failed. If the first read
-                    // reported ErroLeitura, dadosQuadatixFrota is still the object returned by
+                    // reported ErroLeitura, dadosHiroFrota is still the object returned by
                     // that read, and the values below are written into it.
                     string aux = string.Empty;
 
@@ -143,8 +142,8 @@ namespace FensaZo.Windows
                     // clears the FTP checkbox.
                     if (!aux.Equals("-1"))
                     {
-                        dadosQuadatixFrota.ServidorFTP = aux;
-                        SetarValorDaPropriedadeDoControle(txtServidorFTP, "Text", dadosQuadatixFrota.ServidorFTP);
+                        dadosHiroFrota.ServidorFTP = aux;
+                        SetarValorDaPropriedadeDoControle(txtServidorFTP, "Text", dadosHiroFrota.ServidorFTP);
                         // A non-empty server address marks FTP as in use and overrides the value
                         // set from TipoServico above.
                         SetarValorDaPropriedadeDoControle(ckUsaFtp, CheckBox.IsCheckedProperty.Name, !string.IsNullOrEmpty(aux));
@@ -166,8 +165,8 @@ namespace FensaZo.Windows
                         {
                             // Convert.ToInt32 throws on any reply that is neither "-1" nor a
                             // number. The catch below then turns that into a wrapped error.
-                            dadosQuadatixFrota.PortaFTP = Convert.ToInt32(aux);
-                            SetarValorDaPropriedadeDoControle(txtPortaFTP, "Text", $"{dadosQuadatixFrota.PortaFTP}");
+                            dadosHiroFrota.PortaFTP = Convert.ToInt32(aux);
+                            SetarValorDaPropriedadeDoControle(txtPortaFTP, "Text", $"{dadosHiroFrota.PortaFTP}");
                         }
                         else
                         {
@@ -204,10 +203,10 @@ namespace FensaZo.Windows
                 else
                 {
                     strMenssagemDeErro = operacoes.GetMensagemDeErro(ex,
-                                     "Erro ao ler dados do Quadatix Frota"
+                                     "Erro ao ler dados do Hiro Frota"
                                      , GetType().Namespace
                                      , GetType().ToString()
-                                     , "GetDadosQuadatixFrota");
+                                     , "GetDadosHiroFrota");
                 }
 
                 // A new exception is thrown and the original one is not attached. Only the message
@@ -235,7 +234,7 @@ namespace FensaZo.Windows
                 SetarValorDaPropriedadeDoControle(tbiEmail, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiDestinatarios, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiHorarios, "IsEnabled", false);
-                SetarValorDaPropriedadeDoControle(tbiQuadatixFrota, "IsEnabled", false);
+                SetarValorDaPropriedadeDoControle(tbiHiroFrota, "IsEnabled", false);
                 
                 // Caso não exista uma instância para o concentrador, executar o método GetVersaoConcentrador.
                 if (concentrador == null)
@@ -310,13 +309,13 @@ namespace FensaZo.Windows
         }
 
         /// <summary>
-        /// Método responsável por recuperar o status/estado do Quadatix Tank do concentrador.
+        /// Método responsável por recuperar o status/estado do Hiro Tank do concentrador.
         /// </summary>
         private void GetServHT2()
         {
             try
             {
-                // Desabilita o grupo do Quadatix Tank.
+                // Desabilita o grupo do Hiro Tank.
                 SetarValorDaPropriedadeDoControle(grbVeederRoot, "IsEnabled", false);
 
                 // Desabilita todos grupos que apresentem dados do concentrador.
@@ -325,7 +324,7 @@ namespace FensaZo.Windows
                 SetarValorDaPropriedadeDoControle(tbiEmail, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiDestinatarios, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiHorarios, "IsEnabled", false);
-                SetarValorDaPropriedadeDoControle(tbiQuadatixFrota, "IsEnabled", false);
+                SetarValorDaPropriedadeDoControle(tbiHiroFrota, "IsEnabled", false);
                 
                 // Caso não exista uma instância para o concentrador, executar o método GetVersaoConcentrador.
                 if (concentrador == null)
@@ -336,15 +335,15 @@ namespace FensaZo.Windows
                 // Verifica se existe uma instância com dados para o concentrador.
                 if (concentrador != null)
                 {
-                    // Retorna os dados do Quadatix Tank.
-                    srvQuadatixTank = null; // Garantir que o objeto esteja null na primeira leitura.
+                    // Retorna os dados do Hiro Tank.
+                    srvHiroTank = null; // Garantir que o objeto esteja null na primeira leitura.
                     // A null result or a negative PORTA both count as a failed read. A port of 0
                     // is accepted and shown.
-                    srvQuadatixTank = principal.Comunicacao.GetServHiroTank();
-                    if (srvQuadatixTank != null && !(srvQuadatixTank.PORTA < 0))
+                    srvHiroTank = principal.Comunicacao.GetServHiroTank();
+                    if (srvHiroTank != null && !(srvHiroTank.PORTA < 0))
                     {
-                        SetarValorDaPropriedadeDoControle(txtServQuadatixTank, "Text", srvQuadatixTank.SERVIDOR);
-                        SetarValorDaPropriedadeDoControle(txtPortaQuadatixTank, "Text", srvQuadatixTank.PORTA.ToString());
+                        SetarValorDaPropriedadeDoControle(txtServHiroTank, "Text", srvHiroTank.SERVIDOR);
+                        SetarValorDaPropriedadeDoControle(txtPortaHiroTank, "Text", srvHiroTank.PORTA.ToString());
                     }
                     else
                         MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador."
@@ -370,7 +369,7 @@ namespace FensaZo.Windows
                 else
                 {
                     strMenssagemDeErro = operacoes.GetMensagemDeErro(ex,
-                                         "Erro ao ler Quadatix Tank do concentrador"
+                                         "Erro ao ler Hiro Tank do concentrador"
                                         , GetType().Namespace
                                         , GetType().ToString()
                                         , "GetServHT");
@@ -395,7 +394,7 @@ namespace FensaZo.Windows
                 SetarValorDaPropriedadeDoControle(tbiEmail, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiDestinatarios, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiHorarios, "IsEnabled", false);
-                SetarValorDaPropriedadeDoControle(tbiQuadatixFrota, "IsEnabled", false);
+                SetarValorDaPropriedadeDoControle(tbiHiroFrota, "IsEnabled", false);
                 
                 // Caso não exista uma instância para o concentrador, executar o método GetVersaoConcentrador.
                 if (concentrador == null)
@@ -443,7 +442,7 @@ namespace FensaZo.Windows
         }
 
         /// <summary>
-        /// Método responsável por setar o status/estado do Quadatix Tank do concentrador.
+        /// Método responsável por setar o status/estado do Hiro Tank do concentrador.
         /// </summary>
         private void SetServHT()
         {
@@ -457,7 +456,7 @@ namespace FensaZo.Windows
                 SetarValorDaPropriedadeDoControle(tbiEmail, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiDestinatarios, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiHorarios, "IsEnabled", false);
-                SetarValorDaPropriedadeDoControle(tbiQuadatixFrota, "IsEnabled", false);
+                SetarValorDaPropriedadeDoControle(tbiHiroFrota, "IsEnabled", false);
                 
                 // Caso não exista uma instância para o concentrador, executar o método GetVersaoConcentrador.
                 if (concentrador == null)
@@ -468,8 +467,8 @@ namespace FensaZo.Windows
                 // Verifica se existe uma instância com dados para o concentrador.
                 if (concentrador != null)
                 {
-                    // Envia os dados do Quadatix Tank.
-                    if (!(principal.Comunicacao.SetServHiroTank(srvQuadatixTank)).Equals(EStatusComando.Sucesso))
+                    // Envia os dados do Hiro Tank.
+                    if (!(principal.Comunicacao.SetServHiroTank(srvHiroTank)).Equals(EStatusComando.Sucesso))
                         MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador."
                             , "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -493,7 +492,7 @@ namespace FensaZo.Windows
                 else
                 {
                     strMenssagemDeErro = operacoes.GetMensagemDeErro(ex,
-                                 "Erro ao configurar Servidor Quadatix Tank no concentrador"
+                                 "Erro ao configurar Servidor Hiro Tank no concentrador"
                                 , GetType().Namespace
                                 , GetType().ToString()
                                 , "SetServHT");
@@ -525,7 +524,7 @@ namespace FensaZo.Windows
                 SetarValorDaPropriedadeDoControle(tbiEmail, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiDestinatarios, "IsEnabled", false);
                 SetarValorDaPropriedadeDoControle(tbiMedidores, "IsEnabled", false);
-                SetarValorDaPropriedadeDoControle(tbiQuadatixFrota, "IsEnabled", false);
+                SetarValorDaPropriedadeDoControle(tbiHiroFrota, "IsEnabled", false);
                 
                 // Exactly four schedule slots are sent, so lstHorarioEnvioTotais must hold at
                 // least four entries or the indexer throws.
