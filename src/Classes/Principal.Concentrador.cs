@@ -57,11 +57,14 @@ namespace FensaZo.Classes
 
         /// <summary>
         /// Salva as configurações do concentrador, sem perguntar, em {diretorio_configs}\{NumeroSerie}-{arquivo_concentrador}.xml.
+        /// Sem concentrador lido não há o que salvar.
         /// </summary>
         public void SalvarConfiguracoesDoConcentradorNoArquivoH()
         {
             try
             {
+                if (Concentrador == null)
+                    return;
                 Directory.CreateDirectory(diretorio_configs);
                 GetConfiguracoesDoConcentradorXML().Save(GetArquivoH(arquivo_concentrador));
             }

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
 using FensaZo.Classes;
-using FensaZo.Estruturas_de_Dados;
 using Operacoes.Classes;
 using Hiro.Classes;
 using Hiro.Enumeracoes;

@@ -641,7 +641,15 @@ namespace FensaZo.Windows
         {
             try
             {
-                bool isSucesso = true;
+                if (isFechando)
+                    return;
+
+                // Lê todas as configurações em segundo plano e as salva, sem perguntar, no arquivo do
+                // concentrador (worker_RunWorkerGetTodasConfiguracoesCompleted2).
+                System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
+                worker.DoWork += worker_RunWorkerGetTodasConfiguracoes;
+                worker.RunWorkerCompleted += worker_RunWorkerGetTodasConfiguracoesCompleted2;
+                worker.RunWorkerAsync();
             }
             catch (Exception ex)
             {

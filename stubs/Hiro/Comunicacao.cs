@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Hiro.Enumeracoes;
 using Hiro.Estruturas_de_Dados;
@@ -58,8 +59,8 @@ namespace Hiro.Classes
         private static SConfiguracaoTCPIP lan = new SConfiguracaoTCPIP
         { EnderecoIP = "127.0.0.1", Porta = "3001", Mascara = "255.0.0.0", DNS = "127.0.0.1", Gateway = "127.0.0.1", DHCP = false };
         private static SHiroFrota frota;
-        private static readonly SHiroFrota2 frota2 = new SHiroFrota2 { VersaoArquivoCad = 1, VersaoArquivoAbs = 1 };
-        private static readonly SHiroFrota3 frota3 = new SHiroFrota3();
+        private static SHiroFrota2 frota2 = new SHiroFrota2 { VersaoArquivoCad = 1, VersaoArquivoAbs = 1 };
+        private static SHiroFrota3 frota3 = new SHiroFrota3();
         private static HiroTank servHiroTank = new HiroTank { SERVIDOR = "", PORTA = 0 };
         private static bool veederIntegra;
         private static short veederInterface;
@@ -166,15 +167,21 @@ namespace Hiro.Classes
             return aberta;
         }
 
-        private EStatusComando Comando(Func<EStatusComando> acao)
+        private EStatusComando Comando(Func<EStatusComando> acao, [CallerMemberName] string comando = "")
         {
             if (!Alcanca()) return EStatusComando.Erro;
-            lock (trava) return acao();
+            lock (trava)
+            {
+                EStatusComando status = acao();
+                // O log do concentrador (GetLogConcentrador): um registro por comando recebido.
+                log.Add(string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy HH:mm:ss} {1} {2}", Agora, comando, status));
+                return status;
+            }
         }
 
-        private EStatusComando Comando(Action acao)
+        private EStatusComando Comando(Action acao, [CallerMemberName] string comando = "")
         {
-            return Comando(() => { acao(); return EStatusComando.Sucesso; });
+            return Comando(() => { acao(); return EStatusComando.Sucesso; }, comando);
         }
 
         private T Ler<T>(Func<T> leitura, T falha)
@@ -862,11 +869,58 @@ namespace Hiro.Classes
         {
             return Comando(() =>
             {
-                if (horario.Hora < 0 || horario.Hora > 23 || horario.Minuto < 0 || horario.Minuto > 59) return EStatusComando.ErroParametro;
+                // Hora 24 e minuto 60 marcam o horário sem uso.
+                bool semUso = horario.Hora == 24 && horario.Minuto == 60;
+                if (!semUso && (horario.Hora < 0 || horario.Hora > 23 || horario.Minuto < 0 || horario.Minuto > 59)) return EStatusComando.ErroParametro;
                 horarios[horario.Codigo] = horario;
                 return EStatusComando.Sucesso;
             });
         }
+
+        private static SConfiguracaoEmail configuracaoEmail = new SConfiguracaoEmail { Endereco = "", Porta = "0", Usuario = "", Senha = "", IdentificacaoPosto = "" };
+        private static readonly Dictionary<char, SDestinatarioSMTP[]> destinatarios = new Dictionary<char, SDestinatarioSMTP[]>();
+        private static readonly List<string> log = new List<string>();
+
+        /// <summary>Os quatro horários de envio de totais; o que nunca foi gravado está sem uso (hora 24, minuto 60).</summary>
+        public List<SHorarioEnvioTotais> GetHorariosEnvioTotais()
+        {
+            return Ler(() => Enumerable.Range(1, 4).Select(c => horarios.TryGetValue(c, out SHorarioEnvioTotais h) ? h
+                : new SHorarioEnvioTotais { Codigo = c, Hora = 24, Minuto = 60 }).ToList(), new List<SHorarioEnvioTotais>());
+        }
+
+        public EStatusComando GetConfiguracaoEmail(ref SConfiguracaoEmail configuracao)
+        {
+            if (!Alcanca()) return EStatusComando.Erro;
+            lock (trava) configuracao = configuracaoEmail;
+            return EStatusComando.Sucesso;
+        }
+
+        public EStatusComando SetConfiguracaoEmail(SConfiguracaoEmail configuracao) { return Comando(() => { configuracaoEmail = configuracao; }); }
+
+        /// <summary>Os quatro destinatários do tipo ('P' posto, 'T' técnica), códigos 1 a 4.</summary>
+        public List<SDestinatarioSMTP> GetDestinatariosSMTP(char tipo)
+        {
+            return Ler(() => Enumerable.Range(1, 4).Select(c => destinatarios.TryGetValue(tipo, out SDestinatarioSMTP[] d) && d[c - 1].Codigo == c ? d[c - 1]
+                : new SDestinatarioSMTP { Codigo = c, Tipo = tipo, Email = "" }).ToList(), new List<SDestinatarioSMTP>());
+        }
+
+        public EStatusComando SetDestinatarioSMTP(SDestinatarioSMTP destinatario)
+        {
+            return Comando(() =>
+            {
+                if (destinatario.Codigo < 1 || destinatario.Codigo > 4 || (destinatario.Tipo != 'P' && destinatario.Tipo != 'T')) return EStatusComando.ErroParametro;
+                if (!destinatarios.ContainsKey(destinatario.Tipo)) destinatarios[destinatario.Tipo] = new SDestinatarioSMTP[4];
+                destinatarios[destinatario.Tipo][destinatario.Codigo - 1] = destinatario;
+                return EStatusComando.Sucesso;
+            });
+        }
+
+        public EStatusComando SetHiroFrota2(SHiroFrota2 dados) { return Comando(() => { frota2 = dados; frota2.ErroLeitura = false; }); }
+
+        public EStatusComando SetHiroFrota3(SHiroFrota3 dados) { return Comando(() => { frota3 = dados; frota3.ErroLeitura = false; }); }
+
+        /// <summary>O log do concentrador: os comandos recebidos, com data e resultado. Null sem comunicação.</summary>
+        public List<string> GetLogConcentrador() { return Ler(() => new List<string>(log), null); }
 
         /// <summary>Capacidade da memória de firmware do concentrador simulado.</summary>
         private const long MemoriaFirmware = 1024 * 1024;

@@ -30,4 +30,6 @@ namespace Hiro.Enumeracoes
     public enum ETankTypes { None = 0, LiquidHorizontalCylindrical, LiquidHorizontalCylindricalInclined, LiquidVertical }
 
     public enum ELeitorStatus { NL = 0 }
+
+    public enum EProduto { Hydra = 1, Pipe = 5 }
 }
