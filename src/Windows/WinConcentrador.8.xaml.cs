@@ -325,10 +325,17 @@ namespace FensaZo.Windows
                 foreach (SHorarioEnvioTotais horario in horarios)
                 {
                     // Hora 24 (minuto 60) marca o horário sem uso, que fica em "--".
-                    if (horario.Codigo >= 1 && horario.Codigo <= 4 && horario.Hora >= 0 && horario.Hora < 24)
+                    if (horario.Codigo < 1 || horario.Codigo > 4)
+                        continue;
+                    if (horario.Hora >= 0 && horario.Hora < 24)
                     {
                         SetarValorDaPropriedadeDoControle(cmbHoras[horario.Codigo - 1], ComboBox.SelectedValueProperty.Name, horario.Hora);
                         SetarValorDaPropriedadeDoControle(cmbMinutos[horario.Codigo - 1], ComboBox.SelectedValueProperty.Name, horario.Minuto);
+                    }
+                    else
+                    {
+                        SetarValorDaPropriedadeDoControle(cmbHoras[horario.Codigo - 1], ComboBox.SelectedIndexProperty.Name, 0);
+                        SetarValorDaPropriedadeDoControle(cmbMinutos[horario.Codigo - 1], ComboBox.SelectedIndexProperty.Name, 0);
                     }
                 }
             }
@@ -370,7 +377,7 @@ namespace FensaZo.Windows
             {
                 BloquearJanelaConcentrador();
                 List<int> tanques = principal.Comunicacao.GetTabelaTanques();
-                if (tanques.Count == 0)
+                if (tanques == null || tanques.Count == 0)
                 {
                     MessageBox.Show("Não foi possível obter a lista de tanques do concentrador.", "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
