@@ -402,7 +402,7 @@ namespace FensaZo.Classes
                 resultado.ArquivoTemPrecos = blnPrecos && noMapa != null;
                 if (resultado.ArquivoTemMapa || resultado.ArquivoTemPrecos)
                 {
-                    resultado.MapaImportado = Importar(() => Bombas = noMapa.SelectNodes("Bombas/Bomba").Cast<XmlNode>().Select(GetBombaDoXML).ToList());
+                    resultado.MapaImportado = Importar(() => Bombas = noMapa.SelectNodes("Bombas/Bomba").Cast<XmlNode>().Select(no => GetBombaDoXML(no, ModelosDeBombas, Combustiveis)).ToList());
                     resultado.PrecosImportados = resultado.ArquivoTemPrecos && resultado.MapaImportado;
                 }
 
