@@ -376,7 +376,7 @@ namespace FensaZo.Windows
                     return "";
                 }
 
-                if (!resultadoImportacao.MedidorImportado)
+                if (!resultadoImportacao.FrotaImportado)
                     return "Erro ao ler o registro de Hiro Frota.";
 
                 // Only ACK_OK counts as success. Any other device status is reported as a failure.
