@@ -91,7 +91,10 @@ namespace FensaZo.Classes
 
             XmlElement combustiveis = AdicionarElemento(raiz, "Combustiveis", null);
             for (int i = 0; i < 15; i++)
-                AdicionarElemento(combustiveis, "Combustivel", i < Combustiveis.Count ? Combustiveis[i].Descricao : "");
+            {
+                XmlElement combustivel = AdicionarElemento(combustiveis, "Combustivel", i < Combustiveis.Count ? Combustiveis[i].Descricao : "");
+                combustivel.SetAttribute("Grupo", i < Combustiveis.Count ? Combustiveis[i].Grupo.ToString() : "0");
+            }
 
             SConfiguracaoEmail email = concentrador.ConfiguracaoEmail;
             XmlElement servidor = AdicionarElemento(raiz, "ConfiguracoesServidor", null);
@@ -150,8 +153,7 @@ namespace FensaZo.Classes
             XmlNodeList nosCombustiveis = raiz["Combustiveis"].ChildNodes;
             for (int i = 0; i < nosCombustiveis.Count; i++)
             {
-                string descricao = nosCombustiveis[i].InnerText;
-                combustiveis.Add(new SCombustivel { Codigo = i + 1, Descricao = descricao, Grupo = Math.Max(0, Array.IndexOf(COMBUSTIVEIS_PADRAO, descricao)) });
+                combustiveis.Add(new SCombustivel { Codigo = i + 1, Descricao = nosCombustiveis[i].InnerText, Grupo = int.Parse(nosCombustiveis[i].Attributes["Grupo"].Value) });
             }
             Combustiveis = combustiveis;
             Concentrador.Combustiveis = combustiveis;
@@ -210,7 +212,8 @@ namespace FensaZo.Classes
         {
             XmlDocument doc = pai as XmlDocument ?? pai.OwnerDocument;
             XmlElement elemento = doc.CreateElement(nome);
-            if (valor != null)
+            // Um valor vazio fica como elemento vazio: um texto vazio seria gravado como quebra de linha.
+            if (!string.IsNullOrEmpty(valor))
                 elemento.InnerText = valor;
             pai.AppendChild(elemento);
             return elemento;
