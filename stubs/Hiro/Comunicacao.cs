@@ -73,7 +73,7 @@ namespace Hiro.Classes
         private static Dictionary<string, string> LerIdentidade()
         {
             var d = new Dictionary<string, string>
-            { ["FirmwareAplicativo"] = "236", ["FirmwareBIOS"] = "1", ["Protocolo"] = "1.61.0", ["ProdutoId"] = "1", ["VersaoHardware"] = "1.0" };
+            { ["FirmwareAplicativo"] = "236", ["FirmwareBIOS"] = "1", ["Protocolo"] = "1.61.0", ["ProdutoId"] = "1", ["VersaoHardware"] = "1.0", ["VersaoLeitor"] = "1.00", ["Produto"] = "Hiro" };
             string arquivo = Path.Combine(Path.GetDirectoryName(typeof(Comunicacao).Assembly.Location) ?? "", "Hiro.ini");
             if (File.Exists(arquivo))
                 foreach (string linha in File.ReadAllLines(arquivo))
@@ -112,7 +112,9 @@ namespace Hiro.Classes
 
         public Comunicacao()
         {
+            // Sem meio gravado: serial "COM0", o valor que a janela principal trata como porta não configurada.
             tipoGravado = ETipoComunicacao.SERIAL;
+            parametrosGravados = new List<string> { "COM0" };
             try
             {
                 if (File.Exists(arquivoMeio))
@@ -148,7 +150,8 @@ namespace Hiro.Classes
             switch (TipoComunicacao)
             {
                 case ETipoComunicacao.SERIAL:
-                    return Regex.IsMatch(p0, @"^(COM\d+|/dev/tty\w+)$", RegexOptions.IgnoreCase);
+                    // Não há COM0 no Windows: é a porta não configurada.
+                    return Regex.IsMatch(p0, @"^(COM[1-9]\d*|/dev/tty\w+)$", RegexOptions.IgnoreCase);
                 case ETipoComunicacao.USB:
                     return p.Count > 1 && ushort.TryParse(p0, out _) && ushort.TryParse(p[1], out _);
                 case ETipoComunicacao.USBPlus:
@@ -258,6 +261,7 @@ namespace Hiro.Classes
                     Protocolo = protocolo,
                     FmtProtocolo = protocolo,
                     Produto_Id = int.Parse(identidade["ProdutoId"]),
+                    NomeProduto = identidade["Produto"],
                     Combustiveis = Enumerable.Range(1, 15).Select(c => LerCombustivel(c)).ToList(),
                     HorarioEnvioTotais = horarios.Values.OrderBy(h => h.Codigo).ToList()
                 };
@@ -360,12 +364,17 @@ namespace Hiro.Classes
 
         public EStatusComando SetConfiguracaoBicoComRadio(Bico bico) { return GravarConfiguracaoBico(bico); }
 
-        /// <summary>Com a quantidade de bicos abre o envio do mapa; com 0 o fecha, conferindo a quantidade.</summary>
+        /// <summary>Com a quantidade de bicos começa um mapa novo (apaga o anterior); com 0 o fecha, conferindo a quantidade.</summary>
         public bool SetMapaBomboas(int qtdBicos)
         {
             return Ler(() =>
             {
-                if (qtdBicos > 0) { qtdMapa = qtdBicos; return true; }
+                if (qtdBicos > 0)
+                {
+                    foreach (EstadoBico e in bicos.Values) e.Config = null;
+                    qtdMapa = qtdBicos;
+                    return true;
+                }
                 bool ok = qtdMapa == 0 || bicos.Values.Count(b => b.Config != null) == qtdMapa;
                 qtdMapa = 0;
                 return ok;
@@ -696,16 +705,19 @@ namespace Hiro.Classes
             return Comando(() =>
             {
                 if (leitorEmConfiguracao == null) return EStatusComando.ErroProcessamento;
-                string versao = identidade.TryGetValue("VersaoLeitor", out string v) ? v : identidade["FirmwareAplicativo"];
+                string versao = identidade["VersaoLeitor"];
                 leitores[leitorEmConfiguracao.Value] = new List<string> { versao, versao };
                 leitorEmConfiguracao = null;
                 return EStatusComando.Sucesso;
             });
         }
 
+        /// <summary>Versões dos dois leitores de cada canal de bomba (1 a 16); "0.0.0" onde não há leitor.</summary>
         public Dictionary<int, List<string>> GetVersaoLeitores()
         {
-            return Ler(() => leitores.ToDictionary(l => l.Key, l => new List<string>(l.Value)), new Dictionary<int, List<string>>());
+            return Ler(() => Enumerable.Range(1, 16).ToDictionary(c => c,
+                c => leitores.TryGetValue(c, out List<string> v) ? new List<string>(v) : new List<string> { "0.0.0", "0.0.0" }),
+                new Dictionary<int, List<string>>());
         }
 
         public EStatusComando StartCadastroWiTag()
