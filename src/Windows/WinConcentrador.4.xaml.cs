@@ -379,7 +379,7 @@ namespace FensaZo.Windows
                 if (!resultadoImportacao.FrotaImportado)
                     return "Erro ao ler o registro de Hiro Frota.";
 
-                // Only ACK_OK counts as success. Any other device status is reported as a failure.
+                // Only Sucesso counts as success. Any other device status is reported as a failure.
                 if (principal.Comunicacao.SetHiroFrota(principal.dadosHiroFrota) != Hiro.Enumeracoes.EStatusComando.Sucesso)
                     return "Erro ao atualizar Hiro Frota no equipamento.";
 
