@@ -784,7 +784,7 @@ namespace FensaZo
                     strErro = erro.Message;
                 else
                     strErro = operacoes.GetMensagemDeErro(erro, "Erro ao iniciar a leitura de status dos bicos", this.GetType().Namespace, this.GetType().ToString(), "IniciarLeituraDeStatusDosBicos");
-                lblStatusLeitura.Content = "Status da leitura: OFF LINE.";
+                lblStatusBicos.Content = "Status da leitura: OFF LINE";
                 MessageBox.Show(strErro, "Leitura de status dos bicos", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -1680,7 +1680,7 @@ namespace FensaZo
                         isToInterromperComunicacao = false;
                         principal.BombasControl = new List<BombaControl>();
                         InterromperLeituraDeStatusDosBicos();
-                        InterromperLeituraDeStatusDosBicos();
+                        InterromperLeituraDeAbastecimentos();
                         principal.AlteracaoBombas = false;
                         SetarValorDaPropriedadeDoControle(lblDataHora, "Foreground", Brushes.Gray);
                         canComunicar = false;
@@ -2697,7 +2697,7 @@ namespace FensaZo
                     Convert.ToInt32(principal.Concentrador.FirmwareAplicativo) >= 155);
                 GetAbastecimentos();
             }
-            finally
+            catch
             {
                 AtualizarStatus("Sem Comunicação...");
                 InterromperLeituraDeAbastecimentos();
