@@ -136,8 +136,8 @@ namespace FensaZo.Windows
         }
 
         /// <summary>
-        /// O concentrador entrega um abastecimento por leitura; a confirmação de cada um libera o seguinte,
-        /// até a memória ficar vazia.
+        /// O concentrador entrega um abastecimento por leitura (o mais antigo ainda não confirmado); a confirmação
+        /// de cada um libera o seguinte, até a memória ficar vazia.
         /// </summary>
         private void LerMemoria()
         {
@@ -158,7 +158,11 @@ namespace FensaZo.Windows
                             abastecimento.CartaoMotorista.Codigo, abastecimento.Endereco, abastecimento.Status, abastecimento.Bico.Combustivel.Descricao });
 
                 this.principal.Comunicacao.SetConfirmacaoLeituraAbastecimento(abastecimento);
+                int idConfirmado = abastecimento.ID;
                 abastecimento = this.principal.Comunicacao.GetLeituraDeAbastecimento(false);
+                // Se a confirmação não foi aceita o concentrador devolve o mesmo abastecimento: a leitura para.
+                if (abastecimento != null && abastecimento.ID == idConfirmado)
+                    break;
             }
         }
 
