@@ -13,11 +13,8 @@ using System.Windows.Threading;
 using System.IO;
 using System.Windows.Interop;
 using TAlex.WPF.Controls;
-using AvalonControlsLibrary.Controls;
-using FensaZo.Windows.UserControls;
 using FensaZo.Classes;
 using FensaZo.Enumeracoes;
-using FensaZo.Controles;
 using Operacoes.Classes;
 
 namespace FensaZo.Windows
@@ -379,10 +376,10 @@ namespace FensaZo.Windows
                     return "";
                 }
 
-                if (!resultadoImportacao.MedidorImportado)
+                if (!resultadoImportacao.FrotaImportado)
                     return "Erro ao ler o registro de Hiro Frota.";
 
-                // Only ACK_OK counts as success. Any other device status is reported as a failure.
+                // Only Sucesso counts as success. Any other device status is reported as a failure.
                 if (principal.Comunicacao.SetHiroFrota(principal.dadosHiroFrota) != Hiro.Enumeracoes.EStatusComando.Sucesso)
                     return "Erro ao atualizar Hiro Frota no equipamento.";
 
