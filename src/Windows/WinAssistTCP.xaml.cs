@@ -204,7 +204,7 @@ namespace FensaZo.Windows
                         break;
                 }
                 // StartComm, SetConfiguracaoLan and StopComm run in this order on the worker
-                // thread; only CMD_OK counts as success, and any other status shows the error box.
+                // thread; only Sucesso counts as success, and any other status shows the error box.
                 principal.Comunicacao.StartComm();
                 resultado = principal.Comunicacao.SetConfiguracaoLan(newTcpConfig) == EStatusComando.Sucesso;
                 principal.Comunicacao.StopComm();

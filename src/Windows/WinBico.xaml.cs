@@ -111,7 +111,7 @@ namespace FensaZo.Windows
                         if (principal.Concentrador.FmtProtocolo.CompareTo("1.50.0") >= 0 && principal.Concentrador.Produto_Id == 5)
                         {
                             this.cmbCombustivel.Items.Add(TEXTO_NENHUM_TANQUE);
-                            // Tanks whose TankType is NaoPossui are left out. Each item is built
+                            // Tanks whose TankType is None are left out. Each item is built
                             // as "Tanque {Addr}- {Name}"; btnGravar_Click takes the tank number
                             // back out of this text, so the two formats must stay in step.
                             for (int cnt = 0; cnt < this.principal.TanquesHT.Count; cnt++)

@@ -742,11 +742,11 @@ namespace FensaZo.Windows
                         // failed.
                         bicoNivel = principal.Comunicacao.GetStatusBico(intBico);
 
-                        // Only a nozzle in STATUS_BICO_LIVRE or STATUS_BICO_MANG is written. Any
+                        // Only a nozzle in Liberado or Reg is written. Any
                         // other status gets the failure icon and sends nothing.
                         if (bicoNivel.Status == EStatusBico.Liberado || bicoNivel.Status == EStatusBico.Reg)
                         {
-                            // Starts as COMANDO_OK so that levels left at 0 are skipped without
+                            // Starts as Sucesso so that levels left at 0 are skipped without
                             // counting as errors. The row fails only if a command that was
                             // actually sent fails.
                             resultadoComando = EStatusComando.Sucesso;

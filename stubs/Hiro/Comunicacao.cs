@@ -48,7 +48,8 @@ namespace Hiro.Classes
         private static readonly List<Dispositivo> registrados = new List<Dispositivo>();
         private static readonly List<Abastecimento> memoria = new List<Abastecimento>();
         private static readonly HashSet<string> witags = new HashSet<string>();
-        private static List<int> tabelaTanques = new List<int>(), bicosTanques = new List<int>(), bicosImpressoras = new List<int>();
+        // Um concentrador novo tem a tabela dos 16 tanques sem combustível (0 = sem tanque), como o programa a lê.
+        private static List<int> tabelaTanques = Enumerable.Repeat(0, 16).ToList(), bicosTanques = new List<int>(), bicosImpressoras = new List<int>();
         private static readonly Dictionary<string, string> identidade = LerIdentidade();
         private static int id = 1, ultimoAbastecimento, qtdMapa, radioCanal = 11;
         private static short ticketTipo, modoPreco;
@@ -308,12 +309,15 @@ namespace Hiro.Classes
         /// <summary>O concentrador está bloqueado pelo servidor de bloqueio (Bloqueado=1 em Hiro.ini).</summary>
         public bool GetEstadoBloqueio() { return Ler(() => identidade.TryGetValue("Bloqueado", out string b) && b == "1", false); }
 
-        /// <summary>[0] relógio, [1] sinais de rádio, [2] abastecimentos na memória, [3] situação dos bicos, [4] leitores.</summary>
+        /// <summary>
+        /// [0] relógio, [1] e [2] "1" se há abastecimento na memória (lido pela janela principal com e sem apagar),
+        /// [3] situação dos bicos, [4] leitores.
+        /// </summary>
         public List<string> GetStatusFast()
         {
             return Ler(() => new List<string>
             {
-                Agora.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("pt-BR")), SinaisRadio(), memoria.Count.ToString(),
+                Agora.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("pt-BR")), memoria.Count > 0 ? "1" : "0", memoria.Count > 0 ? "1" : "0",
                 StatusTodosBicos(), new string(Enumerable.Range(1, 16).Select(k => leitores.ContainsKey(k) ? '1' : '0').ToArray())
             }, new List<string>());
         }
@@ -763,13 +767,24 @@ namespace Hiro.Classes
             return Comando(() => { if (canal < 11 || canal > 26) return EStatusComando.ErroParametro; radioCanal = canal; return EStatusComando.Sucesso; });
         }
 
-        /// <summary>Um dígito de sinal (0 a 9) por canal, 1 a 50, dos dispositivos registrados ao alcance.</summary>
+        /// <summary>As bombas rádio ficam registradas pelo mapa: os bicos gravados com o MAC da bomba.</summary>
+        private static IEnumerable<Bico> BicosRadio()
+        {
+            return bicos.Values.Where(e => e.Config?.MAC != null && e.Config.MAC.Any(b => b != 0)).Select(e => e.Config);
+        }
+
+        /// <summary>
+        /// Um dígito de sinal (0 a 9) por canal, 1 a 50, dos dispositivos registrados ao alcance; a bomba rádio
+        /// no canal do seu bico (slot * 4 + canal + 1).
+        /// </summary>
         private static string SinaisRadio()
         {
             char[] s = new string('0', 50).ToCharArray();
-            foreach (Dispositivo d in registrados.Where(r => r.Canal >= 1 && r.Canal <= 50))
+            var canais = registrados.Select(r => new { r.Canal, MAC = r.MACBytes })
+                .Concat(BicosRadio().Select(b => new { Canal = b.Slot * 4 + b.Canal + 1, b.MAC }));
+            foreach (var d in canais.Where(r => r.Canal >= 1 && r.Canal <= 50))
             {
-                Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(d.MACBytes));
+                Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(d.MAC));
                 if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(9, a.SinalRadio)));
             }
             return new string(s);
@@ -786,7 +801,7 @@ namespace Hiro.Classes
         public List<Dispositivo> GetNovosRadios()
         {
             return Ler(() => buscaRadio
-                    ? noAlcance.Where(n => !registrados.Any(r => r.MACBytes.SequenceEqual(n.MACBytes)))
+                    ? noAlcance.Where(n => !registrados.Any(r => r.MACBytes.SequenceEqual(n.MACBytes)) && !BicosRadio().Any(b => b.MAC.SequenceEqual(n.MACBytes)))
                         .Select(n => new Dispositivo { Tipo = n.Tipo, MACBytes = (byte[])n.MACBytes.Clone(), SinalRadio = n.SinalRadio, Flag = n.Flag }).ToList()
                     : new List<Dispositivo>(),
                 new List<Dispositivo> { new Dispositivo { Tipo = ETipoDispositivo.Indefinido } });
@@ -842,12 +857,18 @@ namespace Hiro.Classes
             return Comando(() => { ticketTipo = tipo; ticketLitros = comLitros; ticketFrase = frase ?? ""; });
         }
 
-        /// <summary>Imprime um ticket de teste na impressora do canal; devolve o texto impresso ou vazio se não há impressora.</summary>
+        /// <summary>
+        /// Ticket de teste na impressora do canal: "S" impresso, "N" a impressora registrada não está ao alcance,
+        /// "C" nenhuma impressora registrada no canal; vazio sem comunicação.
+        /// </summary>
         public string TestePrint(int canal)
         {
-            return Ler(() => registrados.Any(r => r.Tipo == ETipoDispositivo.Impressora && r.Canal == canal)
-                ? string.Format("TESTE {0} {1:dd/MM/yyyy HH:mm} {2}", nomesImpressoras.TryGetValue(canal, out string n) ? n : canal.ToString(), Agora, ticketFrase)
-                : "", "");
+            return Ler(() =>
+            {
+                Dispositivo impressora = registrados.FirstOrDefault(r => r.Tipo == ETipoDispositivo.Impressora && r.Canal == canal);
+                if (impressora == null) return "C";
+                return noAlcance.Any(n => n.MACBytes.SequenceEqual(impressora.MACBytes)) ? "S" : "N";
+            }, "");
         }
 
         #endregion
