@@ -307,8 +307,8 @@ namespace FensaZo.Classes
 
         /// <summary>
         /// Exporta os dados escolhidos do Hiro. As configurações gerais são lidas do concentrador; o mapa de bombas
-        /// (com os preços dos bicos), os frentistas, os medidores e o Hiro Frota vêm do que o programa tem; os cartões,
-        /// de todos os tipos, são lidos do concentrador. Com blnAutomatico cada parte vai, sem perguntar, para o seu
+        /// (com os preços dos bicos), os frentistas e a tabela de tanques vêm do que o programa tem; a integração dos
+        /// medidores, o Hiro Frota e os cartões, de todos os tipos, são lidos do concentrador. Com blnAutomatico cada parte vai, sem perguntar, para o seu
         /// arquivo {NumeroSerie}-{nome}.xml em diretorio_configs (as configurações no formato de Concentrador.xsd);
         /// sem ele, todas vão para um arquivo escolhido pelo usuário. Retorna false quando o usuário cancela.
         /// </summary>
@@ -343,9 +343,18 @@ namespace FensaZo.Classes
                     partes.Add("Frentistas", frentistas);
                 }
                 if (blnMedidor)
+                {
+                    LerIntegracaoVeederDoConcentrador();
                     partes.Add("Medidores", GetMedidoresXML());
+                }
                 if (blnFrota)
+                {
+                    SHiroFrota frota = Comunicacao.GetHiroFrota();
+                    if (frota.ErroLeitura)
+                        throw new Exception("Erro: não foi possível ler o Hiro Frota do concentrador.");
+                    dadosHiroFrota = frota;
                     partes.Add("HiroFrota", GetHiroFrotaXML());
+                }
 
                 if (blnAutomatico)
                 {
@@ -513,6 +522,24 @@ namespace FensaZo.Classes
             string servidor = Comunicacao.GetServidorDNS();
             if (!servidor.Equals("-1"))
                 ServidorDNS = servidor.Trim();
+        }
+
+        /// <summary>
+        /// Lê do concentrador a integração com o medidor de tanques (bIntegraVeeder, iInterface e o IP), que a exportação grava.
+        /// </summary>
+        private void LerIntegracaoVeederDoConcentrador()
+        {
+            bool integra = false;
+            short interfaceVeeder = 0;
+            int ip1 = 0, ip2 = 0, ip3 = 0, ip4 = 0;
+            if (Comunicacao.GetIntegracaoVeeder(ref integra, ref interfaceVeeder, ref ip1, ref ip2, ref ip3, ref ip4) != EStatusComando.Sucesso)
+                throw new Exception("Erro: não foi possível ler a integração dos medidores do concentrador.");
+            bIntegraVeeder = integra;
+            iInterface = interfaceVeeder;
+            iLanIP1 = ip1;
+            iLanIP2 = ip2;
+            iLanIP3 = ip3;
+            iLanIP4 = ip4;
         }
 
         private XmlDocument GetCartoesXML()

@@ -359,7 +359,8 @@ namespace FensaZo.Windows
             catch
             {
                 // Any exception discards the messages gathered so far and returns this single line
-                // instead.
+                // instead. The busy flag is released, or the caller's waits would never end.
+                isOcupado = false;
                 return "Erro ao importar as configurações do Hiro.";
             }
         }

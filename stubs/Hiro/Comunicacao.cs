@@ -48,7 +48,8 @@ namespace Hiro.Classes
         private static readonly List<Dispositivo> registrados = new List<Dispositivo>();
         private static readonly List<Abastecimento> memoria = new List<Abastecimento>();
         private static readonly HashSet<string> witags = new HashSet<string>();
-        private static List<int> tabelaTanques = new List<int>(), bicosTanques = new List<int>(), bicosImpressoras = new List<int>();
+        // A tabela de tanques tem sempre as 16 posições (código do combustível de cada tanque, 0 = sem combustível).
+        private static List<int> tabelaTanques = Enumerable.Repeat(0, 16).ToList(), bicosTanques = new List<int>(), bicosImpressoras = new List<int>();
         private static readonly Dictionary<string, string> identidade = LerIdentidade();
         private static int id = 1, ultimoAbastecimento, qtdMapa, radioCanal = 11;
         private static short ticketTipo, modoPreco;
@@ -842,12 +843,18 @@ namespace Hiro.Classes
             return Comando(() => { ticketTipo = tipo; ticketLitros = comLitros; ticketFrase = frase ?? ""; });
         }
 
-        /// <summary>Imprime um ticket de teste na impressora do canal; devolve o texto impresso ou vazio se não há impressora.</summary>
+        /// <summary>
+        /// Imprime um ticket de teste na impressora do canal: "S" impresso, "N" a impressora registrada não está ao alcance,
+        /// "C" não há impressora registrada no canal; vazio sem comunicação.
+        /// </summary>
         public string TestePrint(int canal)
         {
-            return Ler(() => registrados.Any(r => r.Tipo == ETipoDispositivo.Impressora && r.Canal == canal)
-                ? string.Format("TESTE {0} {1:dd/MM/yyyy HH:mm} {2}", nomesImpressoras.TryGetValue(canal, out string n) ? n : canal.ToString(), Agora, ticketFrase)
-                : "", "");
+            return Ler(() =>
+            {
+                Dispositivo impressora = registrados.FirstOrDefault(r => r.Tipo == ETipoDispositivo.Impressora && r.Canal == canal);
+                if (impressora == null) return "C";
+                return noAlcance.Any(n => n.MACBytes.SequenceEqual(impressora.MACBytes)) ? "S" : "N";
+            }, "");
         }
 
         #endregion
