@@ -308,12 +308,12 @@ namespace Hiro.Classes
         /// <summary>O concentrador está bloqueado pelo servidor de bloqueio (Bloqueado=1 em Hiro.ini).</summary>
         public bool GetEstadoBloqueio() { return Ler(() => identidade.TryGetValue("Bloqueado", out string b) && b == "1", false); }
 
-        /// <summary>[0] relógio, [1] sinais de rádio, [2] abastecimentos na memória, [3] situação dos bicos, [4] leitores.</summary>
+        /// <summary>[0] relógio, [1] e [2] "1" quando há abastecimento na memória (lido apagando / sem apagar), [3] situação dos bicos, [4] leitores.</summary>
         public List<string> GetStatusFast()
         {
             return Ler(() => new List<string>
             {
-                Agora.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("pt-BR")), SinaisRadio(), memoria.Count.ToString(),
+                Agora.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("pt-BR")), memoria.Count > 0 ? "1" : "0", memoria.Count > 0 ? "1" : "0",
                 StatusTodosBicos(), new string(Enumerable.Range(1, 16).Select(k => leitores.ContainsKey(k) ? '1' : '0').ToArray())
             }, new List<string>());
         }
@@ -763,14 +763,14 @@ namespace Hiro.Classes
             return Comando(() => { if (canal < 11 || canal > 26) return EStatusComando.ErroParametro; radioCanal = canal; return EStatusComando.Sucesso; });
         }
 
-        /// <summary>Um dígito de sinal (0 a 9) por canal, 1 a 50, dos dispositivos registrados ao alcance.</summary>
+        /// <summary>Um dígito de sinal (0 a 4, os níveis que os controles mostram) por canal, 1 a 50, dos dispositivos registrados ao alcance.</summary>
         private static string SinaisRadio()
         {
             char[] s = new string('0', 50).ToCharArray();
             foreach (Dispositivo d in registrados.Where(r => r.Canal >= 1 && r.Canal <= 50))
             {
                 Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(d.MACBytes));
-                if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(9, a.SinalRadio)));
+                if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(4, a.SinalRadio)));
             }
             return new string(s);
         }

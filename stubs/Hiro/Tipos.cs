@@ -177,7 +177,7 @@ namespace Hiro.Classes
         public int VirgulaPU { get; set; }
         public byte[] MAC { get; set; } = new byte[8];
         public int Tanque { get; set; }
-        public SCombustivel Combustivel { get; set; }
+        public SCombustivel Combustivel { get; set; } = new SCombustivel { Descricao = "" }; // bico novo: sem combustível (código 0)
         public LeitorDeCartao LeitorDeCartao { get; set; }
         public ELeitorStatus LeitorStatus { get; set; }
         public EStatusBico Status { get; set; }
