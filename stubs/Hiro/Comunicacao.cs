@@ -763,7 +763,7 @@ namespace Hiro.Classes
             return Comando(() => { if (canal < 11 || canal > 26) return EStatusComando.ErroParametro; radioCanal = canal; return EStatusComando.Sucesso; });
         }
 
-        /// <summary>Um dígito de sinal (0 a 4, os níveis que os controles mostram) por canal, 1 a 50, dos dispositivos registrados ao alcance.</summary>
+        /// <summary>Um dígito de sinal (0 a 4, os níveis que os controles mostram) por canal, 1 a 50, dos dispositivos registrados e das bombas rádio do mapa ao alcance.</summary>
         private static string SinaisRadio()
         {
             char[] s = new string('0', 50).ToCharArray();
@@ -771,6 +771,13 @@ namespace Hiro.Classes
             {
                 Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(d.MACBytes));
                 if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(4, a.SinalRadio)));
+            }
+            // Bombas rádio: as do mapa (bico com MAC), no canal da bomba (1 a 16).
+            foreach (Bico b in bicos.Values.Where(e => e.Config?.MAC != null && e.Config.MAC.Any(x => x != 0)).Select(e => e.Config))
+            {
+                Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(b.MAC));
+                int canal = b.Slot * 4 + b.Canal + 1;
+                if (a != null && canal <= 16) s[canal - 1] = (char)('0' + Math.Max(0, Math.Min(4, a.SinalRadio)));
             }
             return new string(s);
         }
@@ -782,11 +789,12 @@ namespace Hiro.Classes
             return Comando(() => { if (iniciar && !radioAtivo) return EStatusComando.ErroProcessamento; buscaRadio = iniciar; return EStatusComando.Sucesso; });
         }
 
-        /// <summary>Durante a busca, os dispositivos ao alcance ainda não registrados; sem resposta, um de tipo Indefinido.</summary>
+        /// <summary>Durante a busca, os dispositivos ao alcance ainda não registrados nem no mapa (bomba rádio); sem resposta, um de tipo Indefinido.</summary>
         public List<Dispositivo> GetNovosRadios()
         {
             return Ler(() => buscaRadio
-                    ? noAlcance.Where(n => !registrados.Any(r => r.MACBytes.SequenceEqual(n.MACBytes)))
+                    ? noAlcance.Where(n => !registrados.Any(r => r.MACBytes.SequenceEqual(n.MACBytes))
+                                           && !bicos.Values.Any(e => e.Config?.MAC != null && e.Config.MAC.SequenceEqual(n.MACBytes)))
                         .Select(n => new Dispositivo { Tipo = n.Tipo, MACBytes = (byte[])n.MACBytes.Clone(), SinalRadio = n.SinalRadio, Flag = n.Flag }).ToList()
                     : new List<Dispositivo>(),
                 new List<Dispositivo> { new Dispositivo { Tipo = ETipoDispositivo.Indefinido } });
