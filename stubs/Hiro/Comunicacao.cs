@@ -774,7 +774,7 @@ namespace Hiro.Classes
         }
 
         /// <summary>
-        /// Um dígito de sinal (0 a 9) por canal, 1 a 50, dos dispositivos registrados ao alcance; a bomba rádio
+        /// Um dígito de sinal (0 a 4, os níveis que os controles mostram) por canal, 1 a 50, dos dispositivos registrados ao alcance; a bomba rádio
         /// no canal do seu bico (slot * 4 + canal + 1).
         /// </summary>
         private static string SinaisRadio()
@@ -785,7 +785,7 @@ namespace Hiro.Classes
             foreach (var d in canais.Where(r => r.Canal >= 1 && r.Canal <= 50))
             {
                 Dispositivo a = noAlcance.FirstOrDefault(n => n.MACBytes.SequenceEqual(d.MAC));
-                if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(9, a.SinalRadio)));
+                if (a != null) s[d.Canal - 1] = (char)('0' + Math.Max(0, Math.Min(4, a.SinalRadio)));
             }
             return new string(s);
         }
@@ -797,7 +797,7 @@ namespace Hiro.Classes
             return Comando(() => { if (iniciar && !radioAtivo) return EStatusComando.ErroProcessamento; buscaRadio = iniciar; return EStatusComando.Sucesso; });
         }
 
-        /// <summary>Durante a busca, os dispositivos ao alcance ainda não registrados; sem resposta, um de tipo Indefinido.</summary>
+        /// <summary>Durante a busca, os dispositivos ao alcance ainda não registrados nem no mapa (bomba rádio); sem resposta, um de tipo Indefinido.</summary>
         public List<Dispositivo> GetNovosRadios()
         {
             return Ler(() => buscaRadio
