@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using FensaZo.Controls;
 using Hiro.Classes;
 
@@ -29,7 +31,11 @@ namespace FensaZo.Classes
                     return;
 
                 if (!Abastecimentos.Exists(a => a.ID == abastecimento.ID))
+                {
                     Abastecimentos.Add(abastecimento);
+                    if (GravarEmArquivo && !string.IsNullOrEmpty(NomeArquivo))
+                        GravarAbastecimentoNoArquivo(abastecimento);
+                }
 
                 if (apagarLidos && confirmarLeitura)
                     Comunicacao.SetConfirmacaoLeituraAbastecimento(abastecimento);
@@ -38,6 +44,25 @@ namespace FensaZo.Classes
             {
                 throw new Exception(GetMensagem(ex, "Erro ao ler os abastecimentos do concentrador", "GetAbastecimentos"));
             }
+        }
+
+        /// <summary>
+        /// Acrescenta o abastecimento ao arquivo de leitura configurado (pasta DiretorioArquivo, arquivo do modelo NomeArquivo),
+        /// uma linha por abastecimento: ID;bico;data e hora;litros;preço unitário;valor;encerrante;funcionário. No modelo
+        /// "com matrícula cartão" o funcionário é a matrícula do frentista dono do cartão; nos outros, o código do cartão.
+        /// </summary>
+        private void GravarAbastecimentoNoArquivo(Abastecimento abastecimento)
+        {
+            string funcionario = abastecimento.CartaoFuncionario?.Codigo;
+            Frentista frentista = Frentistas.Find(f => f.Cartao != null && f.Cartao.Codigo == funcionario);
+            if (NomeArquivo.Contains("matrícula") && frentista != null)
+                funcionario = frentista.Matricula.ToString();
+
+            CultureInfo ci = CultureInfo.InvariantCulture;
+            File.AppendAllText(Path.Combine(DiretorioArquivo, NomeArquivo.Split('(')[0].Trim()),
+                string.Join(";", abastecimento.ID, abastecimento.Bico.Numero, abastecimento.DataHora.ToString("dd/MM/yyyy HH:mm:ss"),
+                            abastecimento.LitrosAbastecidos.ToString("0.000", ci), abastecimento.ValorPorLitro.ToString("0.000", ci),
+                            abastecimento.ValorAbastecido.ToString("0.00", ci), abastecimento.Bico.EncerranteLitro, funcionario) + Environment.NewLine);
         }
 
         #endregion
