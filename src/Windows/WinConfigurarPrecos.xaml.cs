@@ -487,9 +487,9 @@ namespace FensaZo.Windows
         private void setModoPrecos()
         {
             // The card-price options are hidden when no controller is known, or when its protocol
-            // string sorts below "1.46.0" and Produto_Id is not 1. CompareTo is an ordinal-style
+            // string sorts below "1.46.0" or Produto_Id is 1. CompareTo is an ordinal-style
             // string comparison here, not a numeric version comparison.
-            if (principal.Concentrador == null || (principal.Concentrador.FmtProtocolo.CompareTo("1.46.0") < 0 && (principal.Concentrador.Produto_Id != 1)))
+            if (principal.Concentrador == null || (principal.Concentrador.FmtProtocolo.CompareTo("1.46.0") < 0 || (principal.Concentrador.Produto_Id == 1)))
             {
                 SetarValorDaPropriedadeDoGrid(grdTrocaPrecos, "Tag", "0");
                 stpOpcoes.Visibility = Visibility.Hidden;

@@ -175,7 +175,7 @@ namespace FensaZo.Windows
         private void AdicionarSensor()
         {
             AdicioneNovaLinhaNoGrid();
-            int intLinha = dsSensores.Tables["Sensor"].Rows.Count - 1;
+            int intLinha = dtgSensores.Items.Count - 1;
             dtgSensores.Focus();
             DataGridCellInfo cellInfo = new DataGridCellInfo(dtgSensores.Items[intLinha], dtgSensores.Columns[0]);
             dtgSensores.CurrentCell = cellInfo;
@@ -311,7 +311,7 @@ namespace FensaZo.Windows
                         intRowIndex = 0;
                         while (intRowIndex < dtgSensores.Items.Count)
                         {
-                            dsSensores.Tables["Sensor"].Rows[intRowIndex]["Status"] = img;
+                            ((DataRowView)dtgSensores.Items[intRowIndex]).Row["Status"] = img;
                             dtgSensores.UpdateLayout();
                             intRowIndex++;
                         }
@@ -333,9 +333,9 @@ namespace FensaZo.Windows
                             // The row is rewritten with the normalized values and accepted. From
                             // then on it counts as Unchanged, and its address can no longer be
                             // edited.
-                            dsSensores.Tables["Sensor"].Rows[intRowIndex]["Addr"] = int.Parse(elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(2,'0'));
-                            dsSensores.Tables["Sensor"].Rows[intRowIndex]["Name"] = elemento.Row.ItemArray[1].ToString().Replace("_", string.Empty);
-                            dsSensores.Tables["Sensor"].Rows[intRowIndex].AcceptChanges();
+                            elemento.Row["Addr"] = int.Parse(elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(2,'0'));
+                            elemento.Row["Name"] = elemento.Row.ItemArray[1].ToString().Replace("_", string.Empty);
+                            elemento.Row.AcceptChanges();
                         }
                         else
                         {
@@ -368,7 +368,7 @@ namespace FensaZo.Windows
                 // reaches the Stop branch.
                 if (intRowIndex < dtgSensores.Items.Count)
                 {
-                    dsSensores.Tables["Sensor"].Rows[intRowIndex]["Status"] = img;
+                    ((DataRowView)dtgSensores.Items[intRowIndex]).Row["Status"] = img;
                     dtgSensores.UpdateLayout();
                     intRowIndex++;
                 }
@@ -376,7 +376,7 @@ namespace FensaZo.Windows
         }
         private void TxtNumero_OnKeyUp(object sender, KeyEventArgs e)
         {
-            int intLinha = dsSensores.Tables["Sensor"].Rows.Count - 1;
+            int intLinha = dtgSensores.Items.Count - 1;
             DataRowView elemento = (DataRowView)dtgSensores.Items[intLinha];
             if (elemento.Row.ItemArray[0].ToString().Replace("_", "").Length == 2)
             {
@@ -385,7 +385,7 @@ namespace FensaZo.Windows
         }
         private void txtNome_OnKeyUp(object sender, KeyEventArgs e)
         {
-            int intLinha = dsSensores.Tables["Sensor"].Rows.Count - 1;
+            int intLinha = dtgSensores.Items.Count - 1;
             DataRowView elemento = (DataRowView)dtgSensores.Items[intLinha];
             if (elemento.Row.ItemArray[1].ToString().Replace("_", "").Length == 25)
             {
