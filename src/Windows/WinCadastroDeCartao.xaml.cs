@@ -401,7 +401,7 @@ namespace FensaZo.Windows
                     // true. Otherwise the row gets the default Frentista's matricula.
                     if (DeveExibirMatricula)
                     {
-                        if (Principal.Frentistas.Any(f => Equals(f.Cartao.Codigo, cartao.Codigo)))
+                        if (Principal.Frentistas.Any(f => Equals(f.Cartao.Codigo.PadLeft(8, '0'), cartao.Codigo)))
                         {
                             // The registry code is left-padded with zeros to 8 characters before
                             // comparing, e.g. "1234" is compared as "00001234".

@@ -649,9 +649,10 @@ namespace Hiro.Classes
 
         #region Cartões, leitores e Wi-Tag
 
+        /// <summary>O código do cartão é um campo de 8 caracteres: o que chega mais curto é completado com zeros à esquerda.</summary>
         public Cartao GetCadastroDeCartao(string numero, ETipoCartao tipo)
         {
-            return Ler(() => Cartoes(tipo).TryGetValue((numero ?? "").Trim(), out Cartao c)
+            return Ler(() => Cartoes(tipo).TryGetValue((numero ?? "").Trim().PadLeft(8, '0'), out Cartao c)
                 ? new Cartao { Codigo = c.Codigo, Tipo = c.Tipo, Nome = c.Nome, Nivel = c.Nivel } : null, null);
         }
 
@@ -661,6 +662,7 @@ namespace Hiro.Classes
             {
                 string codigo = (numero ?? "").Trim();
                 if (codigo.Length == 0 || codigo.Length > 16 || nivel < 0 || nivel > 3) return EStatusComando.ErroParametro;
+                codigo = codigo.PadLeft(8, '0');
                 Cartoes(tipo)[codigo] = new Cartao { Codigo = codigo, Tipo = tipo, Nome = nome ?? "", Nivel = nivel };
                 return EStatusComando.Sucesso;
             });
@@ -676,7 +678,7 @@ namespace Hiro.Classes
 
         public EStatusComando DeletaRegistroDeCartao(string numero, ETipoCartao tipo)
         {
-            return Comando(() => Cartoes(tipo).Remove((numero ?? "").Trim()) ? EStatusComando.Sucesso : EStatusComando.ErroParametro);
+            return Comando(() => Cartoes(tipo).Remove((numero ?? "").Trim().PadLeft(8, '0')) ? EStatusComando.Sucesso : EStatusComando.ErroParametro);
         }
 
         public EStatusComando DeletaRegistroDeCartao(ETipoCartao tipo) { return Comando(() => Cartoes(tipo).Clear()); }
