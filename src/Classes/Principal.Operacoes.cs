@@ -30,12 +30,7 @@ namespace FensaZo.Classes
                 if (abastecimento == null)
                     return;
 
-                if (!Abastecimentos.Exists(a => a.ID == abastecimento.ID))
-                {
-                    Abastecimentos.Add(abastecimento);
-                    if (GravarEmArquivo && !string.IsNullOrEmpty(NomeArquivo))
-                        GravarAbastecimentoNoArquivo(abastecimento);
-                }
+                AdicionarAbastecimento(abastecimento);
 
                 if (apagarLidos && confirmarLeitura)
                     Comunicacao.SetConfirmacaoLeituraAbastecimento(abastecimento);
@@ -44,6 +39,19 @@ namespace FensaZo.Classes
             {
                 throw new Exception(GetMensagem(ex, "Erro ao ler os abastecimentos do concentrador", "GetAbastecimentos"));
             }
+        }
+
+        /// <summary>
+        /// Acrescenta à lista Abastecimentos um abastecimento lido do concentrador que ainda não está nela e, com
+        /// "Gravar abastecimentos em arquivo", o grava no arquivo configurado.
+        /// </summary>
+        public void AdicionarAbastecimento(Abastecimento abastecimento)
+        {
+            if (Abastecimentos.Exists(a => a.ID == abastecimento.ID))
+                return;
+            Abastecimentos.Add(abastecimento);
+            if (GravarEmArquivo && !string.IsNullOrEmpty(NomeArquivo))
+                GravarAbastecimentoNoArquivo(abastecimento);
         }
 
         /// <summary>

@@ -158,9 +158,8 @@ namespace FensaZo.Windows
                             abastecimento.CartaoMotorista.Codigo, abastecimento.Endereco, abastecimento.Status, abastecimento.Bico.Combustivel.Descricao });
 
                 // Confirmado, o abastecimento sai da memória do concentrador: fica na lista do programa (grid da
-                // janela principal), como na leitura que apaga os lidos.
-                if (!this.principal.Abastecimentos.Exists(a => a.ID == abastecimento.ID))
-                    this.principal.Abastecimentos.Add(abastecimento);
+                // janela principal) e no arquivo configurado, como na leitura que apaga os lidos.
+                this.principal.AdicionarAbastecimento(abastecimento);
                 this.principal.Comunicacao.SetConfirmacaoLeituraAbastecimento(abastecimento);
                 int idConfirmado = abastecimento.ID;
                 abastecimento = this.principal.Comunicacao.GetLeituraDeAbastecimento(false);
