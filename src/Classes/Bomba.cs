@@ -313,6 +313,23 @@ namespace FensaZo.Classes
         }
 
         /// <summary>
+        /// Copia a configuração da bomba (modelo, template, canal, slot, modo de operação e casas decimais) para
+        /// os seus bicos, como na adição de uma bomba ao mapa.
+        /// </summary>
+        public void CopiarConfiguracaoParaBicos()
+        {
+            foreach (Hiro.Classes.Bico bico in bicos)
+            {
+                bico.Modelo = (char)modelo.Codigo;
+                bico.Template = template;
+                bico.Canal = canal;
+                bico.Slot = slot;
+                bico.Modo = modoOperacao.Identificador;
+                bico.VirgulaPU = virgulaPU;
+            }
+        }
+
+        /// <summary>
         /// Método com a lógica para Adicionar, Inicializando, os bicos da bomba
         /// </summary>
         public void InicializarBicos()

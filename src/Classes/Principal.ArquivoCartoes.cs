@@ -92,7 +92,7 @@ namespace FensaZo.Classes
 
         /// <summary>
         /// Lê o cadastro local de frentistas (&lt;Frentistas&gt; com os elementos de Frentista.ToXML). Sem
-        /// arquivo, a lista fica vazia.
+        /// arquivo, a lista fica vazia. O código do cartão volta com 8 caracteres (zeros à esquerda).
         /// </summary>
         internal static List<Frentista> LerCadastroDeFrentistas(string strArquivo)
         {
@@ -108,7 +108,7 @@ namespace FensaZo.Classes
                     Matricula = int.Parse(no.SelectSingleNode("Matricula").InnerText),
                     Cartao = new Cartao
                     {
-                        Codigo = no.SelectSingleNode("Cartao").InnerText,
+                        Codigo = no.SelectSingleNode("Cartao").InnerText.PadLeft(8, '0'),
                         Tipo = ETipoCartao.Frentista
                     }
                 });

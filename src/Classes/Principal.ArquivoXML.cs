@@ -52,6 +52,8 @@ namespace FensaZo.Classes
                 bico.ValorPorLitro = double.Parse(noBico["ValorPorLitro"].InnerText, CultureInfo.InvariantCulture);
             }
 
+            // O arquivo não grava nos bicos a configuração da bomba (as casas decimais com que o preço vai).
+            bomba.CopiarConfiguracaoParaBicos();
             return bomba;
         }
 

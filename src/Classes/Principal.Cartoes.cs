@@ -173,10 +173,12 @@ namespace FensaZo.Classes
         }
 
         /// <summary>
-        /// Vincula a matrícula ao cartão: substitui o frentista que tiver o mesmo cartão e salva o cadastro.
+        /// Vincula a matrícula ao cartão: substitui o frentista que tiver o mesmo cartão e salva o cadastro. O código
+        /// fica com 8 caracteres (zeros à esquerda), como o concentrador o guarda.
         /// </summary>
         public void SetFrentista(Frentista frentista)
         {
+            frentista.Cartao.Codigo = frentista.Cartao.Codigo.PadLeft(8, '0');
             this.Frentistas.RemoveAll(f => f.Cartao != null && Equals(f.Cartao.Codigo, frentista.Cartao.Codigo));
             this.Frentistas.Add(frentista);
             SalvarCadastroDeFrentistas();
@@ -187,7 +189,7 @@ namespace FensaZo.Classes
         /// </summary>
         public void RemoveFrentistaByCartao(Frentista frentista)
         {
-            this.Frentistas.RemoveAll(f => f.Cartao != null && Equals(f.Cartao.Codigo, frentista.Cartao.Codigo));
+            this.Frentistas.RemoveAll(f => f.Cartao != null && Equals(f.Cartao.Codigo, frentista.Cartao.Codigo.PadLeft(8, '0')));
             SalvarCadastroDeFrentistas();
         }
 

@@ -340,11 +340,16 @@ namespace FensaZo.Controls
 
         /// <summary>
         /// Abre o WinBomba para editar ou remover esta bomba do mapa. O WinBomba mostra a mesma Bomba num controle
-        /// próprio, e este continua no painel da janela principal.
+        /// próprio, e este continua no painel da janela principal. Os combos do WinBomba escrevem direto na Bomba:
+        /// a edição cancelada a devolve como estava; a confirmada passa a configuração da bomba para os bicos.
         /// </summary>
         private void EditarBomba()
         {
             BombaControl bombaEdicao = new BombaControl() { Bomba = bomba, Configuracao = false };
+            ModeloBomba modelo = bomba.Modelo;
+            EtipoBomba tipo = bomba.Tipo;
+            int slot = bomba.Slot, canal = bomba.Canal, virgulaPU = bomba.VirgulaPU;
+            ModoDeOperacao modo = bomba.ModoOperacao;
 
             WinBomba winBomba = new WinBomba();
             winBomba.Bomba = bombaEdicao;
@@ -354,6 +359,18 @@ namespace FensaZo.Controls
             winBomba.Owner = Window.GetWindow(this);
             winBomba.InicializarJanela(0);
             winBomba.ShowDialog();
+
+            if (!winBomba.OperacaoOK)
+            {
+                bomba.Modelo = modelo;
+                bomba.Tipo = tipo;
+                bomba.Slot = slot;
+                bomba.Canal = canal;
+                bomba.VirgulaPU = virgulaPU;
+                bomba.ModoOperacao = modo;
+            }
+            else if (principal.BombasControl.Contains(this))
+                bomba.CopiarConfiguracaoParaBicos();
 
             principal.VerificarBicosDisponiveis();
             SetBicos(false);

@@ -467,7 +467,11 @@ namespace FensaZo.Windows
                 if (ok)
                 {
                     principal.dadosHiroFrota = dadosHiroFrota;
-                    MessageBox.Show("Hiro Frota configurado com sucesso.", "Hiro Frota", MessageBoxButton.OK);
+                    // O cadastro da frota (WinCadFrota1) envia por FTP com estes dados e usa a versão do arquivo.
+                    DataSqlFrota dataSqlFrota = new DataSqlFrota();
+                    if (!System.IO.File.Exists(dataSqlFrota.PathBD)) dataSqlFrota.CreateDatabase();
+                    dataSqlFrota.SetConfig1(dadosHiroFrota);
+                    dataSqlFrota.SetConfig2(dadosHiroFrota2);
                 }
                 else
                 {
@@ -779,8 +783,6 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (MessageBox.Show("Deseja reiniciar o concentrador?", "Reiniciar", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-                    return;
                 IniciarEnvio(worker_RunWorkerRestartHiro, worker_RunWorkerGetCompleted, "Reiniciando...");
             }
             catch (Exception ex) { MostrarErro(ex, "Erro ao comunicar com concentrador", "btnRestart_Click"); }
@@ -788,17 +790,19 @@ namespace FensaZo.Windows
 
         /// <summary>
         /// Pede a senha e o servidor (WinOperacao guarda o servidor em principal.ServidorDNS) e o grava no concentrador.
+        /// Cancelado, o WinOperacao não guarda nada (fica null) e nada é enviado; o servidor vazio confirmado vai para a
+        /// verificação do worker.
         /// </summary>
         private void btnServerHiro_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 string strServidorAnterior = principal.ServidorDNS;
-                principal.ServidorDNS = string.Empty;
+                principal.ServidorDNS = null;
                 WinOperacao winServidor = new WinOperacao(EOperacao.GravarServBloqueio);
                 winServidor.ShowDialog();
                 strServBloqueio = principal.ServidorDNS;
-                if (string.IsNullOrEmpty(strServBloqueio))
+                if (strServBloqueio == null)
                 {
                     principal.ServidorDNS = strServidorAnterior;
                     return;
@@ -891,11 +895,6 @@ namespace FensaZo.Windows
         {
             try
             {
-                if (string.IsNullOrEmpty(strFullPath))
-                {
-                    MessageBox.Show("Nenhum arquivo selecionado.", "Gravar Firmware", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                    return;
-                }
                 ConfirmarDownloadFirmware();
             }
             catch (Exception ex) { MostrarErro(ex, "Erro ao gravar novo firmware.", "btnEnviarFirmware_Click"); }

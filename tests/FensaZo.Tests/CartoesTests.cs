@@ -57,7 +57,7 @@ namespace FensaZo.Tests
         }
 
         [Fact]
-        public void CadastroDeFrentistasGuardaMatriculaECartaoESemArquivoFicaVazio()
+        public void CadastroDeFrentistasGuardaMatriculaECartaoCom8CaracteresESemArquivoFicaVazio()
         {
             string arquivo = Path.Combine(pasta, "Frentistas.xml");
             Assert.Empty(Principal.LerCadastroDeFrentistas(arquivo));
@@ -65,7 +65,7 @@ namespace FensaZo.Tests
             Principal.GravarCadastroDeFrentistas(arquivo, new List<Frentista>
             {
                 new Frentista { Matricula = 123, Cartao = new Cartao { Codigo = "0000ABCD", Nome = "ANA" } },
-                new Frentista { Matricula = 7, Cartao = new Cartao { Codigo = "00000001" } }
+                new Frentista { Matricula = 7, Cartao = new Cartao { Codigo = "1" } }
             });
 
             List<Frentista> lidos = Principal.LerCadastroDeFrentistas(arquivo);

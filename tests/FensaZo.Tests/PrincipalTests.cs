@@ -43,6 +43,7 @@ namespace FensaZo.Tests
                 Assert.Equal(bomba.MAC, lida.MAC);
                 Assert.Equal(bomba.Bicos.Select(b => (b.Numero, b.PosicaoFisica, b.EnderecoLogico, b.PosicaoLogica, b.Tanque, b.ValorPorLitro)),
                     lida.Bicos.Select(b => (b.Numero, b.PosicaoFisica, b.EnderecoLogico, b.PosicaoLogica, b.Tanque, b.ValorPorLitro)));
+                Assert.All(lida.Bicos, b => Assert.Equal(((char)172, "T1", 1, 2, 'L', 3), (b.Modelo, b.Template, b.Slot, b.Canal, b.Modo, b.VirgulaPU)));
                 Assert.Same(combustiveis[0], lida.Bicos[4].Combustivel);
                 Assert.Equal(0, lida.Bicos[0].Combustivel.Codigo);
             }
