@@ -1,17 +1,20 @@
 // Stand-in da biblioteca de comunicação do concentrador (a DLL do fabricante, namespaces Hiro.*) e do
-// próprio concentrador. Não abre porta serial nem socket: um único concentrador em memória por processo,
+// próprio concentrador. Não abre porta serial: um único concentrador em memória por processo,
 // compartilhado por todos os objetos Comunicacao, guarda o que é gravado nele e responde às leituras a
-// partir desse estado. A identidade (firmware, protocolo, produto, hardware) vem de Hiro.ini, ao lado
-// da DLL. Abastecer(bico, litros) e LigarDispositivoRadio(...) fazem a parte da bomba e dos rádios:
-// o programa não as chama.
+// partir desse estado. O único socket aceita conexões em 127.0.0.1, na porta da sua rede (3001), para a
+// busca do assistente TCP/IP. A identidade (firmware, protocolo, produto, hardware) vem de Hiro.ini, ao
+// lado da DLL. A parte da bomba, dos rádios e dos medidores vem de Bomba.txt, ao lado de Comunicacao.ini:
+// cada linha passa por Abastecer, LigarDispositivoRadio ou pelos tanques na próxima leitura (ver AplicarBomba).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Hiro.Enumeracoes;
 using Hiro.Estruturas_de_Dados;
 
@@ -39,6 +42,8 @@ namespace Hiro.Classes
         private static readonly Dictionary<int, SCombustivel> combustiveis = new Dictionary<int, SCombustivel>();
         private static readonly Dictionary<int, Tank> tanques = new Dictionary<int, Tank>();
         private static readonly Dictionary<int, double> litrosTirados = new Dictionary<int, double>();
+        // Tanques da tabela (produto padrão): capacidade e litros postos, pelas linhas de Bomba.txt.
+        private static readonly Dictionary<int, (double Capacidade, double Postos)> medidores = new Dictionary<int, (double, double)>();
         private static readonly Dictionary<ETipoCartao, Dictionary<string, Cartao>> cartoes = new Dictionary<ETipoCartao, Dictionary<string, Cartao>>();
         private static readonly Dictionary<int, List<string>> leitores = new Dictionary<int, List<string>>();
         private static readonly Dictionary<int, EnvironmentSensor> sensores = new Dictionary<int, EnvironmentSensor>();
@@ -59,6 +64,7 @@ namespace Hiro.Classes
         private static DateTime relogio = DateTime.Now, relogioAcertadoEm = DateTime.Now;
         private static SConfiguracaoTCPIP lan = new SConfiguracaoTCPIP
         { EnderecoIP = "127.0.0.1", Porta = "3001", Mascara = "255.0.0.0", DNS = "127.0.0.1", Gateway = "127.0.0.1", DHCP = false };
+        private static readonly TcpListener escuta = Escutar(int.Parse(lan.Porta));
         private static SHiroFrota frota;
         private static SHiroFrota2 frota2 = new SHiroFrota2 { VersaoArquivoCad = 1, VersaoArquivoAbs = 1 };
         private static SHiroFrota3 frota3 = new SHiroFrota3();
@@ -85,6 +91,22 @@ namespace Hiro.Classes
             return d;
         }
 
+        /// <summary>
+        /// Aceita conexões TCP em 127.0.0.1 na porta da rede do concentrador, uma das que o assistente TCP/IP procura,
+        /// e as fecha: a busca o acha nesta máquina e lê a rede como pela USB. Com a porta ocupada, segue sem.
+        /// </summary>
+        private static TcpListener Escutar(int porta)
+        {
+            try
+            {
+                TcpListener l = new TcpListener(IPAddress.Loopback, porta);
+                l.Start();
+                new Thread(() => { try { while (true) l.AcceptTcpClient().Close(); } catch { } }) { IsBackground = true }.Start();
+                return l;
+            }
+            catch { return null; }
+        }
+
         private static EstadoBico EstadoDe(int numero)
         {
             if (!bicos.TryGetValue(numero, out EstadoBico e)) bicos[numero] = e = new EstadoBico();
@@ -106,6 +128,7 @@ namespace Hiro.Classes
         #region Meio de comunicação
 
         private static readonly string arquivoMeio = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Hiro", "Comunicacao.ini");
+        private static readonly string arquivoBomba = Path.Combine(Path.GetDirectoryName(arquivoMeio), "Bomba.txt");
 
         private ETipoComunicacao tipoGravado, tipoTeste;
         private List<string> parametrosGravados = new List<string>(), parametrosTeste;
@@ -191,7 +214,11 @@ namespace Hiro.Classes
         private T Ler<T>(Func<T> leitura, T falha)
         {
             if (!Alcanca()) return falha;
-            lock (trava) return leitura();
+            lock (trava)
+            {
+                AplicarBomba();
+                return leitura();
+            }
         }
 
         public void StartComm() { Alcanca(); }
@@ -339,12 +366,14 @@ namespace Hiro.Classes
 
         public string LeStatusTodosBicos() { return Ler(StatusTodosBicos, ""); }
 
+        /// <summary>O bico do mapa num canal de bomba com leitor de cartões configurado traz o leitor gravado por último com ele (ou um novo, porta 0).</summary>
         private Bico LerConfiguracaoBico(int numero)
         {
             return Ler(() =>
             {
                 EstadoBico e = EstadoDe(numero);
                 Bico b = e.Config != null ? e.Config.Copia() : new Bico { Numero = numero };
+                if (e.Config != null && leitores.ContainsKey(b.Slot * 4 + b.Canal + 1)) b.LeitorDeCartao = b.LeitorDeCartao ?? new LeitorDeCartao();
                 b.Status = Situacao(e);
                 return b;
             }, null);
@@ -494,10 +523,48 @@ namespace Hiro.Classes
         #region Abastecimentos
 
         /// <summary>
-        /// A parte da bomba (o programa não a chama): o bico entrega litros, ao preço do nível 0; os encerrantes
-        /// avançam e o abastecimento fica na memória até ser confirmado ou apagado.
+        /// A parte da bomba, dos rádios e dos medidores: as linhas de Bomba.txt, aplicadas na leitura seguinte e
+        /// apagadas, uma por evento, com campos separados por ";" e litros com ponto ou vírgula:
+        /// "abastecimento;bico;litros[;cartão do frentista]", "radio;tipo;MAC;sinal" (MAC em hexa separado por ":")
+        /// e "tanque;número;capacidade;litros postos". A linha que não se lê é pulada.
         /// </summary>
-        public EStatusComando Abastecer(int numero, double litros)
+        private void AplicarBomba()
+        {
+            string[] linhas;
+            try
+            {
+                if (!File.Exists(arquivoBomba)) return;
+                linhas = File.ReadAllLines(arquivoBomba);
+                File.Delete(arquivoBomba);
+            }
+            catch { return; }
+            Func<string, double> numero = v => double.Parse(v.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
+            foreach (string[] c in linhas.Select(l => l.Split(';').Select(v => v.Trim()).ToArray()))
+                try
+                {
+                    switch (c[0].ToLowerInvariant())
+                    {
+                        case "abastecimento":
+                            Abastecer(int.Parse(c[1]), numero(c[2]), c.Length > 3 ? c[3].PadLeft(8, '0') : "");
+                            break;
+                        case "radio":
+                            LigarDispositivoRadio((ETipoDispositivo)Enum.Parse(typeof(ETipoDispositivo), c[1], true),
+                                c[2].Split(':').Select(h => Convert.ToByte(h, 16)).ToArray(), int.Parse(c[3]));
+                            break;
+                        case "tanque":
+                            int tanque = int.Parse(c[1]);
+                            medidores[tanque] = (numero(c[2]), (medidores.TryGetValue(tanque, out var m) ? m.Postos : 0) + numero(c[3]));
+                            break;
+                    }
+                }
+                catch { }
+        }
+
+        /// <summary>
+        /// A parte da bomba (linhas "abastecimento" de Bomba.txt): o bico entrega litros, ao preço do nível 0; os
+        /// encerrantes avançam e o abastecimento fica na memória, com o cartão do frentista, até ser confirmado ou apagado.
+        /// </summary>
+        public EStatusComando Abastecer(int numero, double litros, string cartaoFuncionario = "")
         {
             return Comando(() =>
             {
@@ -520,7 +587,7 @@ namespace Hiro.Classes
                 {
                     ID = ++ultimoAbastecimento, Bico = b, LitrosAbastecidos = litros, ValorAbastecido = valor, ValorPorLitro = precoLitro,
                     DataHora = Agora, Endereco = b.EnderecoLogico, Status = "Pendente",
-                    CartaoFuncionario = new Cartao { Codigo = "" }, CartaoCliente = new Cartao { Codigo = "" },
+                    CartaoFuncionario = new Cartao { Codigo = cartaoFuncionario }, CartaoCliente = new Cartao { Codigo = "" },
                     CartaoVeiculo = new Cartao { Codigo = "" }, CartaoMotorista = new Cartao { Codigo = "" }
                 });
                 return EStatusComando.Sucesso;
@@ -574,11 +641,11 @@ namespace Hiro.Classes
             });
         }
 
-        public List<int> GetTabelaTanques() { return Ler(() => new List<int>(tabelaTanques), null); }
+        public List<int> GetTabelaTanques() { return Ler(() => new List<int>(tabelaTanques), new List<int>()); }
 
         public EStatusComando SetTabelaTanques(List<int> tabela) { return Comando(() => { tabelaTanques = new List<int>(tabela); }); }
 
-        public List<int> GetBicosTanques() { return Ler(() => new List<int>(bicosTanques), null); }
+        public List<int> GetBicosTanques() { return Ler(() => new List<int>(bicosTanques), new List<int>()); }
 
         public EStatusComando SetBicosTanques(List<int> tabela) { return Comando(() => { bicosTanques = new List<int>(tabela); }); }
 
@@ -598,20 +665,32 @@ namespace Hiro.Classes
             });
         }
 
-        /// <summary>Medição do tanque: capacidade do cadastro menos o que os bicos ligados a ele entregaram.</summary>
+        /// <summary>
+        /// Medição do tanque. Tanque HT (SetTankConfig): capacidade do cadastro menos o que os bicos ligados a ele entregaram.
+        /// Tanque da tabela (SetTabelaTanques) com a integração do medidor ligada: os litros postos menos o que os bicos
+        /// entregaram, na capacidade e com o combustível da tabela. Outro tanque: leitura com erro.
+        /// </summary>
         public SMedidor GetStatusMedidor(int numeroTanque)
         {
             return Ler(() =>
             {
-                if (!tanques.TryGetValue(numeroTanque, out Tank t) || !t.Enabled || t.TankType == ETankTypes.None)
-                    return new SMedidor { NumeroTanque = numeroTanque, ErroLeitura = true };
                 double tirado = litrosTirados.TryGetValue(numeroTanque, out double l) ? l : 0;
-                double combustivel = Math.Max(0, t.Capacity - tirado);
+                int codigo = tabelaTanques.ElementAtOrDefault(numeroTanque - 1), diametro = 0;
+                double capacidade, postos;
+                if (tanques.TryGetValue(numeroTanque, out Tank t) && t.Enabled && t.TankType != ETankTypes.None)
+                {
+                    codigo = t.FuelType; capacidade = postos = t.Capacity; diametro = t.Diameter;
+                }
+                else if (codigo > 0 && veederIntegra)
+                    (capacidade, postos) = medidores.TryGetValue(numeroTanque, out var m) ? m : (0, 0);
+                else
+                    return new SMedidor { NumeroTanque = numeroTanque, ErroLeitura = true };
+                double combustivel = Math.Max(0, postos - tirado);
                 return new SMedidor
                 {
-                    NumeroTanque = numeroTanque, Combustivel = LerCombustivel(t.FuelType).Descricao, TotalLitros = t.Capacity,
-                    CombustivelLitros = combustivel, EspacoLivre = t.Capacity - combustivel, CombustivelTemperatura = 20.0,
-                    CombustivelMilimetros = t.Capacity > 0 ? t.Diameter * combustivel / t.Capacity : 0
+                    NumeroTanque = numeroTanque, Combustivel = LerCombustivel(codigo).Descricao, TotalLitros = capacidade,
+                    CombustivelLitros = combustivel, EspacoLivre = capacidade - combustivel, CombustivelTemperatura = 20.0,
+                    CombustivelMilimetros = capacidade > 0 ? diametro * combustivel / capacidade : 0
                 };
             }, new SMedidor { NumeroTanque = numeroTanque, ErroLeitura = true });
         }
@@ -746,7 +825,7 @@ namespace Hiro.Classes
         #region Rádio, impressoras e ticket
 
         /// <summary>
-        /// A parte dos rádios (o programa não a chama): um dispositivo de rádio passa a estar ao alcance;
+        /// A parte dos rádios (linhas "radio" de Bomba.txt): um dispositivo de rádio passa a estar ao alcance;
         /// uma busca de rádio o acha enquanto não estiver registrado.
         /// </summary>
         public void LigarDispositivoRadio(ETipoDispositivo tipo, byte[] mac, int sinal)
@@ -833,7 +912,7 @@ namespace Hiro.Classes
         private List<Dispositivo> Registrados(ETipoDispositivo tipo)
         {
             return Ler(() => registrados.Where(r => r.Tipo == tipo).Select(r => new Dispositivo
-            { Tipo = r.Tipo, MACBytes = (byte[])r.MACBytes.Clone(), Canal = r.Canal, SinalRadio = r.SinalRadio }).ToList(), null);
+            { Tipo = r.Tipo, MACBytes = (byte[])r.MACBytes.Clone(), Canal = r.Canal, SinalRadio = r.SinalRadio }).ToList(), new List<Dispositivo>());
         }
 
         public List<Dispositivo> GetRepetidores() { return Registrados(ETipoDispositivo.Repetidor); }
@@ -845,14 +924,14 @@ namespace Hiro.Classes
         public EStatusComando SetNomeImpressora(int canal, string nome) { return Comando(() => { nomesImpressoras[canal] = nome ?? ""; }); }
 
         /// <summary>Para cada bico (índice = bico - 1), o canal da impressora que imprime seus tickets (0 = nenhuma).</summary>
-        public List<int> GetBicosImpressoras() { return Ler(() => new List<int>(bicosImpressoras), null); }
+        public List<int> GetBicosImpressoras() { return Ler(() => new List<int>(bicosImpressoras), new List<int>()); }
 
         public EStatusComando SetBicosImpressoras(List<int> bicosCanais) { return Comando(() => { bicosImpressoras = new List<int>(bicosCanais); }); }
 
         public EStatusComando DeleteBicosImpressoras() { return Comando(() => { bicosImpressoras = new List<int>(); }); }
 
         /// <summary>[0] tipo do ticket, [1] 1 = com litros, [2] frase.</summary>
-        public List<object> GetLayoutTicket() { return Ler(() => new List<object> { ticketTipo, ticketLitros ? 1 : 0, ticketFrase }, null); }
+        public List<object> GetLayoutTicket() { return Ler(() => new List<object> { ticketTipo, ticketLitros ? 1 : 0, ticketFrase }, new List<object>()); }
 
         public EStatusComando SetLayoutTicket(short tipo, bool comLitros, string frase)
         {

@@ -212,6 +212,7 @@ namespace Hiro.Classes
         {
             Bico b = (Bico)MemberwiseClone();
             b.MAC = (byte[])(MAC ?? new byte[8]).Clone();
+            if (LeitorDeCartao != null) b.LeitorDeCartao = new LeitorDeCartao { IDCPU = LeitorDeCartao.IDCPU, PortaCPU = LeitorDeCartao.PortaCPU };
             return b;
         }
     }
