@@ -43,9 +43,8 @@ namespace FensaZo.Classes
                     XML.AppendFormat("<Frentista>");
                     {
                         XML.AppendFormat("<Matricula>{0}</Matricula>", matricula.ToString());
-                        // An empty code writes an empty Cartao element, but a null Cartao throws a
-                        // NullReferenceException.
-                        XML.AppendFormat("<Cartao>{0}</Cartao>", cartao.Codigo ?? string.Empty);
+                        // An empty code or a null Cartao writes an empty Cartao element.
+                        XML.AppendFormat("<Cartao>{0}</Cartao>", (cartao != null ? cartao.Codigo : null) ?? string.Empty);
                     }
                     XML.AppendFormat("</Frentista>");
 
