@@ -190,15 +190,15 @@ namespace FensaZo.Classes
 
 
         /// <summary>
-        /// The byte count equals the character count only because ASCII encodes one byte per char.
-        /// Characters of 128 and above turn into '?' when encoded.
+        /// The byte count equals the character count only because Latin-1 encodes one byte per char.
+        /// Characters above 255 turn into '?' when encoded.
         /// </summary>
         private bool CreateFile(string FullPath, List<char> Content)
         {
             try
             {
                 FileStream fs = new FileStream(FullPath, FileMode.Create, FileAccess.Write);
-                fs.Write(Encoding.ASCII.GetBytes(Content.ToArray()), 0, Content.Count);
+                fs.Write(Encoding.GetEncoding("ISO-8859-1").GetBytes(Content.ToArray()), 0, Content.Count);
                 fs.Dispose();
                 fs.Close();
             }

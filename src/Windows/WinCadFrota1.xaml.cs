@@ -134,7 +134,7 @@ namespace FensaZo.Windows
                     string strCaminhoArq = "";
                     string strArq = "";
                     strCaminhoArq = objDlg.FileName;
-                    string strRaw = File.ReadAllText(strCaminhoArq, Encoding.ASCII);
+                    string strRaw = File.ReadAllText(strCaminhoArq, Encoding.GetEncoding("ISO-8859-1"));
                     hiroData = new HiroFileData();
                     strRaw = new string(hiroData.HiroFileConverter(strRaw).ToArray());
                     strArq = Path.GetFileName(strCaminhoArq).ToLower();

@@ -146,6 +146,17 @@ namespace FensaZo.Tests
         }
 
         [Fact]
+        public void NomeComAcentoGravaUmByteSemVirarInterrogacao()
+        {
+            HiroFileData hir = new HiroFileData { VersaoArquivo = 1 };
+            Assert.True(hir.GenerateFileHiro(new List<TabFuncionario> { new TabFuncionario { IDFUNC = "1", NOME = "JOSÉ", FLAGS = "1" } }));
+
+            byte[] bytes = File.ReadAllBytes(hir.fileCreated);
+            Assert.Equal(32, bytes.Length);
+            Assert.Equal((byte)('É' ^ 106), bytes[24]);
+        }
+
+        [Fact]
         public void Versao2AcrescentaFlagsEKmNosRegistros()
         {
             HiroFileData hir = new HiroFileData { VersaoArquivo = 2 };
