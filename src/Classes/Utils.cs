@@ -41,7 +41,8 @@ namespace FensaZo.Classes
 
         /// <summary>
         /// Enter moves focus to the next control instead of being handled by the box. In a
-        /// MaskedTextBox, any other key first clears the text when all of it is selected.
+        /// MaskedTextBox, any other key except navigation and modifier keys first clears the text
+        /// when all of it is selected.
         /// </summary>
         public static void Controls_KeyDown(object sender, KeyEventArgs e)
         {
@@ -64,9 +65,18 @@ namespace FensaZo.Classes
                 MaskedTextBox tbox = (MaskedTextBox)sender;
                 // The Text.Length and SelectionLength comparison also holds when the text is empty
                 // and nothing is selected.
-                if (tbox.Text.Length == tbox.SelectionLength)
+                if (tbox.Text.Length == tbox.SelectionLength && !IsNavigationKey(e.Key))
                     tbox.Text = ""; 
             }
+        }
+
+        private static bool IsNavigationKey(Key key)
+        {
+            return key == Key.Tab || key == Key.Left || key == Key.Right || key == Key.Up
+                || key == Key.Down || key == Key.Home || key == Key.End || key == Key.PageUp
+                || key == Key.PageDown || key == Key.LeftShift || key == Key.RightShift
+                || key == Key.LeftCtrl || key == Key.RightCtrl || key == Key.LeftAlt
+                || key == Key.RightAlt || key == Key.System;
         }
 
         /// <summary>
