@@ -157,13 +157,13 @@ namespace FensaZo.Controls
             // value is kept.
             if (principal.SinaisRadio.Length >= 40)
             {
-                int sinalRadio = 0;
+                int sinalRadio = impressora.SinalRadio;
 
                 // Channels above 24 read position Canal, others position Canal + 25; channel 3,
                 // for example, reads the 28th character.
                 if (impressora.Canal > 24)
                     sinalRadio = Convert.ToInt32(principal.SinaisRadio.Substring(impressora.Canal - 1, 1));
-                else sinalRadio = Convert.ToInt32(principal.SinaisRadio.Substring(impressora.Canal + 25 - 1, 1));
+                else if (impressora.Canal + 25 - 1 < principal.SinaisRadio.Length) sinalRadio = Convert.ToInt32(principal.SinaisRadio.Substring(impressora.Canal + 25 - 1, 1));
 
                 impressora.SinalRadio = sinalRadio; 
             }
