@@ -453,7 +453,7 @@ namespace FensaZo
                         {
                             if (!principal.BombasControl.Exists(bc => bc.Bomba.StringMAC.Equals(dsp.StrMAC)))
                                 AddDispNCad(dsp);
-                            else if (principal.BombasControl.Find(bc => bc.Bomba.NovaBomba && bc.Bomba.StringMAC.Equals(dsp.StrMAC)).Bomba.Flag != dsp.Flag)
+                            else if (principal.BombasControl.Exists(bc => bc.Bomba.NovaBomba && bc.Bomba.StringMAC.Equals(dsp.StrMAC) && bc.Bomba.Flag != dsp.Flag))
                                 UpdateDispNCad(dsp);
                         }
                         else if (dsp.Tipo == Hiro.Enumeracoes.ETipoDispositivo.Impressora)
