@@ -822,6 +822,8 @@ namespace FensaZo.Windows
                             }
                             intCodigoBomba = principal.GetNumeroBomba(Int32.Parse(cmbBico.SelectedValue.ToString()));
                         }
+                        else
+                            intCodigoBomba = -1;
                     }
                 }
                 blnValidarNumero = true;
