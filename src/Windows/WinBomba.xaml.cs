@@ -1406,15 +1406,17 @@ namespace FensaZo.Windows
         {
             // A confirmation is only asked when something changed. Cancel, remove and a completed
             // save clear the flag. Any combo handler or template edit sets it.
-            if (!blnConfirmarFechamento) return;
-            if (MessageBox.Show("Deseja confirmar as configurações efetuadas?", "Salvar configurações.", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            if (!blnConfirmarFechamento || MessageBox.Show("Deseja confirmar as configurações efetuadas?", "Salvar configurações.", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                if (dispatcherTimer != null) dispatcherTimer.Stop();
+                return;
+            }
             // A failed validation keeps the window open, so the user can fix the fields.
             if (!SalvarConfiguracao()) e.Cancel = true;
             else
             {
                 StayRadio = false;
-                // The radio polling timer stops only after a confirmed save here. Other close
-                // paths do not stop it in this method.
+                // The radio polling timer also stops after a confirmed save.
                 if (dispatcherTimer != null) dispatcherTimer.Stop();
             }
         }
@@ -1460,13 +1462,13 @@ namespace FensaZo.Windows
                     {
                         bomba.Bomba.MAC = dadosBombaRf.MAC;
                         bomba.Bomba.SinalRadio = dadosBombaRf.SinalRadio;
-                        // iCanal > 0 means the first channel (index 0) is never copied. The next
+                        // Any selected channel (index 0 or more) is copied. The next
                         // block then overwrites the slot/channel again from the combo selection,
                         // so the combo choice wins.
-                        if (iCanal > 0) bomba.Bomba.SetSlotCanal(dadosBombaRf.GetSlotCanal());
+                        if (iCanal >= 0) bomba.Bomba.SetSlotCanal(dadosBombaRf.GetSlotCanal());
                     }
 
-                    if (iCanal > 0)
+                    if (iCanal >= 0)
                     {
                         // Combo indexes are zero-based and channels start at 1, so index 2 gives
                         // channel 3.
@@ -1513,6 +1515,7 @@ namespace FensaZo.Windows
                 // Skipped while the window sets combos from code, so that programmatic selection
                 // does not refilter templates or replace the model.
                 if (!blnFiltrar) return;
+                if (cmbModelo.SelectedIndex <= -1) return;
 
                 blnConfirmarFechamento = true;
                 FiltrarTemplate();
