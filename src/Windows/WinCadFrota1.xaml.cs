@@ -294,7 +294,10 @@ namespace FensaZo.Windows
                             }
 
                             CarregaRegistros();
-                            MessageBox.Show($@"{intQtRegsImp} registros foram importados.", @"Importação", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                            if (bSelecionouArq)
+                                MessageBox.Show($@"{intQtRegsImp} registros foram importados.", @"Importação", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                            else
+                                MessageBox.Show(@"Nenhum registro foi importado. Verifique o arquivo.", @"Importação", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                         else
                         {
@@ -899,6 +902,7 @@ namespace FensaZo.Windows
 
                         // Se tem pelo menos um registro atualizado, marca para fazer o Commit
                         if (bRetornoInsert) bAtualizado = true;
+                        else break;
 
                         // Once written the row is marked unchanged, so a later validation stop
                         // does not save it again.
@@ -953,6 +957,7 @@ namespace FensaZo.Windows
 
                         // Se tem pelo menos um registro atualizado, marca para fazer o Commit
                         if (bRetornoInsert) bAtualizado = true;
+                        else break;
 
                         dr.Row.AcceptChanges();
                         dtGridMot.Tag = "";
@@ -1003,6 +1008,7 @@ namespace FensaZo.Windows
 
                         // Se tem pelo menos um registro atualizado, marca para fazer o Commit
                         if (bRetornoInsert) bAtualizado = true;
+                        else break;
 
                         dr.Row.AcceptChanges();
                         dtGridProd.Tag = "";
@@ -1078,6 +1084,7 @@ namespace FensaZo.Windows
 
                         // Se tem pelo menos um registro atualizado, marca para fazer o Commit
                         if (bRetornoInsert) bAtualizado = true;
+                        else break;
 
                         dr.Row.AcceptChanges();
                         dtGridVeic.Tag = "";
@@ -1085,8 +1092,7 @@ namespace FensaZo.Windows
                     break;
             }
 
-            // Only the last row's result is checked here, so an earlier failure followed by a
-            // success is not reported.
+            // Saving stops at the first row that fails, so its result is the one checked here.
             if (!bRetornoInsert)
             {
                 MessageBox.Show("Não foi possível salvar o registro. Verifique se os valores não estão repetidos!", "Atenção",
