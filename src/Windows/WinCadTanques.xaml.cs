@@ -72,6 +72,7 @@ namespace FensaZo.Windows
         }
         #endregion
         bool isOcupado = false;
+        readonly object lockOcupado = new object();
         const string DESC_SEM_TANQUE = "(Inexistente)";
 
         private void SetarValorDaPropriedadeDoControle(Control ctrControl, string strPropName, object objPropValue)
@@ -384,7 +385,7 @@ namespace FensaZo.Windows
                     // pega a lista de combustíveis
                     for (int i = 0; i < TotalTanques; i++)
                     {
-                        DataRowView drv = (DataRowView)dtgTanques.Items[i];
+                        DataRowView drv = (DataRowView)dtgTanques.Dispatcher.Invoke(new Func<object>(() => dtgTanques.Items[i]));
                         intTanqueAtual = lsCombustiveis.IndexOf(drv.Row.ItemArray[1].ToString());
                         if (intTanqueAtual < 0)
                             intTanqueAtual = 0;
@@ -434,11 +435,7 @@ namespace FensaZo.Windows
             try
             {
                 // aguarda a operação anterior terminar
-                while (isOcupado)
-                {
-                    Thread.Sleep(20);
-                }
-                isOcupado = true;
+                OcuparRecurso();
                 GetTabelaDeCombstiveis2();
             }
             catch (Exception err)
@@ -462,11 +459,7 @@ namespace FensaZo.Windows
             try
             {
                 // aguarda a operação anterior terminar
-                while (isOcupado)
-                {
-                    Thread.Sleep(20);
-                }
-                isOcupado = true;
+                OcuparRecurso();
                 GetTabelaDeTanques2();
             }
             catch (Exception err)
@@ -490,11 +483,7 @@ namespace FensaZo.Windows
             try
             {
                 // aguarda a operação anterior terminar
-                while (isOcupado)
-                {
-                    Thread.Sleep(20);
-                }
-                isOcupado = true;
+                OcuparRecurso();
                 string strMensagem = SetTabelaDeTanques2();
                 MessageBox.Show(strMensagem, "Operação", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -511,6 +500,22 @@ namespace FensaZo.Windows
                         this.GetType().Namespace, this.GetType().ToString(), "worker_RunWorkerSetTabelaTanques");
                 }
                 MessageBox.Show(strMensagemErro, "Gravar dados do concentrador", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void OcuparRecurso()
+        {
+            while (true)
+            {
+                lock (lockOcupado)
+                {
+                    if (!isOcupado)
+                    {
+                        isOcupado = true;
+                        return;
+                    }
+                }
+                Thread.Sleep(20);
             }
         }
 
