@@ -43,6 +43,7 @@ namespace FensaZo.Windows
         private Operacao operacoes;
         private Concentrador concentrador;
         private bool isOcupado;
+        private readonly object lockOcupado = new object();
         private Tank regTank;
         private Tank transTank;
         private const string DESC_SEM_TANQUE = "(Inexistente)";
@@ -272,6 +273,11 @@ namespace FensaZo.Windows
                     if (!bRet) bRet = !Principal.TanquesHT.Exists(t => t.Addr == addr);
                     strMsg = "NÚMERO do Tanque já existe.";
                 }
+            }
+            if (bRet)
+            {
+                bRet = cbCombustivel.SelectedValue != null;
+                strMsg = "COMBUSTÍVEL inválido.";
             }
             if (bRet)
             {
@@ -665,25 +671,28 @@ namespace FensaZo.Windows
                         // The DataSet rows and TanquesHT are rebuilt together here, so row order
                         // and list order always match. Other code finds a tank by Addr, not by row
                         // index.
-                        dsTanques.Tables[0].Rows.Clear();
-                        Principal.TanquesHT = new List<Tank>();
-                        for (int i = 0; i < ltTanks.Count; i++)
+                        this.Dispatcher.Invoke(new Action(() =>
                         {
-                            Tank t = ltTanks[i];
-                            if (t.Addr > 0 && t.TankType > Hiro.Enumeracoes.ETankTypes.None)
+                            dsTanques.Tables[0].Rows.Clear();
+                            Principal.TanquesHT = new List<Tank>();
+                            for (int i = 0; i < ltTanks.Count; i++)
                             {
-                                strDescComb = DESC_SEM_TANQUE;
-                                // FuelType is 1-based into Principal.Combustiveis. A value of 0 or
-                                // a value past the list marks the tank as disabled, which turns
-                                // its grid row gray and turns off Edit. Example: with 15 fuels
-                                // loaded, FuelType 16 is disabled.
-                                if (t.FuelType == 0 || t.FuelType > Principal.Combustiveis.Count) t.Enabled = false;
-                                else strDescComb = Principal.Combustiveis[t.FuelType - 1].Descricao;
-                                if(strDescComb.Length == 0) strDescComb = DESC_SEM_TANQUE;
-                                dsTanques.Tables[0].Rows.Add(new object[] { t.Addr, t.Name, strDescComb, t.Enabled });
-                                Principal.TanquesHT.Add(t);
+                                Tank t = ltTanks[i];
+                                if (t.Addr > 0 && t.TankType > Hiro.Enumeracoes.ETankTypes.None)
+                                {
+                                    strDescComb = DESC_SEM_TANQUE;
+                                    // FuelType is 1-based into Principal.Combustiveis. A value of 0 or
+                                    // a value past the list marks the tank as disabled, which turns
+                                    // its grid row gray and turns off Edit. Example: with 15 fuels
+                                    // loaded, FuelType 16 is disabled.
+                                    if (t.FuelType == 0 || t.FuelType > Principal.Combustiveis.Count) t.Enabled = false;
+                                    else strDescComb = Principal.Combustiveis[t.FuelType - 1].Descricao;
+                                    if(strDescComb.Length == 0) strDescComb = DESC_SEM_TANQUE;
+                                    dsTanques.Tables[0].Rows.Add(new object[] { t.Addr, t.Name, strDescComb, t.Enabled });
+                                    Principal.TanquesHT.Add(t);
+                                }
                             }
-                        }
+                        }));
                     }
                 }
                 else
@@ -749,18 +758,13 @@ namespace FensaZo.Windows
         {
             try
             {
-                // isOcupado is a plain bool that is not read or written atomically. Polling every
-                // 20 ms keeps two workers from using the serial link at the same time only if
-                // their checks do not overlap; the flag is cleared only in the RunWorkerCompleted
-                // handlers.
-                while (this.isOcupado)
-                {    // Aguarda que outra thread desocupe o recurso (serial)
-                    Thread.Sleep(20);
-                }
+                // isOcupado is tested and set under lockOcupado, polling every 20 ms, so two
+                // workers never use the serial link at the same time; the flag is cleared only in
+                // the RunWorkerCompleted handlers.
                 // The flag is set before the call so that a worker started while this one runs
                 // will wait. It stays set until the matching completed handler runs, and that
                 // handler runs even when this method catches an exception.
-                this.isOcupado = true;
+                OcuparRecurso();
                 GetTabelaDeCombstiveis2();
             }
             catch (Exception ex)
@@ -782,11 +786,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (this.isOcupado)
-                {    // Aguarda que outra thread desocupe o recurso (serial)
-                    Thread.Sleep(20);
-                }
-                this.isOcupado = true;
+                OcuparRecurso();
                 GetTabelaDeTanques2();
             }
             catch (Exception ex)
@@ -808,11 +808,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (this.isOcupado)
-                {    // Aguarda que outra thread desocupe o recurso (serial)
-                    Thread.Sleep(20);
-                }
-                this.isOcupado = true;
+                OcuparRecurso();
                 string strRet = SetTabelaDeTanque2();
                 MessageBox.Show(strRet, "Operação", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -828,6 +824,23 @@ namespace FensaZo.Windows
                     strMsg = operacoes.GetMensagemDeErro(ex, "Erro ao gravar a tabela de tanques no concentrador", this.GetType().Namespace, this.GetType().ToString(), "worker_RunWorkerSetTabelaTanques");
                 }
                 MessageBox.Show(strMsg, "Gravar dados do concentrador", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void OcuparRecurso()
+        {
+            while (true)
+            {
+                lock (this.lockOcupado)
+                {
+                    if (!this.isOcupado)
+                    {
+                        this.isOcupado = true;
+                        return;
+                    }
+                }
+                // Aguarda que outra thread desocupe o recurso (serial)
+                Thread.Sleep(20);
             }
         }
 
