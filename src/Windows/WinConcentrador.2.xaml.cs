@@ -528,6 +528,10 @@ namespace FensaZo.Windows
                         MessageBox.Show("Não foi possível estabelecer a comunicação com o concentrador.", "Configuração do Ticket", MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 }
+                else
+                {
+                    principal.HabRadio = habRadio;
+                }
             }
             catch (Exception err)
             {
