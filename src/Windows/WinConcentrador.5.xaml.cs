@@ -14,6 +14,18 @@ namespace FensaZo.Windows
     {
         #region Métodos Privados - Configuração
 
+        private readonly object travaOcupado = new object();
+
+        private bool OcupeConcentrador()
+        {
+            lock (travaOcupado)
+            {
+                if (isOcupado) return false;
+                isOcupado = true;
+                return true;
+            }
+        }
+
         private void LiberaJanela()
         {
             // isBios becomes true only when a protocol is known and it is below the minimum 30.
@@ -294,16 +306,15 @@ namespace FensaZo.Windows
         {
             try
             {
-                // This wait loop and the flag below form a busy flag shared by all workers. The
-                // check and the set are not atomic. The flag is set here and released only by
-                // LiberaJanela on the UI thread.
-                while (isOcupado)
+                // This wait loop and OcupeConcentrador form a busy flag shared by all workers. The
+                // check and the set are made together under a lock. The flag is set there and
+                // released only by LiberaJanela on the UI thread.
+                while (!OcupeConcentrador())
                 {
                     // This loop has no isFechando check, so a busy flag left set keeps the thread
                     // waiting after the window closes.
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 LimpaImpressora();
             }
@@ -330,11 +341,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 SetRadio2();
             }
@@ -361,11 +371,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetRadio2();
             }
@@ -392,14 +401,13 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     // This loop stops waiting when the window is closing, so the worker does not
                     // stay blocked after close.
                     if (isFechando) return;
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetHardwareConcentrador2();
             }
@@ -426,13 +434,12 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     if (isFechando) return;
 
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 // The port is closed only after the reset is confirmed, so a failed reset keeps
                 // the link open.
@@ -523,11 +530,10 @@ namespace FensaZo.Windows
         {            
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 if (SetIDConcentrador())
                 {
@@ -565,11 +571,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 // The check runs after the busy flag is set, so an early return still depends on
                 // the completion handler to release the window.
@@ -618,11 +623,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 // An empty server is rejected before anything is sent.
                 if (String.IsNullOrEmpty(strServBloqueio))
@@ -666,13 +670,12 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     // The fuel-table read also gives up waiting if the window closes.
                     if (isFechando) return;
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetTabelaDeCombstiveis2();
 
@@ -703,11 +706,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 string result = SetTabelaDeCombustiveis();
                 MessageBox.Show(result, "Resultado da operação", MessageBoxButton.OK);
@@ -739,11 +741,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetConfiguracaoEmail2();
             }
@@ -770,11 +771,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 // TestePrint codes: S means success, P means out of paper, N means no response, C
                 // means no printer configured on the channel. Anything else is shown as a
@@ -811,11 +811,10 @@ namespace FensaZo.Windows
             string mensagem = string.Empty;
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 mensagem = SetConfiguracaoEmail();
                 MessageBox.Show(mensagem, "Configuração de envio de email", MessageBoxButton.OK);
@@ -847,11 +846,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetDestinatariosPosto2();
             }
@@ -879,11 +877,10 @@ namespace FensaZo.Windows
             string mensagem = string.Empty;
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 mensagem = SetDestinatarioPosto();
                 MessageBox.Show(mensagem, "Resultado da operação", MessageBoxButton.OK);
@@ -915,11 +912,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetDestinatariosTecnica2();
             }
@@ -947,11 +943,10 @@ namespace FensaZo.Windows
             string mensagem = string.Empty;
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 mensagem = SetDestinatarioTecnica();
                 MessageBox.Show(mensagem, "Resultado da operação", MessageBoxButton.OK);
@@ -983,11 +978,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 GetHorarioEnvioTotais2();
             }
@@ -1018,11 +1012,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
 
                 // SetDadosHiroFrota gives no success message here. Only failures are reported.
                 SetDadosHiroFrota();

@@ -320,11 +320,10 @@ namespace FensaZo.Windows
                 // Each worker waits, with no timeout, until no other operation holds isOcupado and
                 // then claims it. The flag is not released in this method, so it stays set until
                 // some other code clears it.
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 SetIntegracaoVeeder();
             }
             catch (Exception ex)
@@ -352,11 +351,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 GetIntegracaoVeeder();
             }
             catch (Exception ex)
@@ -384,11 +382,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 // The flag stays held during this two-second pause, so any other queued operation
                 // waits too.
                 Thread.Sleep(2000);
@@ -419,11 +416,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 TestarMedidores();
             }
             catch (Exception ex)
@@ -451,11 +447,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 GetServHT2();
             }
             catch (Exception ex)
@@ -483,11 +478,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 SetServHT();
             }
             catch (Exception ex)
@@ -516,11 +510,10 @@ namespace FensaZo.Windows
             String strRetorno = string.Empty;
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 strRetorno = SetHorarioEnvioTotais();
                 MessageBox.Show(strRetorno, "Resultado da operação", MessageBoxButton.OK);
             }
@@ -552,12 +545,11 @@ namespace FensaZo.Windows
                 // This is the only wait that gives up when the window is closing. Each read step
                 // below checks isFechando again, so a close in mid-sequence skips the remaining
                 // reads.
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                     if (isFechando) return;
                 }
-                isOcupado = true;
                 // Reads run in a fixed order: hardware, e-mail, station recipients, technical
                 // recipients, total-sending schedule, fuel table.
                 if (!isFechando) GetHardwareConcentrador2();
@@ -626,11 +618,10 @@ namespace FensaZo.Windows
             StringBuilder sbRetorno = new StringBuilder();
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 // Each step adds its own result line, so a failed step does not stop the later
                 // ones. Only an exception aborts the sequence, and the summary dialog is then not
                 // shown.
@@ -701,11 +692,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 BloquearJanelaConcentrador();
                 // Hiro Frota is forced off only when both concentrador and Protocolo are known and
                 // FmtProtocolo sorts before "1.33.0" as text, e.g. "1.32.9". Otherwise the setting
@@ -839,11 +829,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 BloquearJanelaConcentrador();
                 // These use the same protocol bounds as the import, so export and import include
                 // the same sections for a given controller.
@@ -894,11 +883,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 BloquearJanelaConcentrador();
                 // The firmware group is re-enabled right after the window is blocked, so its
                 // controls stay usable during the upload.
@@ -938,11 +926,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 ExecuteNewFirmware();
             }
             catch (Exception ex)
@@ -990,11 +977,10 @@ namespace FensaZo.Windows
         {
             try
             {
-                while (isOcupado)
+                while (!OcupeConcentrador())
                 {
                     Thread.Sleep(20);
                 }
-                isOcupado = true;
                 LeiaLogDoConcentrador();
             }
             catch (Exception ex)
