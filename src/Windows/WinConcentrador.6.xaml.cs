@@ -761,14 +761,14 @@ namespace FensaZo.Windows
                 // attendants, meters, Hiro Frota.
                 while (isOcupado)
                 {
-                    Thread.Sleep(20);
+                    AguardarProcessandoFila();
                 }
                 // These flags are locals, set and cleared on this same thread around each call.
                 isConfigPronto = true;
                 sbStrings.AppendLine(CloneConfiguracoesHiro());
                 sbStrings.AppendLine(new String('-', 35));
                 isConfigPronto = false;
-                while (isConfigPronto || isOcupado) { Thread.Sleep(20); }
+                while (isConfigPronto || isOcupado) { AguardarProcessandoFila(); }
                 isBombaPronto = true;
                 String strRetorno = CloneMapaDeBombas();
                 // An empty result from the pump map is left out of the summary. The attendant,
@@ -778,7 +778,7 @@ namespace FensaZo.Windows
                     sbStrings.AppendLine(strRetorno);
                 }
                 isBombaPronto = false;
-                while (isConfigPronto | isBombaPronto || isOcupado) { Thread.Sleep(20); }
+                while (isConfigPronto | isBombaPronto || isOcupado) { AguardarProcessandoFila(); }
                 isCartaoPronto = true;
                 String strRetorno2 = CloneListaDeCartoes();
                 if (!strRetorno2.Equals(string.Empty))
@@ -786,11 +786,11 @@ namespace FensaZo.Windows
                     sbStrings.AppendLine(strRetorno2);
                 }
                 isCartaoPronto = false;
-                while (isCartaoPronto || isOcupado) { Thread.Sleep(20); }
+                while (isCartaoPronto || isOcupado) { AguardarProcessandoFila(); }
                 sbStrings.AppendLine(CloneListaDeFrentistas());
-                while (isCartaoPronto || isOcupado) { Thread.Sleep(20); }
+                while (isCartaoPronto || isOcupado) { AguardarProcessandoFila(); }
                 sbStrings.AppendLine(CloneMedidores());
-                while (isCartaoPronto || isOcupado) { Thread.Sleep(20); }
+                while (isCartaoPronto || isOcupado) { AguardarProcessandoFila(); }
                 sbStrings.AppendLine(CloneHiroFrota());
 
                 LiberaJanela();
@@ -819,6 +819,14 @@ namespace FensaZo.Windows
                 LiberaJanela();
                 ExecuteOperation(0);
             }
+        }
+        /// <summary>
+        /// Processa as operações pendentes da fila do dispatcher e aguarda um breve intervalo
+        /// </summary>
+        private void AguardarProcessandoFila()
+        {
+            Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
+            Thread.Sleep(20);
         }
         /// <summary>
         /// Função que executa assíncrona ao bgWorker para exportar as configurações HIRO
