@@ -437,9 +437,11 @@ namespace FensaZo.Windows
             {
                 string strErro = exc.Message.Contains("Erro:") ? exc.Message : operacoes.GetMensagemDeErro(exc, "Erro ao ler o mapa de bombas do concentrador", this.GetType().Namespace, this.GetType().ToString(), "dispatcherTimerLerMapa_Tick");
                 // On failure the partial map is thrown away so that no half-read list remains. The
-                // exception is then rethrown on the UI thread.
+                // timer is then stopped, the error shown and the window closed.
                 principal.Bombas = new List<Controls.Bomba>();
-                throw new Exception(strErro);
+                dispatcherTimer.Stop();
+                MessageBox.Show(strErro, "Executar operação", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.Close();
             }
         }
 
@@ -474,6 +476,11 @@ namespace FensaZo.Windows
         {
             try
             {
+                if (this.quantClones >= this.clone.NumeroClones)
+                {
+                    this.Close();
+                    return;
+                }
                 lblAndamento.Content = String.Format("Clonando bomba {0} de {1}...", this.quantClones, this.clone.NumeroClones);
                 this.principal.ClonarBomba();
                 this.quantClones++;
@@ -569,7 +576,7 @@ namespace FensaZo.Windows
             catch (Exception ex)
             {
                 string strErro = ex.Message.Contains("Erro:") ? ex.Message : operacoes.GetMensagemDeErro(ex, "Erro ao enviar mapa de bombas para o concentrador", this.GetType().Namespace, this.GetType().ToString(), "worker_EnviarMapaDeBombas");
-                throw new Exception(strErro);
+                MessageBox.Show(strErro, "Gravar Bombas", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -602,6 +609,8 @@ namespace FensaZo.Windows
                         if (principal.Combustiveis[i].Codigo != 0)
                         {
                             retorno = principal.Comunicacao.SetTipoCombustivel(principal.Combustiveis[i]);
+                            if (retorno != EStatusComando.Sucesso)
+                                throw new Exception("Erro ao enviar a tabela de combustíveis para o concentrador.");
                         }
                     }
 
@@ -618,7 +627,7 @@ namespace FensaZo.Windows
             {
                 string strErro = string.Empty;
                 strErro = ex.Message.Contains("Erro:") ? ex.Message : operacoes.GetMensagemDeErro(ex, "Erro ao enviar a tabela de combustíveis para o concentrador", this.GetType().Namespace, this.GetType().ToString(), "worker_EnviarTabelaDeCombustiveis");
-                throw new Exception(strErro);
+                MessageBox.Show(strErro, "Gravar Tabela de combustíveis", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -656,7 +665,7 @@ namespace FensaZo.Windows
             {
                 string strErro = string.Empty;
                 strErro = ex.Message.Contains("Erro:") ? ex.Message : operacoes.GetMensagemDeErro(ex, "Erro ao enviar a tabela de cartões para o concentrador", this.GetType().Namespace, this.GetType().ToString(), "worker_GravarCartoesNoConcentrador");
-                throw new Exception(strErro);
+                MessageBox.Show(strErro, "Gravar Cartões", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
