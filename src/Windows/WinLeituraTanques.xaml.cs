@@ -199,10 +199,9 @@ namespace FensaZo.Windows
                 else //--> HIRO Padrão
                 {
                     if(this.principal.Tanques.Count < i + 1) break;
-                    // Tanques[i] holds a 1-based fuel number, where 0 or less means no tank. Only
-                    // the lower bound is checked here, so a fuel number above Combustiveis.Count
-                    // throws.
-                    hasTank = this.principal.Tanques[i] > 0 && !(principal.Combustiveis[principal.Tanques[i] - 1].Descricao.Equals(string.Empty));
+                    // Tanques[i] holds a 1-based fuel number, where 0 or less means no tank. A
+                    // fuel number above Combustiveis.Count also means no tank.
+                    hasTank = this.principal.Tanques[i] > 0 && this.principal.Tanques[i] <= principal.Combustiveis.Count && !(principal.Combustiveis[principal.Tanques[i] - 1].Descricao.Equals(string.Empty));
                     // On the standard product the tank number is the position plus one, so entry 0
                     // reads tank 1.
                     tankIndex = i + 1;
