@@ -381,6 +381,8 @@ namespace FensaZo.Windows
                             if (principal.Combustiveis[i].Codigo != 0)
                             {
                                 Envio = principal.Comunicacao.SetTipoCombustivel(principal.Combustiveis[i]);
+                                if (Envio != EStatusComando.Sucesso)
+                                    return false;
                             }
                         }
                     }
@@ -793,6 +795,7 @@ namespace FensaZo.Windows
                         this.backgroundWorker1.WorkerReportsProgress = true;
                         this.backgroundWorker1.ProgressChanged += worker_ProgressChanged;
                         this.backgroundWorker1.DoWork += worker_EnviarTabelaDeCombustiveis;
+                        this.backgroundWorker1.RunWorkerCompleted += worker_EnviarTabelaDeCombustiveisCompleted;
                         this.backgroundWorker1.RunWorkerAsync();
 
                         break;
@@ -1460,11 +1463,12 @@ namespace FensaZo.Windows
             {
                 lblAndamento.Content = String.Format("Clonando bomba {0} de {1}...", quantClones, clone.NumeroClones);
 
-                principal.ClonarBomba();
+                if (quantClones < clone.NumeroClones)
+                    principal.ClonarBomba();
 
                 quantClones++;
 
-                if (quantClones == clone.NumeroClones)
+                if (quantClones >= clone.NumeroClones)
                 {
                     this.Close();
                 }
@@ -1656,6 +1660,12 @@ namespace FensaZo.Windows
             }
         }
 
+        private void worker_EnviarTabelaDeCombustiveisCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+                MessageBox.Show(e.Error.Message, "Gravar Tabela de combustíveis", MessageBoxButton.OK, MessageBoxImage.Hand);
+        }
+
         private void worker_GravarCartoesNoConcentrador(object sender, DoWorkEventArgs e)
         {
             try
@@ -1719,6 +1729,9 @@ namespace FensaZo.Windows
         {
             try
             {
+                if (e.Error != null)
+                    throw e.Error;
+
                 principal.Templates.AddRange(lstBombasControl);
                 principal.SalvarTemplates();
                 MessageBox.Show("Arquivo de templates atualizado com sucesso", "Atualizar Templates", MessageBoxButton.OK, MessageBoxImage.None);
