@@ -498,7 +498,7 @@ namespace FensaZo.Windows
                                 // Grid items and table rows are matched by the same index i, so
                                 // the grid must show the table in its own order, with no sorting
                                 // or filtering.
-                                for (int i = 0; i < (int)dtgBicos.Dispatcher.Invoke(new Func<int>(() => dtgBicos.Items.Count)); i++)
+                                for (int i = 0; i < dtgBicos.Dispatcher.Invoke(new Func<int>(() => dtgBicos.Items.Count)); i++)
                                 {
                                     drv = (DataRowView)dtgBicos.Dispatcher.Invoke(new Func<object>(() => dtgBicos.Items[i]));
                                     // ItemArray positions follow the column order set in
