@@ -689,7 +689,7 @@ namespace FensaZo
                 isToLerStatusBicos = false;
                 btnLeituraStatusBicos.ToolTip = "Iniciar leitura de status dos bicos";
                 pauseBitmapImage = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\PlayStatusBicos.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
-                imgPlaySatus.Source = pauseBitmapImage;
+                imgPlayStatus.Source = pauseBitmapImage;
                 lblStatusBicos.Content = "Status da leitura: OFF LINE";
                 AtualizarListaDeBombas();
             }
@@ -774,7 +774,7 @@ namespace FensaZo
                     btnLeituraStatusBicos.ToolTip = "Interromper leitura de status dos bicos";
                     lblStatusBicos.Content = "Status da leitura: ON LINE";
                     BitmapImage imagePauseBitmapImage = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\PauseStatusBicos.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
-                    imgPlaySatus.Source = imagePauseBitmapImage;
+                    imgPlayStatus.Source = imagePauseBitmapImage;
                 }
             }
             catch (Exception erro)
@@ -2258,7 +2258,7 @@ namespace FensaZo
                 lblStatusBicos.Content = "Status da leitura: OFF LINE";
                 principal.CarregarArquivoModeloBombas();
                 BitmapImage playBitmapImageStatusBicos = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\PlayStatusBicos.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
-                imgPlaySatus.Source = playBitmapImageStatusBicos;
+                imgPlayStatus.Source = playBitmapImageStatusBicos;
                 BitmapImage playBitmapImageAbastecimentos = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\PlayAbastecimentos.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                 imgPlayAbastecimentos.Source = playBitmapImageAbastecimentos;
                 BitmapImage teste = new BitmapImage();
@@ -3532,7 +3532,7 @@ namespace FensaZo
                 inativo = 0;
             }
         }
-        private void btnLeiTuraRapidaDeAbastecimentos_Click(object sender, RoutedEventArgs e)
+        private void btnLeituraRapidaDeAbastecimentos_Click(object sender, RoutedEventArgs e)
         {
             lock (objLock) { pendOperation = USER_OPERATION.LEITURA_RAPIDA_ABS; }
         }

@@ -290,18 +290,18 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                string xx;
+                string strMensagemErro;
 
                 if (ex.Message.Contains("Erro:"))
                 {
-                    xx = ex.Message;
+                    strMensagemErro = ex.Message;
                 }
                 else
                 {
-                    xx = operacao.GetMensagemDeErro(ex, "Erro ao definir o slot e o canal", GetType().Namespace, GetType().ToString(), "SetSlotCanal");
+                    strMensagemErro = operacao.GetMensagemDeErro(ex, "Erro ao definir o slot e o canal", GetType().Namespace, GetType().ToString(), "SetSlotCanal");
                 }
 
-                throw new Exception(xx);
+                throw new Exception(strMensagemErro);
             }
         }
         /// <summary>
@@ -473,18 +473,18 @@ namespace FensaZo.Classes
             }
             catch (Exception ex)
             {
-                string xx;
+                string strMensagemErro;
 
                 if (ex.Message.Contains("Erro:"))
                 {
-                    xx = ex.Message;
+                    strMensagemErro = ex.Message;
                 }
                 else
                 {
-                    xx = operacao.GetMensagemDeErro(ex, "Erro ao gerar a representação XML", GetType().Namespace, GetType().ToString(), "ToXML");
+                    strMensagemErro = operacao.GetMensagemDeErro(ex, "Erro ao gerar a representação XML", GetType().Namespace, GetType().ToString(), "ToXML");
                 }
 
-                throw new Exception(xx);
+                throw new Exception(strMensagemErro);
             }
         }
         #endregion

@@ -524,7 +524,7 @@ namespace FensaZo.Classes
         /// </summary>
         public bool CreateDatabase()
         {
-            bool xCreated = false;
+            bool criado = false;
 
             // Opening the connection creates CadFrota.db, so the folder has to exist before the
             // open is attempted.
@@ -544,17 +544,17 @@ namespace FensaZo.Classes
                 try
                 {
                     cnx.Open();
-                    xCreated = (cnx.State == ConnectionState.Open);
+                    criado = (cnx.State == ConnectionState.Open);
                 }
                 catch (Exception ex)
                 {
                     this.ErroConex = ex.Message;
-                    xCreated = false;
+                    criado = false;
                 }
 
-                if (xCreated)
+                if (criado)
                 {
-                    xCreated = false;
+                    criado = false;
                     try
                     {
                         string cmdSql = "CREATE TABLE Config " +
@@ -606,14 +606,14 @@ namespace FensaZo.Classes
                         // readable. The count itself is not used.
                         cmdSql = string.Format("SELECT COUNT(*) FROM Config");
                         SQLiteCommand cmd = new SQLiteCommand(cmdSql, cnx);
-                        int xnsert = Convert.ToInt32(cmd.ExecuteScalar());
+                        cmd.ExecuteScalar();
 
-                        xCreated = true;
+                        criado = true;
 
                     }
                     catch (Exception)
                     {
-                        xCreated = false;
+                        criado = false;
                     }
                     finally
                     {
@@ -622,7 +622,7 @@ namespace FensaZo.Classes
                 }
             }
 
-            return xCreated;
+            return criado;
         }
 
 

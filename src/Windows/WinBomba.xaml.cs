@@ -365,21 +365,21 @@ namespace FensaZo.Windows
                                     switch (cmbTipo.SelectedIndex)
                                     {
                                         case 0:     // BOMBA_1_2							
-                                            retorno = ValibarBico1();
+                                            retorno = ValidarBico1();
                                             break;
                                         case 1:     // BOMBA_3_4							
-                                            retorno = ValibarBico1() & ValibarBico5();
+                                            retorno = ValidarBico1() & ValidarBico5();
                                             break;
                                         case 2:     // BOMBA_5_6							
-                                            retorno = ValibarBico1() & ValibarBico2() & ValibarBico5() & ValibarBico6();
+                                            retorno = ValidarBico1() & ValidarBico2() & ValidarBico5() & ValidarBico6();
                                             break;
                                         case 3:     // BOMBA_7_8							
-                                            retorno = ValibarBico1() & ValibarBico2() & ValibarBico3() &
-                                                      ValibarBico5() & ValibarBico6() & ValibarBico7();
+                                            retorno = ValidarBico1() & ValidarBico2() & ValidarBico3() &
+                                                      ValidarBico5() & ValidarBico6() & ValidarBico7();
                                             break;
                                         case 4:     // BOMBA_8						
-                                            retorno = ValibarBico1() & ValibarBico2() & ValibarBico3() & ValibarBico4() &
-                                                      ValibarBico5() & ValibarBico6() & ValibarBico7() & ValibarBico8();
+                                            retorno = ValidarBico1() & ValidarBico2() & ValidarBico3() & ValidarBico4() &
+                                                      ValidarBico5() & ValidarBico6() & ValidarBico7() & ValidarBico8();
                                             break;
                                     }
 
@@ -441,7 +441,7 @@ namespace FensaZo.Windows
         /// principal.BicosDisponiveis, gets fuel code 1, and that number is removed from the free
         /// pool. The method returns false to signal that a default was applied.
         /// </summary>
-        private bool ValibarBico1()
+        private bool ValidarBico1()
         {
             try
             {
@@ -467,7 +467,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico2()
+        private bool ValidarBico2()
         {
             try
             {
@@ -493,7 +493,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico3()
+        private bool ValidarBico3()
         {
             try
             {
@@ -519,7 +519,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico4()
+        private bool ValidarBico4()
         {
             try
             {
@@ -545,7 +545,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico5()
+        private bool ValidarBico5()
         {
             try
             {
@@ -571,7 +571,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico6()
+        private bool ValidarBico6()
         {
             try
             {
@@ -597,7 +597,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico7()
+        private bool ValidarBico7()
         {
             try
             {
@@ -623,7 +623,7 @@ namespace FensaZo.Windows
             }
         }
 
-        private bool ValibarBico8()
+        private bool ValidarBico8()
         {
             try
             {

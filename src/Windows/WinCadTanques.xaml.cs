@@ -279,7 +279,7 @@ namespace FensaZo.Windows
         }
         #endregion
 
-        private void GetTabelaDeCombstiveis2()
+        private void GetTabelaDeCombustiveis2()
         {
             try
             {
@@ -436,7 +436,7 @@ namespace FensaZo.Windows
             {
                 // aguarda a operação anterior terminar
                 OcuparRecurso();
-                GetTabelaDeCombstiveis2();
+                GetTabelaDeCombustiveis2();
             }
             catch (Exception err)
             {

@@ -604,7 +604,7 @@ namespace FensaZo.Windows
         }
 
         //Métodos que Execultam em Multithread 
-        private void GetTabelaDeCombstiveis2()
+        private void GetTabelaDeCombustiveis2()
         {
             try
             {
@@ -765,7 +765,7 @@ namespace FensaZo.Windows
                 // will wait. It stays set until the matching completed handler runs, and that
                 // handler runs even when this method catches an exception.
                 OcuparRecurso();
-                GetTabelaDeCombstiveis2();
+                GetTabelaDeCombustiveis2();
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace FensaZo.Windows
         /// <summary>
         /// Método responsável por buscar os combustíveis do concentrador
         /// </summary>
-        private void GetTabelaDeCombstiveis2()
+        private void GetTabelaDeCombustiveis2()
         {
             try
             {
@@ -68,7 +68,7 @@ namespace FensaZo.Windows
             {
                 if (isFechando)
                     return;
-                string mensagem = err.Message.Contains("Erro:") ? err.Message : operacoes.GetMensagemDeErro(err, "Erro ao ler a tabela de combustíveis do concentrador", GetType().Namespace, GetType().ToString(), "GetTabelaDeCombstiveis2");
+                string mensagem = err.Message.Contains("Erro:") ? err.Message : operacoes.GetMensagemDeErro(err, "Erro ao ler a tabela de combustíveis do concentrador", GetType().Namespace, GetType().ToString(), "GetTabelaDeCombustiveis2");
                 throw new Exception(mensagem);
             }
         }
@@ -441,7 +441,7 @@ namespace FensaZo.Windows
                 dadosHiroFrota.LeituraTAGVeiculo = Marcado(chbLeituraTAGVeic) ? 1 : 0;
                 dadosHiroFrota.DigitaPlacaOuPrefixo = Marcado(chbDigPlacaOuPref) ? 1 : 0;
                 dadosHiroFrota.ImprimirValorePU = Marcado(chbImprimirValorePU) ? 1 : 0;
-                dadosHiroFrota.EntradaDeProduto = Marcado(chbEntradaProdto) ? 1 : 0;
+                dadosHiroFrota.EntradaDeProduto = Marcado(chbEntradaProduto) ? 1 : 0;
 
                 // A versão do arquivo começa em 1: o item 0 é a versão 1.
                 dadosHiroFrota2.VersaoArquivoAbs = (int)GetValorDaPropriedadeDoControle(cbVersaoAbs, "SelectedIndex") + 1;
@@ -762,7 +762,7 @@ namespace FensaZo.Windows
                     return;
                 }
                 cmbImpressora.SelectedIndex = 0;
-                lblImpresora.Visibility = Visibility.Visible;
+                lblImpressora.Visibility = Visibility.Visible;
                 cmbImpressora.Visibility = Visibility.Visible;
                 btnExecTstPrn.Visibility = Visibility.Visible;
             }

@@ -557,7 +557,7 @@ namespace FensaZo.Windows
                 if (!isFechando) GetDestinatariosPosto2();
                 if (!isFechando) GetDestinatariosTecnica2();
                 if (!isFechando) GetHorarioEnvioTotais2();
-                if (!isFechando) GetTabelaDeCombstiveis2();
+                if (!isFechando) GetTabelaDeCombustiveis2();
             }
             catch (Exception ex)
             {

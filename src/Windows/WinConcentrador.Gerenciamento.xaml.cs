@@ -80,7 +80,7 @@ namespace FensaZo.Windows
                         SetarValorDaPropriedadeDoControle(chbLeituraTAGVeic, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.LeituraTAGVeiculo == 1);
                         SetarValorDaPropriedadeDoControle(chbDigPlacaOuPref, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.DigitaPlacaOuPrefixo == 1);
                         SetarValorDaPropriedadeDoControle(chbImprimirValorePU, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.ImprimirValorePU == 1);
-                        SetarValorDaPropriedadeDoControle(chbEntradaProdto, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.EntradaDeProduto == 1);
+                        SetarValorDaPropriedadeDoControle(chbEntradaProduto, CheckBox.IsCheckedProperty.Name, dadosHiroFrota.EntradaDeProduto == 1);
 
                         dadosHiroFrota2 = principal.Comunicacao.GetHiroFrota2();
                         if (!dadosHiroFrota2.ErroLeitura)

@@ -493,7 +493,7 @@ namespace FensaZo.Windows
         {
             LiberaJanela();
 
-            lblImpresora.Visibility = Visibility.Collapsed;
+            lblImpressora.Visibility = Visibility.Collapsed;
             cmbImpressora.Visibility = Visibility.Collapsed;
             btnExecTstPrn.Visibility = Visibility.Collapsed;
         }
@@ -677,7 +677,7 @@ namespace FensaZo.Windows
                     Thread.Sleep(20);
                 }
 
-                GetTabelaDeCombstiveis2();
+                GetTabelaDeCombustiveis2();
 
                 // isGetTab is cleared only when the read succeeds. After an exception it keeps its
                 // previous value.
