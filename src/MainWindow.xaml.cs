@@ -573,8 +573,8 @@ namespace FensaZo
             // Faz o teste da necessidade de InvokeRequired
             if (ctrControl.Dispatcher.CheckAccess())
             {
-                Type fieldInfo = ctrControl.GetType();
-                PropertyInfo[] properties = fieldInfo.GetProperties();
+                Type tipoDoControle = ctrControl.GetType();
+                PropertyInfo[] properties = tipoDoControle.GetProperties();
                 foreach (PropertyInfo propriedade in properties.Where(propriedade => propriedade.Name.ToUpper() == strPropName.ToUpper()))
                 {
                     propriedade.SetValue(ctrControl, objPropValue, null);
@@ -598,8 +598,8 @@ namespace FensaZo
             // Faz o teste da necessidade de InvokeRequired
             if (imgControl.Dispatcher.CheckAccess())
             {
-                Type fieldInfo = imgControl.GetType();
-                PropertyInfo[] properties = fieldInfo.GetProperties();
+                Type tipoDoControle = imgControl.GetType();
+                PropertyInfo[] properties = tipoDoControle.GetProperties();
                 foreach (PropertyInfo propriedade in properties.Where(propriedade => propriedade.Name.ToUpper() == strPropName.ToUpper()))
                 {
                     propriedade.SetValue(imgControl, objPropValue, null);
@@ -1684,46 +1684,46 @@ namespace FensaZo
                         principal.AlteracaoBombas = false;
                         SetarValorDaPropriedadeDoControle(lblDataHora, "Foreground", Brushes.Gray);
                         canComunicar = false;
-                        WinOperacao operacoes;
+                        WinOperacao winOperacao;
                         if (principal.Concentrador != null &&
                             (principal.Concentrador.FmtProtocolo.CompareTo("1.50.0") < 0 ||
                             principal.Concentrador.Produto_Id != 5))
                         {
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
                         }
-                        operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerMapaDeBombas);
-                        operacoes.Owner = this;
-                        operacoes.ShowDialog();
+                        winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerMapaDeBombas);
+                        winOperacao.Owner = this;
+                        winOperacao.ShowDialog();
                         if (principal.HabRadio)
                         {
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerDispositivos);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerDispositivos);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
                         }
                         if (principal.Concentrador != null &&
                             principal.Concentrador.FmtProtocolo.CompareTo("1.50.0") >= 0 && principal.Concentrador.Produto_Id == 5)
                         {
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanquesHT);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanquesHT);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
                         }
                         else if (principal.IntegrarMedidorTanque && principal.Concentrador != null
                             && principal.Concentrador.FmtProtocolo.CompareTo("1.31.0") >= 0)
                         {
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanques);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
-                            operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
-                            operacoes.Owner = this;
-                            operacoes.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanques);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
+                            winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
+                            winOperacao.Owner = this;
+                            winOperacao.ShowDialog();
                         }
                         AtualizarListaDeBombas();
                         principal.SalvarMapaDeBombasNoArquivoH();
@@ -1876,9 +1876,9 @@ namespace FensaZo
                     {
                         principal.Concentrador = principal.Comunicacao.GetVersaoConcentrador();
                         isToInterromperComunicacao = false;
-                        WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarMapaDeBombas);
-                        operacoes.Owner = this;
-                        operacoes.ShowDialog();
+                        WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarMapaDeBombas);
+                        winOperacao.Owner = this;
+                        winOperacao.ShowDialog();
                         isToInterromperComunicacao = true;
                         System.Threading.Thread.Sleep(200);
                         principal.SalvarMapaDeBombasNoArquivoH();
@@ -1948,31 +1948,31 @@ namespace FensaZo
                     InterromperLeituraDeStatusDosBicos();
                     principal.AlteracaoBombas = false;
                     lock (objLock) { isLivre = false; isSetup = true; }
-                    WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
-                    operacoes.Owner = this;
-                    operacoes.ShowDialog();
-                    operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerMapaDeBombas);
-                    operacoes.Owner = this;
+                    WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeCombustiveis);
+                    winOperacao.Owner = this;
+                    winOperacao.ShowDialog();
+                    winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerMapaDeBombas);
+                    winOperacao.Owner = this;
                     InterromperLeituraDeStatusDosBicos();
-                    operacoes.ShowDialog();
+                    winOperacao.ShowDialog();
                     // Se encontrou dispositivos Radios
                     if (principal.HabRadio)
                     {
-                        operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerDispositivos);
-                        operacoes.Owner = this;
-                        operacoes.ShowDialog();
+                        winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerDispositivos);
+                        winOperacao.Owner = this;
+                        winOperacao.ShowDialog();
                     }
                     lock (objLock) { isLivre = false; isSetup = true; }
 
                     // Se fez a integração dos tanques
                     if (principal.IntegrarMedidorTanque)
                     {
-                        operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanques);
-                        operacoes.Owner = this;
-                        operacoes.ShowDialog();
-                        operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
-                        operacoes.Owner = this;
-                        operacoes.ShowDialog();
+                        winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerTabelaDeTanques);
+                        winOperacao.Owner = this;
+                        winOperacao.ShowDialog();
+                        winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.LerBicoTanques);
+                        winOperacao.Owner = this;
+                        winOperacao.ShowDialog();
                     }
                     lock (objLock) { isLivre = false; isSetup = true; }
                     isToInterromperComunicacao = true;
@@ -2197,9 +2197,9 @@ namespace FensaZo
                 {
                     AtualizarStatus("Atualizando lista de templates...");
                     isToInterromperComunicacao = false;
-                    WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.AtualizarTemplates);
-                    operacoes.Owner = this;
-                    operacoes.ShowDialog();
+                    WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.AtualizarTemplates);
+                    winOperacao.Owner = this;
+                    winOperacao.ShowDialog();
                     isToInterromperComunicacao = true;
                     stbStatus.Items.Clear();
                     AtualizarStatus("Comunicando...");
@@ -2261,23 +2261,23 @@ namespace FensaZo
                 imgPlayStatus.Source = playBitmapImageStatusBicos;
                 BitmapImage playBitmapImageAbastecimentos = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\PlayAbastecimentos.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                 imgPlayAbastecimentos.Source = playBitmapImageAbastecimentos;
-                BitmapImage teste = new BitmapImage();
+                BitmapImage bitmapImageComunicacao = new BitmapImage();
                 SetStrMeioCom();
                 if (principal.ConectaIniciar)
                 {
                     TentarComunicar(true);
                     this.isCommAtiva = true;
-                    teste = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_stop.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
+                    bitmapImageComunicacao = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_stop.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                     this.isAlreadyConect = true;
                 }
                 else
                 {
                     this.isCommAtiva = false;
                     this.Cursor = Cursors.Arrow;
-                    teste = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_play.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
+                    bitmapImageComunicacao = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_play.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                     this.isAlreadyConect = false;
                 }
-                imgStop.Source = teste;
+                imgStop.Source = bitmapImageComunicacao;
                 #endregion
                 UsuarioDesconectado();
                 if (Debugger.IsAttached && principal.Pass_Default)
@@ -2815,9 +2815,9 @@ namespace FensaZo
                 if (isCommAtiva & bNeedConnect)
                 {
                     lock (objLock) { isLivre = false; isSetup = true; }
-                    WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.Reconectar);
-                    operacoes.Owner = this;
-                    operacoes.ShowDialog();
+                    WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.Reconectar);
+                    winOperacao.Owner = this;
+                    winOperacao.ShowDialog();
                     principal.Concentrador = null;
                     principal.Comunicacao.StartComm();
                     TentarComunicar(!isAlreadyConect || isBios);
@@ -3726,10 +3726,10 @@ namespace FensaZo
                 inativo = 0;
                 dispatcherTimer.Stop();
                 this.IsEnabled = false;
-                WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarCartoesEmArquivo);
-                operacoes.Owner = this;
-                operacoes.ShowDialog();
-                operacoes = null;
+                WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarCartoesEmArquivo);
+                winOperacao.Owner = this;
+                winOperacao.ShowDialog();
+                winOperacao = null;
 
                 inativo = 0;
                 dispatcherTimer.Stop();
@@ -3742,9 +3742,9 @@ namespace FensaZo
                 System.Threading.Thread.Sleep(300);
                 win.ShowDialog();
 
-                operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarCartoesEmArquivo);
-                operacoes.Owner = this;
-                operacoes.ShowDialog();
+                winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.GravarCartoesEmArquivo);
+                winOperacao.Owner = this;
+                winOperacao.ShowDialog();
             }
             catch (Exception erro)
             {
@@ -3854,9 +3854,9 @@ namespace FensaZo
                 if (temRadio)
                 {
                     //Verifica se o canal dos bicos estão configurados ou se precisa redefinir o canal por bico
-                    WinOperacao operacoes = new WinOperacao(FensaZo.Enumeracoes.EOperacao.ConexRadio);
-                    operacoes.Owner = this;
-                    operacoes.ShowDialog();
+                    WinOperacao winOperacao = new WinOperacao(FensaZo.Enumeracoes.EOperacao.ConexRadio);
+                    winOperacao.Owner = this;
+                    winOperacao.ShowDialog();
                 }
             }
             else
@@ -3969,10 +3969,10 @@ namespace FensaZo
 
         private void StartStopComm()
         {
-            BitmapImage teste = new BitmapImage();
+            BitmapImage bitmapImageComunicacao = new BitmapImage();
             if (isCommAtiva)
             {
-                teste = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_play.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
+                bitmapImageComunicacao = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_play.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                 isCommAtiva = false;
                 dispatcherTimer.Stop();
                 if (this.canComunicar || this.isTesting)
@@ -3987,7 +3987,7 @@ namespace FensaZo
             }
             else
             {
-                teste = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_stop.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
+                bitmapImageComunicacao = new BitmapImage(new Uri(string.Format(@"{0}\Imagens\comm_stop.png", AppDomain.CurrentDomain.BaseDirectory), UriKind.Absolute));
                 if (!canComunicar)
                 {
                     try
@@ -4005,7 +4005,7 @@ namespace FensaZo
                 }
                 isCommAtiva = true;
             }
-            imgStop.Source = teste;
+            imgStop.Source = bitmapImageComunicacao;
         }
 
         /// <summary>

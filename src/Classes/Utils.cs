@@ -135,7 +135,7 @@ namespace FensaZo.Classes
         /// Returns true only when every character is an unaccented ASCII letter, a digit, a space,
         /// '-', '+' or '/'. An empty string returns true.
         /// </summary>
-        public static bool HasSpecialChar(String Text)
+        public static bool SemCaracterEspecial(String Text)
         {
             string CharAllowed = "abcdefghijklmnopqrstuvxwyzABCDEFGHIJKLMNOPQRSTUVXWYZ 01234567890-+/";
             for (int x = 0; x < Text.Length; x++)

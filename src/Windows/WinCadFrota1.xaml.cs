@@ -1035,16 +1035,16 @@ namespace FensaZo.Windows
 
                         double decVMAXKM = 0;
                         double decVMINKM = 0;
-                        double decMINKMF = 0;
+                        double decKM = 0;
                         if (dadosCnf2.VersaoArquivoCad == 2)
                         {
                             decVMAXKM = Convert.ToDouble(dr.Row["VMAXKM"]);
                             decVMINKM = Convert.ToDouble(dr.Row["VMINKM"]);
-                            decMINKMF = Convert.ToDouble(dr.Row["KM"]);
+                            decKM = Convert.ToDouble(dr.Row["KM"]);
 
                             // The limit 99999999.9 keeps the value times ten within the ten digits
                             // of the file field and within Int32.
-                            if (decVMAXKM < 0.0 || decVMAXKM > 99999999.9 || decVMINKM < 0.0 || decVMINKM > 99999999.9 || decMINKMF < 0 || decMINKMF > 99999999.9)
+                            if (decVMAXKM < 0.0 || decVMAXKM > 99999999.9 || decVMINKM < 0.0 || decVMINKM > 99999999.9 || decKM < 0 || decKM > 99999999.9)
                             {
                                 MessageBox.Show("Valores Km inválidos.", "Atenção", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
@@ -1065,7 +1065,7 @@ namespace FensaZo.Windows
                                 TAGVEIC = dr.Row["TAGVEIC"].ToString(),
                                 VMAXKM = Convert.ToInt32(decVMAXKM * 10),
                                 VMINKM = Convert.ToInt32(decVMINKM * 10),
-                                KM = Convert.ToInt32(decMINKMF * 10),
+                                KM = Convert.ToInt32(decKM * 10),
                                 FLAGS = dr.Row["OPCAO1"].ToString() == "True" ? "00000000" : "00000001"
                             });
                         }
@@ -1077,7 +1077,7 @@ namespace FensaZo.Windows
                                 TAGVEIC = dr.Row["TAGVEIC"].ToString(),
                                 VMAXKM = Convert.ToInt32(decVMAXKM * 10),
                                 VMINKM = Convert.ToInt32(decVMINKM * 10),
-                                KM = Convert.ToInt32(decMINKMF * 10),
+                                KM = Convert.ToInt32(decKM * 10),
                                 FLAGS = dr.Row["OPCAO1"].ToString() == "True" ? "00000000" : "00000001"
                             });
                         } // Fim do if (dtgGrid.RowState == DataRowState.Added)

@@ -1091,7 +1091,7 @@ namespace FensaZo.Windows
             var newText = control.Text.Insert(control.SelectionStart, e.Text);
 
             // The input is judged on the whole resulting text, not on the single typed character.
-            e.Handled = !Utils.HasSpecialChar(newText);
+            e.Handled = !Utils.SemCaracterEspecial(newText);
         }
 
         private void btnNovo_Click(object sender, RoutedEventArgs e)

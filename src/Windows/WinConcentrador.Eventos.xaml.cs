@@ -179,15 +179,15 @@ namespace FensaZo.Windows
         {
             try
             {
-                WinOperacao winFormatacao = new WinOperacao(EOperacao.GravarNumerodeSerie);
-                winFormatacao.ShowDialog();
+                WinOperacao winNumeroSerie = new WinOperacao(EOperacao.GravarNumerodeSerie);
+                winNumeroSerie.ShowDialog();
                 // When the dialog is closed without a value, nothing is sent and no worker starts.
-                if (string.IsNullOrEmpty(winFormatacao.NumeroSerie)) { return; }
+                if (string.IsNullOrEmpty(winNumeroSerie.NumeroSerie)) { return; }
 
                 long result = 0;
                 // The serial must parse as a long no greater than 4294967295, the largest unsigned
                 // 32-bit value. 4294967296, for example, is rejected.
-                if (!long.TryParse(winFormatacao.NumeroSerie, out result) || result > 4294967295)
+                if (!long.TryParse(winNumeroSerie.NumeroSerie, out result) || result > 4294967295)
                 {
                     MessageBox.Show("NÚMERO DE SÉRIE INVÁLIDO!", "Atenção", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
@@ -199,7 +199,7 @@ namespace FensaZo.Windows
                 worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerSetNumeroSerieCompleted);
                 // This is stored only after validation, so the worker never sees an out-of-range
                 // serial.
-                strNumeroSerie = winFormatacao.NumeroSerie;
+                strNumeroSerie = winNumeroSerie.NumeroSerie;
                 stbStatusOperacao.Items.Clear();
                 Label lbl = new Label() { FontSize = 8, Content = "Configurando Número de Série..." };
                 stbStatusOperacao.Items.Add(lbl);

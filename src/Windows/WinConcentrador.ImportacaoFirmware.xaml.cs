@@ -458,8 +458,8 @@ namespace FensaZo.Windows
                 {
                     // ShowDialog blocks until the write window closes, so the pump map is written
                     // before the next clone step begins.
-                    WinOperacao janPrin = new WinOperacao(Enumeracoes.EOperacao.GravarMapaDeBombasSemFeedBack);
-                    janPrin.ShowDialog();
+                    WinOperacao winOperacao = new WinOperacao(Enumeracoes.EOperacao.GravarMapaDeBombasSemFeedBack);
+                    winOperacao.ShowDialog();
                 }
 
                 principal.AlteracaoBombas = true;
@@ -501,8 +501,8 @@ namespace FensaZo.Windows
                 // without cards.
                 if (principal.Cartoes != null && principal.Cartoes.Count > 0)
                 {
-                    WinOperacao janPrin = new WinOperacao(Enumeracoes.EOperacao.GravarCartoesNoConcentradorSemFeedBack);
-                    janPrin.ShowDialog();
+                    WinOperacao winOperacao = new WinOperacao(Enumeracoes.EOperacao.GravarCartoesNoConcentradorSemFeedBack);
+                    winOperacao.ShowDialog();
                 }
                 return "Lista de cartões salva com sucesso.";
             }

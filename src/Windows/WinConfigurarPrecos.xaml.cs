@@ -904,7 +904,7 @@ namespace FensaZo.Windows
         /// Only changes the headers and the Tag. The choice reaches the controller only when Save
         /// is pressed.
         /// </summary>
-        private void chbTrocaPrecoCartao_Click(object sender, RoutedEventArgs e)
+        private void rdTrocaPreco_Click(object sender, RoutedEventArgs e)
         {
             // This local hides the field of the same name. The field is set only in
             // SetDadosPrecos.

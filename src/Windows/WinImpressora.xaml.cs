@@ -108,7 +108,7 @@ namespace FensaZo.Windows
 
         #region Eventos
 
-        private void txtNomeTemplate_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void txtNome_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == System.Windows.Input.Key.Tab || e.Key == System.Windows.Input.Key.LeftShift || e.Key == System.Windows.Input.Key.RightShift ||
                 (e.Key >= System.Windows.Input.Key.A && e.Key <= System.Windows.Input.Key.Z) ||

@@ -85,9 +85,9 @@ namespace FensaZo.Windows
 
             if (ctrControl.Dispatcher.CheckAccess())
             {
-                Type tpyPropRetriever = ctrControl.GetType();
+                Type tipoDoControle = ctrControl.GetType();
 
-                PropertyInfo[] PropInfo = tpyPropRetriever.GetProperties();
+                PropertyInfo[] PropInfo = tipoDoControle.GetProperties();
 
                 foreach (PropertyInfo pi in PropInfo)
                 {
