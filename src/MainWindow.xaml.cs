@@ -2935,7 +2935,7 @@ namespace FensaZo
             {
                 inativo = 0;
                 WinBomba j = new WinBomba();
-                j.Modo = Convert.ToByte(0);
+                j.Modo = 0;
                 j.Operacao = 0;
                 j.StayRadio = false;
                 j.InicializarJanela(0);
@@ -3102,7 +3102,7 @@ namespace FensaZo
                     novaBombaRadio.UserAdd = false;
                     novaBombaRadio.Bomba.Flag = false;
                     WinBomba j = new WinBomba();
-                    j.Modo = Convert.ToByte(0);
+                    j.Modo = 0;
                     j.Operacao = 0;
                     j.StayRadio = true;
                     j.InicializarJanela(0);

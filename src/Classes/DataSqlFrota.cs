@@ -604,7 +604,7 @@ namespace FensaZo.Classes
 
                         // Runs on the outer connection as a last check that the database is
                         // readable. The count itself is not used.
-                        cmdSql = string.Format("SELECT COUNT(*) FROM Config");
+                        cmdSql = "SELECT COUNT(*) FROM Config";
                         SQLiteCommand cmd = new SQLiteCommand(cmdSql, cnx);
                         cmd.ExecuteScalar();
 

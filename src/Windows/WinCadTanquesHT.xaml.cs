@@ -121,7 +121,7 @@ namespace FensaZo.Windows
             reg.HighLevelAlarm = int.Parse(txtAlmAlto.Text);
             reg.Name = txtNome.Text;
             reg.Offset = int.Parse(txtOffset.Text);
-            reg.SoundAlarm = (bool)ckAlmSonoro.IsChecked.GetValueOrDefault();
+            reg.SoundAlarm = ckAlmSonoro.IsChecked.GetValueOrDefault();
             reg.WaterLevelAlarm = int.Parse(txtAlmAgua.Text);
             switch (cbTipoTanque.SelectedIndex)
             {

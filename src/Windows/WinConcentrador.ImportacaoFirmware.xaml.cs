@@ -695,7 +695,7 @@ namespace FensaZo.Windows
                 // callers only need to test the bool.
                 if (result != Hiro.Enumeracoes.EStatusGravacaoFirmware.ACK_OK)
                 {
-                    MessageBox.Show(string.Format("{0}", VerificaErro(result)), "Gravar Firmware", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(VerificaErro(result), "Gravar Firmware", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
                 return true;
@@ -832,8 +832,7 @@ namespace FensaZo.Windows
                 // The file length is sent up front. The device compares it with the bytes it
                 // receives, which is where TamanhoArquivoIncorreto comes from.
                 FileInfo info = new FileInfo(strFullPath);
-                Hiro.Enumeracoes.EStatusGravacaoFirmware resultado = principal.Comunicacao.StartGravacaoFirmware(info.Length);
-                return resultado;
+                return principal.Comunicacao.StartGravacaoFirmware(info.Length);
             }
             catch (Exception e)
             {
@@ -1020,8 +1019,7 @@ namespace FensaZo.Windows
             {
                 // Failures come back as a status, so the retry loop in GravarFirmware can call
                 // this again.
-                Hiro.Enumeracoes.EStatusGravacaoFirmware resultado = principal.Comunicacao.StopGravacaoFirmware();
-                return resultado;
+                return principal.Comunicacao.StopGravacaoFirmware();
             }
             catch (Exception e)
             {

@@ -789,7 +789,7 @@ namespace FensaZo.Windows
                     case EOperacao.GravarTabelaDeCombustiveis:
                     case EOperacao.GravarTabelaDeCombustiveisSemFeedBack:
 
-                        this.lblAndamento.Content = String.Format("Enviando 1 de 15...");
+                        this.lblAndamento.Content = "Enviando 1 de 15...";
                         backgroundWorker1 = new BackgroundWorker();
                         this.backgroundWorker1.WorkerSupportsCancellation = true;
                         this.backgroundWorker1.WorkerReportsProgress = true;
@@ -1496,7 +1496,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                lblAndamento.Content = String.Format("Lendo Tanques...");
+                lblAndamento.Content = "Lendo Tanques...";
 
                 List<int> resultado = principal.Comunicacao.GetTabelaTanques();
 
@@ -1539,7 +1539,7 @@ namespace FensaZo.Windows
         {
             try
             {
-                lblAndamento.Content = String.Format("Lendo Bicos/Tanques...");
+                lblAndamento.Content = "Lendo Bicos/Tanques...";
 
                 List<int> resultado = principal.Comunicacao.GetBicosTanques();
 
