@@ -381,7 +381,7 @@ namespace FensaZo.Windows
         {
             int nRet = 0;
             if (Principal.TanquesHT.Count > 0) nRet = Principal.TanquesHT.Max(t => t.Addr);
-            if (nRet < 36) nRet++;
+            if (nRet < TotalTanques) nRet++;
             else
             {
                 int last = 0;

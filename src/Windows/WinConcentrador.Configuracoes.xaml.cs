@@ -40,7 +40,7 @@ namespace FensaZo.Windows
                     for (int i = 1; i < 16; i++)
                     {
                         // Tabela de combustível HT somente se for XE HT
-                        SCombustivel combustivel = concentrador.Produto_Id == 5 ? principal.Comunicacao.GetTipoCombustivelHT(i) : principal.Comunicacao.GetTipoCombustivel(i);
+                        SCombustivel combustivel = concentrador.Produto_Id == (int)EProduto.Pipe ? principal.Comunicacao.GetTipoCombustivelHT(i) : principal.Comunicacao.GetTipoCombustivel(i);
                         if (combustivel == null || combustivel.ErroLeitura)
                         {
                             MessageBox.Show("Não foi possível ler a tabela de combustíveis do concentrador.", "Comunicação com o concentrador", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -634,7 +634,7 @@ namespace FensaZo.Windows
 
                 // The tank table is sent only when Produto_Id is not 5, tank integration is on and
                 // there are more than five tanks.
-                if (concentrador.Produto_Id != 5 && principal.IntegrarMedidorTanque && principal.Tanques.Count > 5)
+                if (concentrador.Produto_Id != (int)EProduto.Pipe && principal.IntegrarMedidorTanque && principal.Tanques.Count > 5)
                 {
                     sbRetorno.AppendLine(principal.Comunicacao.SetTabelaTanques(principal.Tanques) == EStatusComando.Sucesso ?
                         "Tabela de Tanques enviada com sucesso." : "Falha ao enviar Tabela de Tanques");

@@ -257,7 +257,7 @@ namespace FensaZo.Windows
                         }
                         // With protocol 1.50.0 or later and Produto_Id 5, the tank register button
                         // is enabled even when IntegrarMedidorTanque is off.
-                        if (concentrador.FmtProtocolo.CompareTo("1.50.0") >= 0 && concentrador.Produto_Id == 5)
+                        if (concentrador.FmtProtocolo.CompareTo("1.50.0") >= 0 && concentrador.Produto_Id == (int)Hiro.Enumeracoes.EProduto.Pipe)
                         {
                             btnCadastroTanques.IsEnabled = true;
                             GetServHT();
