@@ -138,12 +138,12 @@ namespace FensaZo.Windows
                     hiroData = new HiroFileData();
                     strRaw = new string(hiroData.HiroFileConverter(strRaw).ToArray());
                     strArq = Path.GetFileName(strCaminhoArq).ToLower();
-                    var intQP = strRaw.IndexOf('>') + 1;
+                    var intTamanhoRegistro = strRaw.IndexOf('>') + 1;
                     // A file is accepted only if its length is an exact multiple of the record
                     // length, taken as the position just past the first '>'. Example: 82
                     // characters with the first '>' at index 40 gives 41 per record and 2 records;
                     // 83 characters would be refused. An empty file or one without '>' fails here.
-                    bSelecionouArq = strRaw.Length > 0 && Math.Ceiling((float)strRaw.Length / intQP) == (float)strRaw.Length / intQP;
+                    bSelecionouArq = strRaw.Length > 0 && Math.Ceiling((float)strRaw.Length / intTamanhoRegistro) == (float)strRaw.Length / intTamanhoRegistro;
                     if (bSelecionouArq)
                     {
                         switch (tabAtiva)
@@ -153,19 +153,19 @@ namespace FensaZo.Windows
                                 // Each table expects its own record length for the configured file
                                 // version; a value of 0 means that table has no file in that
                                 // version, so no file can pass.
-                                if (bSelecionouArq) bSelecionouArq = intQP == (dadosCnf2.VersaoArquivoCad == 2 ? 41 : 32);
+                                if (bSelecionouArq) bSelecionouArq = intTamanhoRegistro == (dadosCnf2.VersaoArquivoCad == 2 ? 41 : 32);
                                 break;
                             case TabelaAtiva.Motorista:
                                 bSelecionouArq = strArq.Equals("motoristas.hir");
-                                if (bSelecionouArq) bSelecionouArq = intQP == (dadosCnf2.VersaoArquivoCad == 2 ? 41 : 0);
+                                if (bSelecionouArq) bSelecionouArq = intTamanhoRegistro == (dadosCnf2.VersaoArquivoCad == 2 ? 41 : 0);
                                 break;
                             case TabelaAtiva.Produto:
                                 bSelecionouArq = strArq.Equals("produtos.hir");
-                                if (bSelecionouArq) bSelecionouArq = intQP == (dadosCnf2.VersaoArquivoCad == 2 ? 0 : 19);
+                                if (bSelecionouArq) bSelecionouArq = intTamanhoRegistro == (dadosCnf2.VersaoArquivoCad == 2 ? 0 : 19);
                                 break;
                             case TabelaAtiva.Veiculo:
                                 bSelecionouArq = strArq.Equals("veiculos.hir");
-                                if (bSelecionouArq) bSelecionouArq = intQP == (dadosCnf2.VersaoArquivoCad == 2 ? 72 : 30);
+                                if (bSelecionouArq) bSelecionouArq = intTamanhoRegistro == (dadosCnf2.VersaoArquivoCad == 2 ? 72 : 30);
                                 break;
                         }
                     }
@@ -191,8 +191,8 @@ namespace FensaZo.Windows
                         List<TabVeiculo> lstArqVeic = new List<TabVeiculo>();
 
                         // Cada parte é um registro no arquivo
-                        var objPergs = strRaw.Split('>').ToList();
-                        foreach (string strItem in objPergs)
+                        var lstRegistros = strRaw.Split('>').ToList();
+                        foreach (string strItem in lstRegistros)
                         {
                             // The split leaves an empty or short piece after the last '>', so
                             // pieces under 16 characters are not treated as records.
@@ -1184,8 +1184,8 @@ namespace FensaZo.Windows
             // Coloca o foco no campo quando a célula surge em um novo registro
             if (winDtgrid.Tag.ToString().Equals("Add"))
             {
-                var objOtbTf = winDtgrid.Columns[0].GetCellContent(winDtgrid.CurrentItem);
-                if (objOtbTf != null)
+                var objCelula = winDtgrid.Columns[0].GetCellContent(winDtgrid.CurrentItem);
+                if (objCelula != null)
                 {
                     var objCmp = sender as Control;
                     objCmp.Focus();
