@@ -38,10 +38,9 @@ namespace FensaZo.Windows
             FontWeight fontWeight = new FontWeight();
 
             // Radio, printer and ticket controls need protocol 1.45.0 or later and firmware 233 or
-            // later. The version check is an ordinal string comparison, so "1.5.0" sorts after
-            // "1.45.0" and "1.100.0" sorts before it. Convert.ToInt32 throws if FirmwareAplicativo
-            // is not a number.
-            if (concentrador != null && concentrador.Protocolo != null && (concentrador.FmtProtocolo.CompareTo("1.45.0") < 0 || Convert.ToInt32(concentrador.FirmwareAplicativo) < 233))
+            // later. The protocol is compared as a number. Convert.ToInt32 throws if
+            // FirmwareAplicativo is not a number.
+            if (concentrador != null && concentrador.Protocolo != null && (!concentrador.IsMinProtocolo(45) || Convert.ToInt32(concentrador.FirmwareAplicativo) < 233))
             {
                 grbRadio.IsEnabled = false;
                 ckHabRadio.IsEnabled = false;

@@ -167,9 +167,9 @@ namespace FensaZo.Windows
         {            
 
             this.principal.Concentrador = this.principal.Comunicacao.GetVersaoConcentrador();
-            // The string comparison is ordinal by character, not numeric, so "1.50.0" ranks below
-            // "1.6.0". With no controller answer, bHT keeps its previous value.
-            if(this.principal.Concentrador != null) this.bHT = (this.principal.Concentrador.FmtProtocolo.CompareTo("1.50.0") >= 0 && this.principal.Concentrador.Produto_Id == (int)FensaZo.Classes.Principal.ProdutoId.HiroTank);
+            // The tank-gauge mode needs protocol 1.50.0 or later, compared as a number. With no
+            // controller answer, bHT keeps its previous value.
+            if(this.principal.Concentrador != null) this.bHT = (this.principal.Concentrador.IsMinProtocolo(50) && this.principal.Concentrador.Produto_Id == (int)FensaZo.Classes.Principal.ProdutoId.HiroTank);
 
             this.lsMedidor = new List<MedidorControl>();
             int j = 0;
