@@ -885,7 +885,8 @@ namespace FensaZo
                     if (this.principal.Pass_Default)
                         passMaster = "649EE343975058090286D451D00C3C40";
                     else passMaster = this.principal.Password;
-                    if (!strSenha.Equals(passMaster))
+                    // The default password is compared by its MD5; a stored one by its salted hash.
+                    if (this.principal.Pass_Default ? !strSenha.Equals(passMaster) : !Classes.Utils.ConferirSenha(txtSenha.Password, passMaster))
                     {
                         MessageBox.Show("Erro ao efetuar o login. Tente novamente.", "Erro de login", MessageBoxButton.OK, MessageBoxImage.Error);
                         txtSenha.Password = "";

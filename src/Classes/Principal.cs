@@ -129,7 +129,7 @@ namespace FensaZo.Classes
         public bool ConectaIniciar { get; set; }
         public bool Pass_Default { get; set; }
         /// <summary>
-        /// Hash MD5 (Utils.CreateMD5Hash) da senha do usuário Master.
+        /// Hash com sal (Utils.CriarHashSenha) da senha do usuário Master; versões anteriores gravavam o MD5 (Utils.CreateMD5Hash).
         /// </summary>
         public string Password { get; set; }
         public bool Uses_WiTag { get; set; }

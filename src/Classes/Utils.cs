@@ -115,6 +115,34 @@ namespace FensaZo.Classes
         }
 
         /// <summary>
+        /// Hash of a password to be stored: PBKDF2 (SHA-256, 100000 iterations) with a random
+        /// 16-byte salt, written as "salt:hash" in Base64.
+        /// </summary>
+        public static string CriarHashSenha(string senha)
+        {
+            byte[] sal = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(sal);
+            return Convert.ToBase64String(sal) + ":" + Convert.ToBase64String(DerivarSenha(senha, sal));
+        }
+
+        /// <summary>
+        /// Checks a password against a hash from CriarHashSenha. A stored hash without a salt was
+        /// written by an earlier version, as CreateMD5Hash, and is checked that way.
+        /// </summary>
+        public static bool ConferirSenha(string senha, string hashGravado)
+        {
+            string[] partes = hashGravado.Split(':');
+            if (partes.Length != 2) return hashGravado.Equals(CreateMD5Hash(senha));
+            return Convert.ToBase64String(DerivarSenha(senha, Convert.FromBase64String(partes[0]))).Equals(partes[1]);
+        }
+
+        private static byte[] DerivarSenha(string senha, byte[] sal)
+        {
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(senha, sal, 100000, HashAlgorithmName.SHA256))
+                return pbkdf2.GetBytes(32);
+        }
+
+        /// <summary>
         /// Returns true if any byte is nonzero. An empty array returns false.
         /// </summary>
         public static bool TemMacDef(byte[] macBytes)

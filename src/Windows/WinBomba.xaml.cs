@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using System.Xml;
 
 namespace FensaZo.Windows
 {
@@ -1453,10 +1454,13 @@ namespace FensaZo.Windows
                     // cmbTipo do not fire their handlers, which would refilter the template list
                     // being enumerated here. MostrarBomba switches it back on.
                     blnFiltrar = false;
-                    // The shared template object from principal.Templates becomes the edited pump
-                    // itself, so edits made here (MAC, channel, nozzles) also show up on that
-                    // template entry in memory.
-                    bomba = bombaControl;
+                    // A copy of the template, made the way the template file writes and reads it,
+                    // becomes the edited pump, so edits made here (MAC, channel, nozzles) reach
+                    // the stored template only through a save.
+                    XmlDocument docTemplate = new XmlDocument();
+                    docTemplate.LoadXml(bombaControl.Bomba.ToXML());
+                    bomba = new BombaControl() { Configuracao = bombaControl.Configuracao };
+                    bomba.Bomba = Principal.GetBombaDoXML(docTemplate.DocumentElement, principal.ModelosDeBombas, principal.Combustiveis);
 
                     if (dadosBombaRf != null)       // Coloca dados da bomba Radio Frequencia
                     {

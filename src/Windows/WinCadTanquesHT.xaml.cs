@@ -1156,11 +1156,20 @@ namespace FensaZo.Windows
             OpenFileDialog openFileDialog1 = new OpenFileDialog();
             ValidacaoXML valXML = new ValidacaoXML();
             bool bLoad = false;
+            bool bOcupado = false;
             try
             {
                 openFileDialog1.Filter = "Arquivos de Configuração|*.xml";
                 if (openFileDialog1.ShowDialog().Value)
                 {
+                    // The link and the tank list are taken as the workers take them. A worker frees
+                    // them in its completed handler, which runs on this thread, so the dispatcher
+                    // keeps running while the wait lasts.
+                    while (!bOcupado)
+                    {
+                        lock (this.lockOcupado) { if (!this.isOcupado) this.isOcupado = bOcupado = true; }
+                        if (!bOcupado) { Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { })); Thread.Sleep(20); }
+                    }
                     Principal.TanquesHT.Clear();
                     // The schema check runs before any node is read; the tank list has already
                     // been cleared above, so a file that fails validation leaves the in-memory
@@ -1219,6 +1228,7 @@ namespace FensaZo.Windows
                             bLoad = false;
                         }
                     }
+                    this.isOcupado = bOcupado = false;
                 }
                 // bLoad is also false when the dialog is cancelled, so cancelling the open dialog
                 // shows the error message too.
@@ -1245,6 +1255,7 @@ namespace FensaZo.Windows
                 {
                     strMsg = operacoes.GetMensagemDeErro(ex, "Erro ao carregar configurações dos tanks", this.GetType().Namespace, this.GetType().ToString(), "btnCarregarArq_Click");
                 }
+                if (bOcupado) this.isOcupado = false;
                 throw new Exception(strMsg);
             }
         }

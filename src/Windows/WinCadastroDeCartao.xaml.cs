@@ -734,8 +734,13 @@ namespace FensaZo.Windows
                 {
                     if (Principal.Comunicacao.DeletaRegistroDeCartao(tipoCartao) == EStatusComando.Sucesso)
                     {
-                        Principal.Frentistas.Clear();
-                        Principal.SalvarCadastroDeFrentistas();
+                        // The matricula registry holds only attendant cards, so it is emptied
+                        // only when those are the ones removed.
+                        if (tipoCartao == ETipoCartao.Frentista)
+                        {
+                            Principal.Frentistas.Clear();
+                            Principal.SalvarCadastroDeFrentistas();
+                        }
                         MessageBox.Show(
                         "Operação efetuada com sucesso.",
                         "Gerenciamento de cartões",

@@ -422,7 +422,7 @@ namespace FensaZo.Windows
 
                 if ((this.principal.Pass_Default) || (!string.IsNullOrEmpty(this.txtNewPassword.Password) && (this.txtNewPassword.Password.Length >= 6)))
                 {
-                    this.principal.Password = Utils.CreateMD5Hash(this.txtNewPassword.Password);
+                    this.principal.Password = Utils.CriarHashSenha(this.txtNewPassword.Password);
                     this.principal.SetConfiguracoesNoRegistro(false, false, true, false, false, false);
 
                     MessageBox.Show("Configuração salva com sucesso.", "Configurar opções de senha", MessageBoxButton.OK);

@@ -323,7 +323,7 @@ namespace FensaZo.Windows
                 {
                     blnRetorno = this._principal.Comunicacao.SetCadastroDeCartaoComNomeNivel(this._tipoCartao,
                         elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'),
-                        elemento.Row.ItemArray[2].ToString(), TemNivel ? Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) : (short)0) == EStatusComando.Sucesso;
+                        elemento.Row.ItemArray[2].ToString().Replace("_", string.Empty), TemNivel ? Convert.ToInt16(elemento.Row.ItemArray[3].ToString()) : (short)0) == EStatusComando.Sucesso;
                     if (!blnRetorno)
                         info = "Falha no cadastro.";
                 }
@@ -339,7 +339,7 @@ namespace FensaZo.Windows
                     {
                         blnRetorno = this._principal.Comunicacao.SetCadastroDeCartaoComNome(this._tipoCartao,
                         elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(8, '0'), 
-                        elemento.Row.ItemArray[2].ToString()) == EStatusComando.Sucesso;
+                        elemento.Row.ItemArray[2].ToString().Replace("_", string.Empty)) == EStatusComando.Sucesso;
                         if (!blnRetorno)
                             info = "Falha no cadastro.";
                     }
@@ -448,7 +448,9 @@ namespace FensaZo.Windows
                     
                     // Rows are saved one per timer tick rather than in a loop. The interval is
                     // zero, so the ticks run back to back through the dispatcher and the grid can
-                    // repaint each row's status between ticks.
+                    // repaint each row's status between ticks. A pass still running is stopped
+                    // first, so only the new timer goes on saving.
+                    if (this._dispatcherTimer != null) this._dispatcherTimer.Stop();
                     this._dispatcherTimer = new DispatcherTimer();
                     this._dispatcherTimer.Tick += dispatcherTimer_Tick;
                     this._dispatcherTimer.Interval = new TimeSpan(0,0,0);

@@ -191,9 +191,9 @@ namespace FensaZo.Windows
         }
         /// <summary>
         /// Sends one row to the device. The address text has '_' replaced by '0' and is left-padded
-        /// to two digits, so "5_" becomes 50 and "7" becomes 7. The sensor is added to
-        /// Principal.Sensores only when the device answers OK. A parse or communication exception
-        /// returns false, and the row gets the cancel icon.
+        /// to two digits, so "5_" becomes 50 and "7" becomes 7, and the name loses its '_'. The
+        /// sensor is added to Principal.Sensores only when the device answers OK. A parse or
+        /// communication exception returns false, and the row gets the cancel icon.
         /// </summary>
         private bool SalvarSensor(DataRowView elemento)
         {
@@ -201,7 +201,7 @@ namespace FensaZo.Windows
             {
                 EnvironmentSensor sensores = new EnvironmentSensor();
                 sensores.Addr = int.Parse(elemento.Row.ItemArray[0].ToString().Replace('_', '0').PadLeft(2 ,'0'));
-                sensores.Name = elemento.Row.ItemArray[1].ToString();
+                sensores.Name = elemento.Row.ItemArray[1].ToString().Replace("_", string.Empty);
                 bool resultado = (Principal.Comunicacao.SetEnvironmentSensorConfig(sensores) == EStatusComando.Sucesso);
                 if (resultado) Principal.Sensores.Add(sensores);
                 return resultado;
@@ -269,6 +269,8 @@ namespace FensaZo.Windows
                 {
                     SetBarraStatus("Salvando");
                     intRowIndex = 0;
+                    // A pass still running is stopped first, so only the new timer goes on saving.
+                    if (dispatcherTimer != null) dispatcherTimer.Stop();
                     dispatcherTimer = new DispatcherTimer();
                     dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
                     dispatcherTimer.Interval = new TimeSpan(0, 0, 0);
@@ -520,9 +522,11 @@ namespace FensaZo.Windows
                         }
                     }
                     ListarSensores();
-                    // Loading a file also starts writing it to the device through the save timer.
-                    // The rows are sent on later ticks, not within this call.
+                    // Loading a file also writes it to the device through the save timer. Its ticks
+                    // are run here until the pass stops, so every row is sent before the device is
+                    // read back below.
                     btnSalvar_Click(btnSalvar, new RoutedEventArgs());
+                    while (dispatcherTimer != null && dispatcherTimer.IsEnabled) dispatcherTimer_Tick(dispatcherTimer, EventArgs.Empty);
                     retorno = true;
                 }
 
