@@ -839,7 +839,9 @@ namespace FensaZo.Windows
                         return;
                     }
                 }
-                // Aguarda que outra thread desocupe o recurso (serial)
+                // Aguarda que outra thread desocupe o recurso (serial). Na thread da janela o
+                // dispatcher segue rodando, pois é nela que os workers desocupam o recurso.
+                if (Dispatcher.CheckAccess()) Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
                 Thread.Sleep(20);
             }
         }
@@ -1162,14 +1164,9 @@ namespace FensaZo.Windows
                 openFileDialog1.Filter = "Arquivos de Configuração|*.xml";
                 if (openFileDialog1.ShowDialog().Value)
                 {
-                    // The link and the tank list are taken as the workers take them. A worker frees
-                    // them in its completed handler, which runs on this thread, so the dispatcher
-                    // keeps running while the wait lasts.
-                    while (!bOcupado)
-                    {
-                        lock (this.lockOcupado) { if (!this.isOcupado) this.isOcupado = bOcupado = true; }
-                        if (!bOcupado) { Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { })); Thread.Sleep(20); }
-                    }
+                    // The link and the tank list are taken as the workers take them.
+                    OcuparRecurso();
+                    bOcupado = true;
                     Principal.TanquesHT.Clear();
                     // The schema check runs before any node is read; the tank list has already
                     // been cleared above, so a file that fails validation leaves the in-memory
